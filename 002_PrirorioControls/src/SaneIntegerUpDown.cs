@@ -1,0 +1,43 @@
+using System.Windows;
+
+namespace Prirorio.Controls
+{
+    public class SaneIntegerUpDown : Xceed.Wpf.Toolkit.LongUpDown
+    {
+        static SaneIntegerUpDown()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(SaneIntegerUpDown),
+                new FrameworkPropertyMetadata(typeof(SaneIntegerUpDown)));
+        }
+
+        public SaneIntegerUpDown()
+        {
+            ClipValueToMinMax = true;
+            UpdateValueOnEnterKey = true;
+            LostFocus += OnLostFocus;
+        }
+
+        private void OnLostFocus(object sender, RoutedEventArgs e)
+        {
+            // Passing the unchanged minimum re-runs the limit handling, so the current value is
+            // checked against the limits again when focus leaves.
+            OnMinimumChanged(Minimum, Minimum);
+        }
+
+        protected override void OnIncrement()
+        {
+            // With Enter-only commit off during the step, the stepped value is applied at once.
+            // Enter-only commit is switched back on afterwards.
+            UpdateValueOnEnterKey = false;
+            base.OnIncrement();
+            UpdateValueOnEnterKey = true;
+        }
+
+        protected override void OnDecrement()
+        {
+            UpdateValueOnEnterKey = false;
+            base.OnDecrement();
+            UpdateValueOnEnterKey = true;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Runtime.InteropServices;
+
+namespace Prirorio.Network.DataContracts.Packets
+{
+    /// <summary>
+    /// Sequential layout with Pack = 1 keeps the fields contiguous with no padding, so the wire
+    /// size is 12 bytes.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct Triggered
+    {
+        public uint Enabled;
+        public float TotalTime;
+        public float PostRollTime;
+    }
+}

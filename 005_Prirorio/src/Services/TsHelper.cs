@@ -1,0 +1,87 @@
+using System;
+
+namespace Prirorio.Services
+{
+	public static class TsHelper
+	{
+		public const long GlobalTsResolution = 1000000;
+
+		public static readonly double MaxMilliseconds = TimeSpan.MaxValue.TotalMilliseconds;
+
+		/// <summary>
+		/// Converts device ticks to microseconds from the device's first tick, e.g. ts 1 500 000,
+		/// first 500 000, resolution 1 000 000 gives 1 000 000.
+		/// </summary>
+		public static long ToGlobalTs(long ts, long deviceFirstTs, long tsResolution)
+		{
+			var t1 = ts - deviceFirstTs;
+			var t2 = (double)t1 / tsResolution;
+			return (long)(t2 * 1000000.0);
+		}
+
+		public static long ToDeviceSpecificTs(long globalTs, long deviceFirstTs, long deviceTsResolution)
+		{
+			var tmp = (double)deviceTsResolution / 1000000.0;
+			var x = (long)(globalTs * tmp);
+			return x + deviceFirstTs;
+		}
+
+		/// <summary>
+		/// Frame index within the current second, rounded to the nearest frame, e.g. 0.51 s at 25
+		/// fps gives 13.
+		/// </summary>
+		public static long GetFrameNumber(long frameTs, double frameRate, long tsResolution)
+		{
+			if ((frameRate > 1e-8) && (tsResolution > 1e-8))
+			{
+				var ts = (double)frameTs / tsResolution * frameRate + 0.5;
+				return (long)ts % (long)frameRate;
+			}
+
+			return 0;
+		}
+
+		public static string FormatTimestamp(ulong frameTs, double frameRate, ulong tsResolution, ulong lenght, PlaybackPositionDisplayFormat format)
+		{
+			string formatter;
+			double ms = ((double)frameTs / tsResolution) * 1000;
+			if (double.IsInfinity(ms) || double.IsNaN(ms) || (ms < 0))
+			{
+				return "--:--:--";
+			}
+
+			string formatStr;
+			// Hours are shown when the length is over 3 500 000.
+			if (lenght > 1000 * 70 * 50)
+			{
+				formatStr = @"hh\:mm\:ss";
+			}
+			else
+			{
+				formatStr = @"mm\:ss";
+			}
+
+			if (frameRate > 1000)
+			{
+				double intMs = Math.Truncate(ms);
+				formatter = TimeSpan.FromMilliseconds(intMs).ToString(formatStr + @"\.fff");
+				// Above 1000 fps a fourth fractional digit (tenths of a millisecond) is added
+				// after the truncated milliseconds.
+				long lastDigit = (long)Math.Truncate((ms - intMs) * 10);
+				formatter += lastDigit.ToString("D");
+			}
+			else if (frameRate > 100)
+			{
+				formatter = TimeSpan.FromMilliseconds(ms).ToString(formatStr + @"\.fff");
+			}
+			else
+			{
+				// Adding 5 ms rounds to the nearest hundredth, since the two-digit format
+				// truncates.
+				formatter = TimeSpan.FromMilliseconds(ms + 5).ToString(formatStr + @"\.ff");
+			}
+
+			return formatter;
+		}
+	}
+}
