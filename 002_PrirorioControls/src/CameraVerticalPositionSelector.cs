@@ -12,8 +12,8 @@ namespace Prirorio.Controls
   {
     public static readonly DependencyProperty ItemSizeProperty = DependencyProperty.Register(nameof(ItemSize), typeof(double), typeof(CameraVerticalPositionSelector), new PropertyMetadata(64.0));
 
-    public static readonly DependencyProperty PositionProperty = DependencyProperty.Register(nameof(PositionInternal), typeof(double), typeof(CameraVerticalPositionSelector), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsArrange));
-    public static readonly DependencyProperty PositionInternalProperty = DependencyProperty.Register(nameof(Position), typeof(double), typeof(CameraVerticalPositionSelector), new PropertyMetadata(0.0, PositionChangedCallback));
+    public static readonly DependencyProperty PositionProperty = DependencyProperty.Register(nameof(Position), typeof(double), typeof(CameraVerticalPositionSelector), new PropertyMetadata(0.0, PositionChangedCallback));
+    public static readonly DependencyProperty PositionInternalProperty = DependencyProperty.Register(nameof(PositionInternal), typeof(double), typeof(CameraVerticalPositionSelector), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsArrange));
     public static readonly DependencyProperty MaxPositionProperty = DependencyProperty.Register(nameof(MaxPosition), typeof(double), typeof(CameraVerticalPositionSelector), new PropertyMetadata(1.0));
     public static readonly DependencyProperty MinPositionProperty = DependencyProperty.Register(nameof(MinPosition), typeof(double), typeof(CameraVerticalPositionSelector), new PropertyMetadata(0.0));
 

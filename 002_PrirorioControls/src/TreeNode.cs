@@ -6,8 +6,6 @@ namespace Prirorio.Controls
     using System.Collections.Specialized;
     using System.Linq;
     using System.Runtime.CompilerServices;
-    using Xceed.Wpf.Toolkit;
-    using Xceed.Wpf.Toolkit.PropertyGrid;
     using System.ComponentModel;
     using System.Reflection;
 
@@ -694,6 +692,7 @@ namespace Prirorio.Controls
                         if (Equals(Children[i].Data, item))
                         {
                             RemoveChild(i);
+                            break;
                         }
                     }
                 }
