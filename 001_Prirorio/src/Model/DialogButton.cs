@@ -6,6 +6,10 @@ namespace Prirorio.Model
 		public string Text { get; }
 		public object Tag { get; }
 
+		public DialogButton(string text) : this(text, null)
+		{
+		}
+
 		public DialogButton(string text, object tag)
 		{
 			Text = text;

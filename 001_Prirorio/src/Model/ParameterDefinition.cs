@@ -67,6 +67,32 @@ namespace Prirorio.Model
 		}
 	}
 
+	public class IntegerDeviceParameterDefinition : DeviceParameterDefinition
+	{
+		public IntegerDeviceParameterDefinition(int id, string title, string tooltip, bool isHardCore) : base(id, title, tooltip, isHardCore) { }
+		/// <summary>
+		/// Shown and edited in hexadecimal.
+		/// </summary>
+		public bool IsHex { get; set; }
+		public override object GetDefaultValue() => 0L;
+	}
+	public class FloatDeviceParameterDefinition : DeviceParameterDefinition
+	{
+		public FloatDeviceParameterDefinition(int id, string title, string tooltip, bool isHardCore) : base(id, title, tooltip, isHardCore) { }
+		public override object GetDefaultValue() => 0.0;
+	}
+	public class DeviceParameterEnumValue
+	{
+		public long Id { get; }
+		public string Title { get; }
+
+		public DeviceParameterEnumValue(long id, string title)
+		{
+			Id = id;
+			Title = title;
+		}
+	}
+
 	public class EnumDeviceParameterDefinition : DeviceParameterDefinition
 	{
 		public List<DeviceParameterEnumValue> Values { get; } = new List<DeviceParameterEnumValue>();

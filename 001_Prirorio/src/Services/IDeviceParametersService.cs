@@ -2,6 +2,7 @@ namespace Prirorio.Services {
 using System.Collections.Generic;
 using Prirorio.ViewModels;
 using Prirorio.ViewModels.PropertyEditor;
+using Prirorio.ViewModels.RecordingTab;
 using Prirorio.Model;
 
 public interface IDeviceParametersService {

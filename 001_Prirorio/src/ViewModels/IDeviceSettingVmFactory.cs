@@ -1,6 +1,7 @@
 namespace Prirorio.ViewModels {
 using System.Collections.Generic;
 using PropertyEditor;
+using RecordingTab;
 using System.Windows;
 using System.Windows.Controls;
 using Prirorio.Model;

@@ -1,0 +1,6 @@
+namespace Prirorio.Model
+{
+	public enum DeviceOrderingRule
+	{
+	}
+}

@@ -1,0 +1,11 @@
+namespace Prirorio.Model
+{
+	public enum DialogType
+	{
+		Error,
+		Question,
+		Notification,
+		Modal,
+		NotDecided
+	}
+}

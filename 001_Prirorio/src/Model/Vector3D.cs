@@ -1,0 +1,16 @@
+namespace Prirorio.Model
+{
+	public struct Vector3D
+	{
+		public double X { get; set; }
+		public double Y { get; set; }
+		public double Z { get; set; }
+
+		public Vector3D(double x, double y, double z)
+		{
+			X = x;
+			Y = y;
+			Z = z;
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Prirorio.ViewModels {
+/// <summary>
+/// An editor template selector a configuration adds for its own parameter kinds.
+/// </summary>
+public interface IPropertyEditorTemplateSelector {
+}
+}
