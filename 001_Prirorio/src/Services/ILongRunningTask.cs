@@ -13,7 +13,24 @@ public enum LongRunningTaskState {
     Running = 0x01,
     Stopped = 0x02,
     Abort = 0x04,
-    FailedToStart = 0x08
+    /// <summary>
+    /// A failure also completes the task.
+    /// </summary>
+    FailedToStart = Stopped | 0x08,
+    None = New,
+    Started = Running,
+    Completed = Stopped,
+    AbortRequested = Abort,
+    Failed = FailedToStart,
+    Operational = Started,
+    Good = Started,
+    Success = Started,
+    Stopping = Completed,
+    MoveIsStopable = Completed,
+    NotStarted = Completed,
+    StorageIsFull = AbortRequested,
+    GeneralStorageIsFull = AbortRequested,
+    RouteManagerHasError = AbortRequested
 }
 
 /// <summary>

@@ -1,7 +1,6 @@
-namespace Prirorio.Services {
+namespace Prirorio.Model {
 using System;
 using System.Collections.Generic;
-using Prirorio.Model;
 
 public class ClusterConnectivityChangedEventArgs : EventArgs {
     public bool IsConnected { get; }
