@@ -4,7 +4,7 @@ namespace Prirorio.Network.DataContracts.Packets
 {
     /// <summary>
     /// Sequential layout with Pack = 1 keeps the fields contiguous with no padding, so the wire
-    /// size is 12 bytes.
+    /// size is 20 bytes.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct Triggered
@@ -12,5 +12,7 @@ namespace Prirorio.Network.DataContracts.Packets
         public uint Enabled;
         public float TotalTime;
         public float PostRollTime;
+        public uint MotionDetection;
+        public float MotionDetectionSensitivity;
     }
 }

@@ -1,0 +1,8 @@
+namespace Prirorio.Network.DataContracts
+{
+    public class DeviceSettingsDoubleValue
+    {
+        public int Id;
+        public double Value;
+    }
+}

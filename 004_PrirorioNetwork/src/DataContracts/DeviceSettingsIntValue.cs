@@ -1,0 +1,8 @@
+namespace Prirorio.Network.DataContracts
+{
+    public class DeviceSettingsIntValue
+    {
+        public int Id;
+        public long Value;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    public class NetNotificationSettingUpdated
+    {
+        public DeviceParametersDefinitionWithValues[] Definitions;
+    }
+}

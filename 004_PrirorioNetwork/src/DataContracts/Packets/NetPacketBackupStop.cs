@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.BackupStop, true, false)]
+    public class NetPacketBackupStop
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.CalibrateMotionDetection, true, true)]
+    public class NetPacketCalibrateMotionDetection
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.ExportStop, true, false)]
+    public class NetPacketExportStop
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.GetConfigList, true, false)]
+    public class NetPacketGetConfigList
+    {
+    }
+}

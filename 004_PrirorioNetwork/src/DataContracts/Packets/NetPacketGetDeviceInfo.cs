@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.GetDeviceInfo, true, false)]
+    public class NetPacketGetDeviceInfo
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.GetGeneralStoragePath, true, false)]
+    public class NetPacketGetGeneralStoragePath
+    {
+    }
+}

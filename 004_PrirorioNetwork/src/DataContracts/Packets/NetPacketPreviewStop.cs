@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.PreviewStop, true, false)]
+    public class NetPacketPreviewStop
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.ProcessingStop, true, false)]
+    public class NetPacketProcessingStop
+    {
+    }
+}

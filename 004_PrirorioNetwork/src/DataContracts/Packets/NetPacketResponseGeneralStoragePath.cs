@@ -1,0 +1,7 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    public class NetPacketResponseGeneralStoragePath
+    {
+        public string Path;
+    }
+}

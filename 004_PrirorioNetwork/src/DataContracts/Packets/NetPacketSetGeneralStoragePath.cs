@@ -1,0 +1,8 @@
+namespace Prirorio.Network.DataContracts.Packets
+{
+    [NetCommand(NetCommand.SetGeneralStoragePath, true, false)]
+    public class NetPacketSetGeneralStoragePath
+    {
+        public string Path;
+    }
+}

@@ -1,0 +1,55 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Prirorio.Model;
+
+namespace Prirorio.Network
+{
+    /// <summary>
+    /// A received payload held in pooled blocks. It starts with one reference; a holder that keeps
+    /// it takes another with TryAddReference, and the blocks go back to the pool when the last
+    /// reference is released.
+    /// </summary>
+    class DataFrame : IStreamContainer
+    {
+        private readonly MemBlock[] _blocks;
+        private int _references = 1;
+
+        public DataFrame(MemBlock[] blocks)
+        {
+            _blocks = blocks;
+        }
+
+        public Stream GetStream()
+        {
+            var bytes = new byte[_blocks.Sum(x => x.Size)];
+            var offset = 0;
+            foreach (var block in _blocks)
+            {
+                System.Buffer.BlockCopy(block.Bytes, 0, bytes, offset, block.Size);
+                offset += block.Size;
+            }
+            return new MemoryStream(bytes, false);
+        }
+
+        public bool TryAddReference()
+        {
+            while (true)
+            {
+                var references = _references;
+                if (references == 0)
+                    return false;
+                if (Interlocked.CompareExchange(ref _references, references + 1, references) == references)
+                    return true;
+            }
+        }
+
+        public void Release()
+        {
+            if (Interlocked.Decrement(ref _references) != 0)
+                return;
+            foreach (var block in _blocks)
+                block.Release();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Prirorio.Model;
+
+namespace Prirorio.Network.ResponseParsers
+{
+    class ClusterStatusParser : JsonResponseParser<ClusterStatus>
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Prirorio.Network.DataContracts;
+
+namespace Prirorio.Network.ResponseParsers
+{
+    class MediaListResponseParser : JsonResponseParser<NetMediaList[]>
+    {
+    }
+}
