@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Prirorio.Common;
 using Prirorio.Events;
 using Prirorio.Model;
 using Prirorio.Network.DataContracts;
@@ -17,7 +16,6 @@ using NLog;
 using Prism.Events;
 using ClusterConfiguration = Prirorio.Model.ClusterConfiguration;
 using Configuration = Prirorio.Model.Configuration;
-using DevicePosition = Prirorio.Model.DevicePosition;
 using MediaContainerFormat = Prirorio.Model.MediaContainerFormat;
 using MediaListItem = Prirorio.Network.DataContracts.MediaListItem;
 using NetMediaList = Prirorio.Network.DataContracts.NetMediaList;
@@ -987,6 +985,7 @@ namespace Prirorio.Network
 					SceneId = scene.SceneId,
 					StartTime = start,
 					EndTime = end,
+					Flags = flags,
 					Path = destPath,
 					Parameters = settingsProxy
 				};

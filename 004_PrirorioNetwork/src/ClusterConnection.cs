@@ -27,8 +27,7 @@ namespace Prirorio.Network
 		public int WriteSocketTimeout { get; set; } = 50000;
 
 		/// <summary>
-		/// The flag is stored before taking the lock, so a link registered meanwhile may not get
-		/// the new value.
+		/// Links registered later get the flag in RegisterConnection.
 		/// </summary>
 		public bool SuspendReceive
 		{
@@ -288,6 +287,7 @@ namespace Prirorio.Network
 				}
 
 				_activeConnections.Add(connection);
+				connection.SuspendReceive = _suspendReceive;
 				dataStreamConnectionInfo = new DataStreamConnectionInfo();
 				foreach (var connectionInfo in _activeConnections)
 				{

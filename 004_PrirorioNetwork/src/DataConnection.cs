@@ -219,7 +219,7 @@ namespace Prirorio.Network
 
             if (header.StreamType == StreamType.Video)
             {
-                if (header.ExtraHeaderSize < Marshal.SizeOf(typeof(StreamDeviceHeader)) + Marshal.SizeOf(typeof(StreamVideoFrameHeader)))
+                if (header.ExtraHeaderSize < Marshal.SizeOf(typeof(StreamDeviceHeader)) + Marshal.SizeOf(typeof(VideoStreamFrameHeader)))
                     return;
 
                 deviceHeader = Deserialize<StreamDeviceHeader>(0);

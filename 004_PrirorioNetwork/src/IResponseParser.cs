@@ -1,4 +1,4 @@
-using Prirorio.Services;
+using Prirorio.Model;
 
 namespace Prirorio.Network
 {

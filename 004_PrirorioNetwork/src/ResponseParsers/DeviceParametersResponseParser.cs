@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Prirorio.Network.DataContracts.Packets;
-using Prirorio.Services;
+using Prirorio.Model;
 
 namespace Prirorio.Network.ResponseParsers
 {

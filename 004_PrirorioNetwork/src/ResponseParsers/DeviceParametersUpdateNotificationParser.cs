@@ -1,5 +1,5 @@
 using Prirorio.Network.DataContracts.Packets;
-using Prirorio.Services;
+using Prirorio.Model;
 
 namespace Prirorio.Network.ResponseParsers
 {
