@@ -11,16 +11,16 @@ namespace Prirorio.Model
 	public interface ICaptureDevice : IDeviceMetadata
 	{
 		MachineId MachineId { get; }
-		DeviceModelInfo ModelInfo { get; }
+		DeviceModelInfo ModelInfo { get; set; }
 		DeviceParameters Parameters { get; set; }
 		/// <summary>
 		/// Whether the device takes part in recording and preview.
 		/// </summary>
-		bool IsActive { get; }
+		bool IsActive { get; set; }
 		/// <summary>
 		/// Whether the device cannot be reached now.
 		/// </summary>
-		bool IsOffline { get; }
+		bool IsOffline { get; set; }
 	}
 
 	/// <summary>

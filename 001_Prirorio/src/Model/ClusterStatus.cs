@@ -24,6 +24,10 @@ namespace Prirorio.Model
 		public MachineId MachineId { get; set; }
 		public IPEndPoint RecoveryEndpoint { get; set; }
 		public ErrorInfo ErrorInfo { get; set; }
+		/// <summary>
+		/// The devices of this machine whose preview stream runs.
+		/// </summary>
+		public DeviceId[] StreamingDevices { get; set; }
 
 		public override string ToString() => General.ToString();
 	}

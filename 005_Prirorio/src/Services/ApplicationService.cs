@@ -221,19 +221,21 @@ namespace Prirorio.Services
                 _appContainerEventAggregator = new EventAggregator();
 
                 _appContainer.RegisterInstance<IEventAggregator>(_appContainerEventAggregator, new Unity.Lifetime.ContainerControlledLifetimeManager());
-                _appContainer.RegisterType<IClusterEventsService, ClusterEventsService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
+                // Concrete classes are the singletons and the interfaces map to them, so a
+                // constructor that asks for the class gets the same instance.
+                _appContainer.RegisterType<ClusterEventsService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
+                _appContainer.RegisterType<IClusterEventsService, ClusterEventsService>();
                 _appContainer.RegisterType<IMachineRepository, MachineRepository>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<ClusterInitializationService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<UserActivityService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<MachineManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<RecordingManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<StorageManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
-                _appContainer.RegisterType<IPreviewManager, PreviewManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
+                _appContainer.RegisterType<PreviewManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
+                _appContainer.RegisterType<IPreviewManager, PreviewManager>();
                 _appContainer.RegisterType<LongRunningTaskManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<MediaManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<NotificationService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
-                _appContainer.RegisterType<Playback.PlaybackManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
-                _appContainer.RegisterType<MultimediaTimer.MultimediaTimerService, MultimediaTimer.MultimediaTimerService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<KeyboardService, KeyboardService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 // Resolved early so status events published through SetReady and ResetError can
                 // carry the repository.
@@ -343,8 +345,9 @@ namespace Prirorio.Services
                 await StartNewSession();
                 communicator.Start();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                SetError(e);
             }
         }
 

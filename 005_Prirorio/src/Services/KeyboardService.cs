@@ -47,27 +47,27 @@ namespace Prirorio.Services
 		{
 			// Does nothing if the main window does not exist yet, so this must run after it is
 			// created.
-			if (Application.Current.MainWindow != null)
+			if (System.Windows.Application.Current.MainWindow != null)
 			{
 				// Each handler is removed before it is added so that calling Initialize more than
 				// once never attaches it twice.
-				Application.Current.MainWindow.KeyDown -= MainWindowOnPreviewKeyDown;
-				Application.Current.MainWindow.KeyDown += MainWindowOnPreviewKeyDown;
+				System.Windows.Application.Current.MainWindow.KeyDown -= MainWindowOnPreviewKeyDown;
+				System.Windows.Application.Current.MainWindow.KeyDown += MainWindowOnPreviewKeyDown;
 
-				Application.Current.MainWindow.PreviewKeyDown -= MainWindowOnPreviewKeyDown;
-				Application.Current.MainWindow.PreviewKeyDown += MainWindowOnPreviewKeyDown;
+				System.Windows.Application.Current.MainWindow.PreviewKeyDown -= MainWindowOnPreviewKeyDown;
+				System.Windows.Application.Current.MainWindow.PreviewKeyDown += MainWindowOnPreviewKeyDown;
 
-				Application.Current.MainWindow.PreviewKeyUp -= MainWindowOnPreviewKeyUp;
-				Application.Current.MainWindow.PreviewKeyUp += MainWindowOnPreviewKeyUp;
+				System.Windows.Application.Current.MainWindow.PreviewKeyUp -= MainWindowOnPreviewKeyUp;
+				System.Windows.Application.Current.MainWindow.PreviewKeyUp += MainWindowOnPreviewKeyUp;
 
-				Application.Current.MainWindow.Deactivated -= MainWindowOnDeactivated;
-				Application.Current.MainWindow.Deactivated += MainWindowOnDeactivated;
+				System.Windows.Application.Current.MainWindow.Deactivated -= MainWindowOnDeactivated;
+				System.Windows.Application.Current.MainWindow.Deactivated += MainWindowOnDeactivated;
 
-				Application.Current.MainWindow.Activated -= MainWindowOnActivated;
-				Application.Current.MainWindow.Activated += MainWindowOnActivated;
+				System.Windows.Application.Current.MainWindow.Activated -= MainWindowOnActivated;
+				System.Windows.Application.Current.MainWindow.Activated += MainWindowOnActivated;
 
-				Application.Current.MainWindow.PreviewGotKeyboardFocus -= MainWindowOnPreviewGotKeyboardFocus;
-				Application.Current.MainWindow.PreviewGotKeyboardFocus += MainWindowOnPreviewGotKeyboardFocus;
+				System.Windows.Application.Current.MainWindow.PreviewGotKeyboardFocus -= MainWindowOnPreviewGotKeyboardFocus;
+				System.Windows.Application.Current.MainWindow.PreviewGotKeyboardFocus += MainWindowOnPreviewGotKeyboardFocus;
 			}
 		}
 

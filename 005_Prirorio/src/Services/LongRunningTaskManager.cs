@@ -69,23 +69,19 @@ namespace Prirorio.Services
             }
 
             /// <summary>
-            /// Started, Completed and AbortRequested are tested in that order, so a value with
+            /// Completed, AbortRequested and Started are tested in that order, so a value with
             /// several flags is handled only by the first match. Returns true only for Completed,
             /// which tells the manager to drop this container.
             /// </summary>
             public async Task<bool> ProcessStateChange(LongRunningTaskState state, IMachinesCollection localConfiguration)
             {
-                if (state.HasFlag(LongRunningTaskState.Started))
-                {
-                    _longRunningTask.Started();
-                }
-                else if (state.HasFlag(LongRunningTaskState.Completed))
+                if (state.HasFlag(LongRunningTaskState.Completed))
                 {
                     // Errors from Stopped are swallowed so the completion source is always set and
                     // waiters never hang.
                     try
                     {
-                        _longRunningTask.Stopped(localConfiguration);
+                        await _longRunningTask.Stopped(localConfiguration);
                     }
                     catch (Exception)
                     {
@@ -103,6 +99,10 @@ namespace Prirorio.Services
                 else if (state.HasFlag(LongRunningTaskState.AbortRequested))
                 {
                     await Abort();
+                }
+                else if (state.HasFlag(LongRunningTaskState.Started))
+                {
+                    _longRunningTask.Started();
                 }
 
                 return false;
@@ -358,10 +358,11 @@ namespace Prirorio.Services
         private async void ProcessLongRunningTaskStateChange(LongRunningTaskState stateChange)
         {
             bool isTaskCompleted = false;
+            var container = _longRunningTaskContainer;
 
             try
             {
-                isTaskCompleted = await _longRunningTaskContainer
+                isTaskCompleted = await container
                     .ProcessStateChange(stateChange, _machineRepository.Machines);
             }
             catch
@@ -373,37 +374,44 @@ namespace Prirorio.Services
                 lock (_sync)
                 {
                     // Clearing the container frees the slot for the next StartLongRunningTask or
-                    // TryTrackLongRunningTask.
-                    _longRunningTaskContainer = null;
+                    // TryTrackLongRunningTask, unless a waiting one has already taken it.
+                    if (_longRunningTaskContainer == container)
+                    {
+                        _longRunningTaskContainer = null;
+                    }
                 }
             }
         }
 
         /// <summary>
-        /// With a non-null newTask, swaps it in at once and disables tracking, then waits for the
-        /// previous task, if any, to complete. With null it only waits.
+        /// Waits until no task is tracked or the tracked one has completed (it stays tracked while
+        /// it runs, so it can complete), then, with a non-null newTask, swaps it in and disables
+        /// tracking. With null it only waits.
         /// </summary>
         private async Task WaitForAndChangeLongRunningTask(LongRunningTaskContainer newTask)
         {
-            LongRunningTaskContainer taskContainer;
-
-            lock (_sync)
+            while (true)
             {
-                taskContainer = _longRunningTaskContainer;
+                LongRunningTaskContainer taskContainer;
 
-                if (newTask != null)
+                lock (_sync)
                 {
-                    _trackLongRunningTaskStatus = false;
-                    _longRunningTaskContainer = newTask;
+                    taskContainer = _longRunningTaskContainer;
+
+                    if (taskContainer == null || taskContainer.WaitForCompletion().IsCompleted)
+                    {
+                        if (newTask != null)
+                        {
+                            _trackLongRunningTaskStatus = false;
+                            _longRunningTaskContainer = newTask;
+                        }
+
+                        return;
+                    }
                 }
 
-                if (taskContainer == null)
-                {
-                    return;
-                }
+                await taskContainer.WaitForCompletion();
             }
-
-            await taskContainer.WaitForCompletion();
         }
 
         public void Dispose()

@@ -12,7 +12,7 @@ namespace Prirorio.Services
     using RemoteControl;
     using RemoteControl.Requests;
 
-    public class MediaManager
+    public class MediaManager : IInitializable, IDisposable
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         [NotNull]
@@ -422,6 +422,18 @@ namespace Prirorio.Services
             {
                 await Load();
             }
+        }
+
+        public void Initialize()
+        {
+        }
+
+        /// <summary>
+        /// Drops the remote handlers, so the next session's manager answers.
+        /// </summary>
+        public void Dispose()
+        {
+            _rmtSubscriber.Dispose();
         }
     }
 }

@@ -51,7 +51,7 @@ namespace Prirorio.Services
 					// A machine id of 0 stands for the recorder manager.
 					if (errorInfo.MachineId.Id == 0)
 					{
-						builder.Append("Recorder Manager");
+						builder.Append("Recorder Manager:\n");
 					}
 					else
 					{

@@ -9,7 +9,7 @@ using Prirorio.Model;
 
 namespace Prirorio.Services
 {
-    public class RecordingManager
+    public class RecordingManager : IInitializable
     {
         private readonly IClusterCommunicator _clusterCommunicator;
         private readonly IMachineRepository _machineRepository;
@@ -195,6 +195,10 @@ namespace Prirorio.Services
             {
                 await session.CalibrateMotionDetection();
             }
+        }
+
+        public void Initialize()
+        {
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Prirorio.Annotations;
 using Prirorio.Events;
 using Prirorio.Model;
-using Prirorio.Model.MachineTelemetry.RecordingTelemetry;
 using Prism.Events;
 
 namespace Prirorio.Services
@@ -223,8 +222,8 @@ namespace Prirorio.Services
             // Streams are compared only inside their own camera group; devices with no group fall
             // into group -1.
             var groupedByGroupId = machines
-                .SelectMany(x => x.Telemetry.Recording.Streams)
-                .Where(x => !x.CaptureDevice.IsOffline && !_devicesToIgnore.Contains(x.Id))
+                .SelectMany(x => x.Telemetry?.Recording?.Streams ?? new StreamTelemetry[0])
+                .Where(x => x.CaptureDevice?.IsOffline != true && !_devicesToIgnore.Contains(x.Id))
                 .GroupBy(x => x.CaptureDevice?.GroupId ?? -1);
 
             var list = new List<string>();

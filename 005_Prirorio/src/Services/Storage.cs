@@ -18,7 +18,7 @@ namespace Prirorio.Services
 
         public Recording FindRecordingByNameAndTimeDelta(string name, TimeSpan timeDelta)
         {
-            DateTime currentTime = DateTime.UtcNow;
+            DateTime currentTime = DateTime.Now;
             // Matches only recordings dated less than timeDelta before now. Dates in the future
             // give a negative span and always match.
             return _recordings.FirstOrDefault(x => x.RecordingName == name && currentTime - x.Date < timeDelta);

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Prirorio.Common;
 using Prirorio.Events;
 using Prirorio.Model;
 using Prirorio.Network;
@@ -118,14 +117,16 @@ public class StorageManager : IDisposable
                 {
                     using ICommunicationSession session = await _communicator.Communicate();
                     DeviceRecordingMetadata[] deviceMetadata = await session.GetMediaExtInfo(location, recording.Volume.Id, recording.RecordingId, recordingScene.SceneId);
+                    // Start and end are counted from the scene's first frame.
+                    long sceneStart = deviceMetadata.OfType<CameraRecordingMetadata>().Select(x => x.FirstFrameTime).DefaultIfEmpty().Min();
                     sceneInfo.DeviceMetadata = new List<StorageListInfo.DeviceRecordingInfo>();
                     foreach(var cm in deviceMetadata.OfType<CameraRecordingMetadata>())
                     {
                         sceneInfo.DeviceMetadata.Add(new StorageListInfo.DeviceRecordingInfo
                         {
                             Name = cm.Device.Name,
-                            Start = TsHelper.ToGlobalTs(cm.FirstFrameTime, cm.FirstFrameTime, cm.TsResolution),
-                            End = TsHelper.ToGlobalTs(cm.LastFrameTime, cm.FirstFrameTime, cm.TsResolution),
+                            Start = TsHelper.ToGlobalTs(cm.FirstFrameTime, sceneStart, cm.TsResolution),
+                            End = TsHelper.ToGlobalTs(cm.LastFrameTime, sceneStart, cm.TsResolution),
                             FramesCount = cm.FramesCount
                         });
                     }
@@ -624,6 +625,7 @@ public class StorageManager : IDisposable
     public void Dispose()
     {
         _communicator.ClusterStatusReceived -= CommunicatorOnClusterStatusReceived;
+        _communicator.CurrentOperationProgressChanged -= CommunicatorOnCurrentOperationProgressChanged;
         _rmtSubscriber.Dispose();
     }
 }

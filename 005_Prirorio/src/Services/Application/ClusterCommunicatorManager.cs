@@ -50,8 +50,8 @@ namespace Prirorio.Services.Application
 
         public bool SuspendReceive
         {
-            get;
-            set;
+            get { return _clusterCommunicator.SuspendReceive; }
+            set { _clusterCommunicator.SuspendReceive = value; }
         }
 
         public ClusterCommunicatorManager(ApplicationService applicationService)

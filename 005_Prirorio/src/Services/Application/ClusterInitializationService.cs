@@ -11,7 +11,7 @@ namespace Prirorio.Services.Application
     /// Starts the ordered initialization callbacks once the cluster reports a working state, then
     /// picks the screen that matches what the cluster is doing.
     /// </summary>
-    class ClusterInitializationService : IInitializable
+    class ClusterInitializationService : IInitializable, IDisposable
     {
         private readonly ClusterEventsService _clusterEventsService;
         private readonly IMachineRepository _machineRepository;
@@ -132,6 +132,14 @@ namespace Prirorio.Services.Application
 
         public void Initialize()
         {
+        }
+
+        /// <summary>
+        /// Drops the remote handler, so the next session's service answers.
+        /// </summary>
+        public void Dispose()
+        {
+            _rmtSubscriber.Dispose();
         }
     }
 }

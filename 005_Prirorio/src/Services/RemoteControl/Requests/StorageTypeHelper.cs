@@ -3,9 +3,9 @@ using Prirorio.Model;
 
 namespace Prirorio.Services.RemoteControl.Requests
 {
-    public class StorageTypeHelper
+    public static class StorageTypeHelper
     {
-        public static MediaLocation ToMediaLocation(StorageType storageType)
+        public static MediaLocation ToMediaLocation(this StorageType storageType)
         {
             switch (storageType)
             {

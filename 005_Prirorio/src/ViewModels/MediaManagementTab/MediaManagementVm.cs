@@ -1,0 +1,9 @@
+namespace Prirorio.ViewModels.MediaManagementTab
+{
+    /// <summary>
+    /// The media manager tab.
+    /// </summary>
+    public class MediaManagementVm
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Prirorio.ViewModels.RecordingTab
+{
+    /// <summary>
+    /// The recording tab.
+    /// </summary>
+    public class RecordingVm
+    {
+    }
+}
