@@ -147,15 +147,15 @@ namespace Prirorio.ClusterStandIn
                 {
                     lock (_sync)
                     {
-                        if (command == NetCommand.Identity)
-                        {
-                            Log(0, "Client " + Read<NetPacketIdentity>(body).Client + " connected");
-                            Write(client, NetCommand.NotificationStatus, Status());
-                            continue;
-                        }
-
                         try
                         {
+                            if (command == NetCommand.Identity)
+                            {
+                                Log(0, "Client " + Read<NetPacketIdentity>(body).Client + " connected");
+                                Write(client, NetCommand.NotificationStatus, Status());
+                                continue;
+                            }
+
                             var reply = Handle(command, body);
                             ControlFrame.Write(client, reply.Key, 0, reply.Value);
                         }

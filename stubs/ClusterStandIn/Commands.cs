@@ -346,8 +346,8 @@ namespace Prirorio.ClusterStandIn
         {
             var (id, value) = Setting(setting);
             var definition = CameraDefinition.Find(id) ?? throw new InvalidOperationException($"{device.Name} has no parameter {id}");
-            if (definition.IsReadOnly)
-                throw new InvalidOperationException($"{definition.Title} is read-only");
+            if (definition.IsReadOnly || id == FrameRateId && Convert.ToDouble(value) <= 0)
+                throw new InvalidOperationException($"{definition.Title} cannot be set to {value}");
             if (id == ResetId)
             {
                 device.Values = DefaultValues();
