@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading.Tasks;
 using EmbedIO.Routing;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace EmbedIO.WebApi
 {
@@ -37,6 +38,8 @@ namespace EmbedIO.WebApi
     /// path, 405 for another verb, 400 for an unreadable body or query field, 500 if the method throws.</summary>
     public sealed class WebApiModule : WebModuleBase
     {
+        /// <summary>Newtonsoft settings that read the key names of Swan's [JsonProperty] too.</summary>
+        private static readonly JsonSerializerSettings Json = new JsonSerializerSettings { ContractResolver = new SwanNamesResolver() };
         private readonly ResponseSerializerCallback _serializer;
         private readonly List<(string Path, HttpVerbs Verb, MethodInfo Method, Func<object> Factory)> _routes = new List<(string, HttpVerbs, MethodInfo, Func<object>)>();
 
@@ -93,13 +96,25 @@ namespace EmbedIO.WebApi
             if (parameter.IsDefined(typeof(JsonDataAttribute)))
             {
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                    return JsonConvert.DeserializeObject(reader.ReadToEnd(), type, HttpContextExtensions.Json);
+                    return JsonConvert.DeserializeObject(reader.ReadToEnd(), type, Json);
             }
 
             var value = context.Request.QueryString[parameter.Name];
             if (value == null)
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
             return TypeDescriptor.GetConverter(type).ConvertFromInvariantString(value);
+        }
+
+        private sealed class SwanNamesResolver : DefaultContractResolver
+        {
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+            {
+                var property = base.CreateProperty(member, memberSerialization);
+                var name = (Swan.Formatters.JsonPropertyAttribute)Attribute.GetCustomAttribute(member, typeof(Swan.Formatters.JsonPropertyAttribute));
+                if (name != null)
+                    property.PropertyName = name.PropertyName;
+                return property;
+            }
         }
     }
 }

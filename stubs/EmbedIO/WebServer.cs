@@ -7,8 +7,6 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using EmbedIO.WebApi;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
 
 namespace EmbedIO
 {
@@ -48,32 +46,6 @@ namespace EmbedIO
             var body = Encoding.UTF8.GetBytes($"{code} {Response.StatusDescription}");
             Response.ContentType = "text/plain; charset=utf-8";
             return Response.OutputStream.WriteAsync(body, 0, body.Length);
-        }
-    }
-
-    public static class HttpContextExtensions
-    {
-        /// <summary>Newtonsoft settings that read the key names of Swan's [JsonProperty] too.</summary>
-        internal static readonly JsonSerializerSettings Json = new JsonSerializerSettings { ContractResolver = new SwanNamesResolver() };
-
-        /// <summary>Sends <paramref name="data"/> as JSON.</summary>
-        public static Task SendDataAsync(this IHttpContext context, object data)
-        {
-            var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(data, Json));
-            context.Response.ContentType = "application/json; charset=utf-8";
-            return context.Response.OutputStream.WriteAsync(body, 0, body.Length);
-        }
-
-        private sealed class SwanNamesResolver : DefaultContractResolver
-        {
-            protected override JsonProperty CreateProperty(System.Reflection.MemberInfo member, MemberSerialization memberSerialization)
-            {
-                var property = base.CreateProperty(member, memberSerialization);
-                var name = (Swan.Formatters.JsonPropertyAttribute)Attribute.GetCustomAttribute(member, typeof(Swan.Formatters.JsonPropertyAttribute));
-                if (name != null)
-                    property.PropertyName = name.PropertyName;
-                return property;
-            }
         }
     }
 

@@ -91,8 +91,9 @@ namespace Prirorio.Tests
             DataStreams.WaitFor(x => x.ConnectedDataStreams.Count == 2, ref at);
         }
 
-        public static IClusterCommunicator Connect() => new ClusterCommunicatorFactory()
-            .Create(new ClusterInfo("TestCluster", new IPEndPoint(IPAddress.Loopback, Cluster.DiscoveryPort)), new Configuration(), null);
+        public static readonly ClusterInfo Info = new ClusterInfo("TestCluster", new IPEndPoint(IPAddress.Loopback, Cluster.DiscoveryPort));
+
+        public static IClusterCommunicator Connect() => new ClusterCommunicatorFactory().Create(Info, new Configuration(), null);
 
         public ICommunicationSession Session => Communicator.Communicate().Result;
 

@@ -49,7 +49,7 @@ namespace Prirorio.Services.RemoteControl.Controllers
 
             var switchResult = await _rmtQueryService.Query<SwitchTabRequest, RmtSimpleResponse<SwitchTabResult>>(new SwitchTabRequest() { TabType = SwitchTabType.Recording }, _configuration.RmtLongTimeout);
 
-            if (switchResult.Data != SwitchTabResult.Ok)
+            if (switchResult.Error != null || switchResult.Data != SwitchTabResult.Ok)
             {
                 return new RmtSimpleResponse<ChangeRecordingStateResult>()
                 {

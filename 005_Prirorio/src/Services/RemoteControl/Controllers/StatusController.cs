@@ -73,6 +73,7 @@ namespace Prirorio.Services.RemoteControl.Controllers
 		}
 
 		readonly RmtQueryService _rmtQueryService;
+		readonly RmtEventAggregator _eventAggregator;
 		readonly Configuration _configuration;
 
 		bool _statusChanged;
@@ -90,11 +91,8 @@ namespace Prirorio.Services.RemoteControl.Controllers
 		public StatusController(RmtQueryService rmtQueryService, RmtEventAggregator eventAggregator, Configuration config)
 		{
 			_rmtQueryService = rmtQueryService;
+			_eventAggregator = eventAggregator;
 			_configuration   = config;
-
-			// The handler runs on the publisher thread and only schedules work, so the publisher
-			// is never held up by the status queries.
-			eventAggregator.GetStatusNotificationEvent().Subscribe(t => { ProcessPendingNotifications(); }, ThreadOption.PublisherThread, true);
 		}
 
 		[Route(EmbedIO.HttpVerbs.Get, "/")]
@@ -132,6 +130,12 @@ namespace Prirorio.Services.RemoteControl.Controllers
 			lock (_pendingNotifications)
 				_pendingNotifications.Add(pendingNotification);
 
+			// A controller serves one request, so it listens only while it waits. The handler runs
+			// on the publisher thread and only schedules work, so the publisher is never held up by
+			// the status queries. The first run compares the reference with the current status.
+			var subscription = _eventAggregator.GetStatusNotificationEvent().Subscribe(t => { ProcessPendingNotifications(); }, ThreadOption.PublisherThread, true);
+			ProcessPendingNotifications();
+
 			try
 			{
 				 // The timeout is in milliseconds, so a value of 5000 waits five seconds before
@@ -151,6 +155,7 @@ namespace Prirorio.Services.RemoteControl.Controllers
 			{
 				// Removal runs on both the timeout and the completion path, so a waiter never
 				// stays in the list after its request ends.
+				subscription.Dispose();
 				lock (_pendingNotifications)
 					_pendingNotifications.Remove(pendingNotification);
 			}

@@ -26,9 +26,8 @@ namespace Prirorio.Services.RemoteControl.Controllers
 		async Task<RmtSimpleResponse<object>> SwitchToMediaTab()
 		{
 			var switchResult = await _rmtQueryService.Query<SwitchTabRequest, RmtSimpleResponse<SwitchTabResult>>(new SwitchTabRequest() { TabType = SwitchTabType.MediaManager }, _configuration.RmtLongTimeout);
-			// Any result other than Ok counts as failure, including a response whose Error is
-			// null.
-			if (switchResult.Data != SwitchTabResult.Ok)
+			// An error (a timeout too) or any result other than Ok counts as failure.
+			if (switchResult.Error != null || switchResult.Data != SwitchTabResult.Ok)
 				return new RmtSimpleResponse<object>() { Data = ChangeRecordingStateResult.Error, Error = switchResult.Error};
 
 			return null;

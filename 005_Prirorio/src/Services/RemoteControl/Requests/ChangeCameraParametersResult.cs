@@ -1,4 +1,4 @@
-using Swan.Formatters;
+using Newtonsoft.Json;
 
 namespace Prirorio.Services.RemoteControl.Requests
 {
