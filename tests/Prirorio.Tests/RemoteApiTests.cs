@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Moq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Prirorio.Model;
 using Prirorio.Network;
@@ -122,6 +123,17 @@ namespace Prirorio.Tests
             var body = (await _program.Send("api/storage/status")).Body["response"];
             Assert.Equal(status.Single(x => x.Location == MediaLocation.Embedded).FreeSpace, (float)body["recording_storage_available"]);
             Assert.Equal(status.Single(x => x.Location == MediaLocation.General).FreeSpace, (float)body["general_storage_available"]);
+        }
+
+        [Fact]
+        public async Task OtherPathsVerbsAndBodiesAreRefused()
+        {
+            var (code, body) = await _program.Send("api");
+            Assert.Equal((HttpStatusCode.OK, @"{""error"":{""message"":""Internal Error""}}"), (code, body.ToString(Formatting.None)));
+            Assert.Equal(HttpStatusCode.NotFound, (await _program.Send("api/storage/other")).Status);
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await _program.Send("api/recording/stop")).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await _program.Send("api/storage/delete_scene", @"{""scene_id"":")).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await _program.Send("api/storage/list?storageType=nowhere")).Status);
         }
     }
 }
