@@ -48,7 +48,6 @@ namespace Prirorio.ClusterStandIn
         private readonly List<Stream> _clients = new List<Stream>();
         private readonly Dictionary<int, StringBuilder> _logs = new Dictionary<int, StringBuilder>();
         private readonly List<IDisposable> _sockets = new List<IDisposable>();
-        private readonly DateTime _started = DateTime.UtcNow;
         private GeneralState _state = GeneralState.Ready;
         private bool _powered, _capturing;
         private int _operation;
