@@ -28,11 +28,6 @@ namespace Prirorio.ClusterStandIn
             using (var quit = new ManualResetEventSlim())
             {
                 cluster.Quit += (sender, e) => quit.Set();
-                Console.CancelKeyPress += (sender, e) =>
-                {
-                    e.Cancel = true;
-                    quit.Set();
-                };
                 cluster.Start();
                 quit.Wait();
             }
