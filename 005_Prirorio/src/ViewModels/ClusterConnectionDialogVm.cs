@@ -1,6 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Threading;
+using System.Windows.Input;
+using Prism.Commands;
 using Prirorio.Model;
 using Prirorio.Services;
 
@@ -19,6 +22,11 @@ namespace Prirorio.ViewModels
         public ObservableCollection<ClusterInfo> Clusters { get; } = new ObservableCollection<ClusterInfo>();
         public bool ShowCancel { get; }
         public bool IsFullScreen => false;
+
+        /// <summary>
+        /// Closes with the cluster given as the parameter; no parameter cancels.
+        /// </summary>
+        public ICommand CloseCommand { get; }
         public event EventHandler<object> Closed;
 
         public ClusterConnectionDialogVm(IClusterDiscovery clusterDiscovery, bool showCancel, bool autoconnect)
@@ -26,6 +34,7 @@ namespace Prirorio.ViewModels
             _clusterDiscovery = clusterDiscovery;
             ShowCancel = showCancel;
             _autoconnect = autoconnect;
+            CloseCommand = new DelegateCommand<ClusterInfo>(Close);
         }
 
         public void Initialize()
@@ -38,6 +47,9 @@ namespace Prirorio.ViewModels
         {
             _synchronizationContext.Post(_ =>
             {
+                // Discovery reports a cluster again in every round.
+                if (Clusters.Any(x => x.Endpoint.Equals(cluster.Endpoint)))
+                    return;
                 Clusters.Add(cluster);
                 if (_autoconnect)
                     Close(cluster);

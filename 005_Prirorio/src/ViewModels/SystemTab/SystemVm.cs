@@ -1,0 +1,9 @@
+namespace Prirorio.ViewModels.SystemTab
+{
+    /// <summary>
+    /// The system tab.
+    /// </summary>
+    public class SystemVm
+    {
+    }
+}
