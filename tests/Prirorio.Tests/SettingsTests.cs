@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Prirorio.Network;
 using Prirorio.Services.Settings;
@@ -7,11 +9,23 @@ using Prirorio.ViewModels.MediaManagementTab;
 using Prirorio.ViewModels.RecordingTab;
 using Prirorio.ViewModels.SystemTab;
 using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("Prirorio.Tests.SettingsFirst", "Prirorio.Tests")]
 
 namespace Prirorio.Tests
 {
+    public class SettingsFirst : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) =>
+            testCollections.OrderBy(x => x.DisplayName.EndsWith(nameof(SettingsTests)) ? 0 : 1);
+    }
+
     /// <summary>
-    /// Through the machine's user.settings; what was there before is put back.
+    /// Through the machine's user.settings; what was there before is put back. These tests run first
+    /// (the test collections run one after another): once WindowsBase is loaded, as the device-info
+    /// parser of the cluster tests loads it, Mono's System.Xaml fails every load and save with "An item
+    /// with the same key has already been added. Key: System.Windows.Media".
     /// </summary>
     public class SettingsTests : IDisposable
     {
