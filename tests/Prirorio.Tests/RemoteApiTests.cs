@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -15,8 +16,11 @@ using Prirorio.Model;
 using Prirorio.Network;
 using Prirorio.Services;
 using Prirorio.Services.RemoteControl;
+using Prirorio.Services.RemoteControl.Requests;
 using Prirorio.Services.Settings;
 using Prirorio.ViewModels;
+using Prirorio.ViewModels.MediaManagementTab;
+using Prirorio.ViewModels.RecordingTab;
 using Prism.Events;
 using Unity;
 using Unity.Lifetime;
@@ -25,12 +29,12 @@ using Xunit;
 namespace Prirorio.Tests
 {
     /// <summary>
-    /// The program's start as the Bootstrapper joins it, with the remote API on a free loopback port
-    /// and discovery answering with the stand-in on loopback.
+    /// The program's start as the Bootstrapper joins it, with the remote API on a free loopback port,
+    /// connected to the stand-in.
     /// </summary>
     public sealed class RemoteProgram : IDisposable
     {
-        public readonly Configuration Configuration = new Configuration { RmtShortTimeout = 3000, RmtLongTimeout = 8000 };
+        public readonly Configuration Configuration = new Configuration { RmtShortTimeout = 3000, RmtLongTimeout = 8000, Pages = { typeof(RecordingVm), typeof(MediaManagementVm) } };
         public readonly UnityContainer Container = new UnityContainer();
         public readonly HttpClient Http = new HttpClient();
 
@@ -48,16 +52,18 @@ namespace Prirorio.Tests
             {
                 Container.RegisterInstance(Configuration);
                 Container.RegisterInstance<IEventAggregator>(new EventAggregator());
+                Container.RegisterInstance(new RmtEventAggregator());
                 Container.RegisterInstance(Mock.Of<IClusterDiscovery>());
                 Container.RegisterType<IClusterCommunicatorFactory, ClusterCommunicatorFactory>();
                 // DialogService and KeyboardService need WPF, which Mono lacks: no dialog is shown here,
                 // and the session start skips a KeyboardService the master holds.
                 Container.RegisterInstance((DialogService)FormatterServices.GetUninitializedObject(typeof(DialogService)));
                 Container.RegisterType<KeyboardService>();
-                foreach (var type in new[] { typeof(MainVm), typeof(RmtEventAggregator), typeof(RmtQueryService), typeof(RemoteApiService), typeof(ApplicationService),
+                foreach (var type in new[] { typeof(MainVm), typeof(RmtQueryService), typeof(RemoteApiService), typeof(ApplicationService),
                              typeof(ConfigurationService), typeof(SecurityService), typeof(DeviceParametersService) })
                     Container.RegisterType(type, new ContainerControlledLifetimeManager());
                 Container.RegisterType<IConfigurationService, ConfigurationService>();
+                Container.RegisterType<IDeviceParametersService, DeviceParametersService>();
                 Container.Resolve<RemoteApiService>().Initialize();
                 App = Container.Resolve<ApplicationService>();
             }
@@ -134,6 +140,28 @@ namespace Prirorio.Tests
             Assert.Equal(HttpStatusCode.MethodNotAllowed, (await _program.Send("api/recording/stop")).Status);
             Assert.Equal(HttpStatusCode.BadRequest, (await _program.Send("api/storage/delete_scene", @"{""scene_id"":")).Status);
             Assert.Equal(HttpStatusCode.BadRequest, (await _program.Send("api/storage/list?storageType=nowhere")).Status);
+        }
+
+        [Fact]
+        public void EveryRequestHasOneHandlerAfterANewSession()
+        {
+            _program.Connect();
+            var aggregator = _program.Container.Resolve<RmtEventAggregator>();
+            Type[] types;
+            try
+            {
+                types = typeof(RmtQueryService).Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types; // Those needing WPF, which Mono lacks, are null.
+            }
+            var requests = types.Where(x => x?.BaseType is { IsGenericType: true } b && b.GetGenericTypeDefinition() == typeof(RmtRequestBase<>));
+            Assert.All(requests, x =>
+            {
+                var handlers = typeof(RmtEventAggregator).GetMethod(nameof(RmtEventAggregator.EventForRequest)).MakeGenericMethod(x).Invoke(aggregator, null);
+                Assert.Equal(1, ((ICollection)handlers.GetType().GetField("_subscriptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handlers)).Count);
+            });
         }
     }
 }
