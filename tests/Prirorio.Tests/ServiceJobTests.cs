@@ -300,6 +300,7 @@ namespace Prirorio.Tests
             finally
             {
                 await storage.SetLtsStoragePath(previous);
+                Directory.Delete(path, true);
             }
         }
 
