@@ -156,7 +156,7 @@ namespace Prirorio.Tests
 
             var metadata = await _session.GetMediaExtInfo(MediaLocation.Embedded, VolumeId, recording.RecordingId, scene.SceneId);
             Assert.Equal(4, metadata.Length);
-            Assert.All(metadata, x => Assert.InRange((ulong)x.FramesCount, scene.MinFrames, scene.MaxFrames));
+            Assert.All(metadata, x => Assert.InRange((ulong)Assert.IsType<CameraRecordingMetadata>(x).FramesCount, scene.MinFrames, scene.MaxFrames));
 
             await _session.DeleteMedia(MediaLocation.Embedded, VolumeId, recording.RecordingId, scene.SceneId);
             Assert.Empty((await _session.EnumerateMedia(MediaLocation.Embedded, recording.RecordingId)).Scenes);

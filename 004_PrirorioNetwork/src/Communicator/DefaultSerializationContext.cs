@@ -59,6 +59,20 @@ namespace Prirorio.Network.Communicator
             };
         }
 
-        public DeviceRecordingMetadata ParseDeviceRecordingMetadata(DeviceId id, CaptureDevicePosition devicePosition, RecordedDeviceInfo deviceInfo, IntPtr data, int dataSize) => null;
+        public DeviceRecordingMetadata ParseDeviceRecordingMetadata(DeviceId id, CaptureDevicePosition devicePosition, RecordedDeviceInfo deviceInfo, IntPtr data, int dataSize)
+        {
+            if (id.Type != typeof(Camera))
+                return null;
+            return new CameraRecordingMetadata(new Camera(id, MachineId.Zero, 0) { Name = deviceInfo.Name, Position = devicePosition })
+            {
+                FramesCount = (long)deviceInfo.FramesCount,
+                FirstFrameTime = (long)deviceInfo.FirstFrameTs,
+                LastFrameTime = (long)deviceInfo.LastTimeTs,
+                TsResolution = (long)deviceInfo.TsResolution,
+                AbsoluteTimeDelta = (long)deviceInfo.AbsoluteTimeDelta,
+                Compressed = deviceInfo.Compressed,
+                MediaPath = deviceInfo.MediaPath
+            };
+        }
     }
 }
