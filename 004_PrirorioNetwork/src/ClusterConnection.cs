@@ -300,7 +300,6 @@ namespace Prirorio.Network
 
 			Logger.Trace($"Connected to {connection.EndPoint}!");
 
-			connection.Start();
 			if (managerConnection != null)
 			{
 				try
@@ -325,6 +324,10 @@ namespace Prirorio.Network
 			{
 				OnDataStreamConnectionChanged(dataStreamConnectionInfo);
 			}
+
+			// Receiving starts once the link is announced, so a status the manager pushes after the
+			// identity finds the session ready.
+			connection.Start();
 		}
 
 		private ManagerConnection RegisterManagerConnection(Socket socket)
