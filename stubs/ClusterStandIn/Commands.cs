@@ -414,10 +414,12 @@ namespace Prirorio.ClusterStandIn
 
         /// <summary>
         /// Writes each exported camera's frames between StartTime and EndTime (µs, 0 = the end)
-        /// as one motion-JPEG file in DestPath.
+        /// as one motion-JPEG file in DestPath, and logs the settings asked for.
         /// </summary>
         private void Export(MediaListSceneItem scene, NetPacketExportStart export)
         {
+            var settings = export.Devices.Select(x => x.Settings).OfType<CameraExportSettings>().Select(x => $"{x.Container} {x.Compression} {x.Quality}");
+            Log(0, $"Exporting {scene.Name}, {export.StartTime}-{export.EndTime} (flags {export.Flags}), into {export.DestPath} as {string.Join(", ", settings)}");
             Directory.CreateDirectory(export.DestPath);
             foreach (var id in export.Devices.SelectMany(x => x.DeviceIds))
             {

@@ -16,7 +16,7 @@ namespace Prirorio.Tests
     [Collection("Cluster")]
     public class ClusterCommunicatorTests
     {
-        private static readonly Guid VolumeId = Guid.NewGuid();
+        private static readonly Guid VolumeId = ClusterFixture.VolumeId;
         private readonly ClusterFixture _cluster;
         private readonly ICommunicationSession _session;
 
@@ -30,33 +30,6 @@ namespace Prirorio.Tests
         {
             public DeviceParameterDefinition Definition;
             public DeviceParameterDefinition GetParametersDefinition(DeviceId deviceId) => Definition;
-        }
-
-        private static bool IsIdle(ClusterStatus status) =>
-            status.ManagerStatus.General == GeneralState.Ready || status.ManagerStatus.General == GeneralState.ReadyLive;
-
-        private static string TempDirectory() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-
-        private void WaitForStates(ref int at, params Func<ClusterStatus, bool>[] states)
-        {
-            foreach (var state in states)
-                _cluster.Statuses.WaitFor(state, ref at);
-        }
-
-        /// <summary>
-        /// Records one scene of about 300 ms, through Recording, Stopping and back to idle.
-        /// </summary>
-        private async Task<Scene> Record(string name)
-        {
-            await _session.PowerOnDevices();
-            var at = _cluster.Statuses.Count;
-            var recordId = Guid.NewGuid();
-            await _session.StartRecording("Volume", name, "Scene 1", VolumeId, recordId, Guid.NewGuid());
-            await Task.Delay(300);
-            await _session.TriggerRecording();
-            await _session.StopRecording();
-            WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.Recording, x => x.ManagerStatus.General == GeneralState.Stopping, IsIdle);
-            return (await _session.EnumerateMedia(MediaLocation.Embedded, recordId)).Scenes.Single();
         }
 
         [Fact]
@@ -73,7 +46,7 @@ namespace Prirorio.Tests
             Assert.Equal(2, status.StorageStatuses.Length);
 
             var path = await _session.GetGeneralStoragePath();
-            var directory = TempDirectory();
+            var directory = ClusterFixture.TempDirectory();
             Directory.CreateDirectory(Path.Combine(directory, "Sub"));
             await _session.SetLtsStoragePath(directory);
             Assert.Equal(directory, await _session.GetGeneralStoragePath());
@@ -136,7 +109,7 @@ namespace Prirorio.Tests
         [Fact]
         public async Task RecordingGoesThroughRecordingAndStoppingToANewScene()
         {
-            var scene = await Record("Recorded");
+            var scene = await _cluster.Record("Recorded");
             Assert.Equal(("Recorded", "Scene 1"), (scene.Recording.RecordingName, scene.SceneName));
             Assert.InRange(scene.MinFrames, 5UL, 50UL);
             Assert.True(scene.Length > TimeSpan.FromMilliseconds(250));
@@ -145,7 +118,7 @@ namespace Prirorio.Tests
         [Fact]
         public async Task ListsMediaAndRenamesAndDeletesIt()
         {
-            var scene = await Record("Media");
+            var scene = await _cluster.Record("Media");
             var recording = scene.Recording;
             await _session.RenameScene(MediaLocation.Embedded, VolumeId, recording.RecordingId, scene.SceneId, "Take 2");
             await _session.RenameRecord(MediaLocation.Embedded, VolumeId, recording.RecordingId, "Renamed");
@@ -165,30 +138,30 @@ namespace Prirorio.Tests
         [Fact]
         public async Task MovesAndExportsWithProgress()
         {
-            var scene = await Record("Moved");
+            var scene = await _cluster.Record("Moved");
             var at = _cluster.Statuses.Count;
             var progress = _cluster.Progress.Count;
             await _session.StartMove(scene);
             Assert.Equal(2, _cluster.Progress.WaitFor(x => x.Progress == 1f, ref progress).StorageStatus.Length);
-            WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.Operational, IsIdle);
+            _cluster.WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.Operational, ClusterFixture.IsIdle);
             Assert.Empty((await _session.EnumerateMedia(MediaLocation.Embedded, scene.Recording.RecordingId)).Scenes);
             var moved = (await _session.EnumerateMedia(MediaLocation.General, scene.Recording.RecordingId)).Scenes.Single();
 
-            var destination = TempDirectory();
+            var destination = ClusterFixture.TempDirectory();
             var cameras = (await _session.GetConfiguration()).Devices.Take(2).ToArray<IDeviceMetadata>();
             await _session.StartExport(moved, destination, cameras, 0, 0, 0, null);
             _cluster.Progress.WaitFor(x => x.Progress == 1f, ref progress);
-            WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.Export, IsIdle);
+            _cluster.WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.Export, ClusterFixture.IsIdle);
             Assert.Equal(2, Directory.GetFiles(destination, "*.mjpeg").Length);
         }
 
         [Fact]
         public async Task PlaysBackTheFramesOfAnOpenScene()
         {
-            var scene = await Record("Played");
+            var scene = await _cluster.Record("Played");
             var at = _cluster.Statuses.Count;
             await _session.OpenMedia(scene);
-            WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.PlaybackMode);
+            _cluster.WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.PlaybackMode);
 
             var camera = new DeviceId(3, typeof(Camera));
             var frames = _cluster.Frames.Count;
@@ -198,7 +171,7 @@ namespace Prirorio.Tests
             Assert.Equal(Enumerable.Range(0, played.Count).Select(x => (ulong)x), played.Select(x => x.FrameNumber));
 
             await _session.CloseMedia();
-            WaitForStates(ref at, IsIdle);
+            _cluster.WaitForStates(ref at, ClusterFixture.IsIdle);
         }
 
         [Fact]
@@ -235,7 +208,7 @@ namespace Prirorio.Tests
             var at = _cluster.Statuses.Count;
             var links = _cluster.DataStreams.Count;
             await _cluster.Communicator.RestartMachine(new MachineId(2), false);
-            WaitForStates(ref at, x => x.MachineStatus[1].General == GeneralState.Offline, x => x.MachineStatus[1].General != GeneralState.Offline);
+            _cluster.WaitForStates(ref at, x => x.MachineStatus[1].General == GeneralState.Offline, x => x.MachineStatus[1].General != GeneralState.Offline);
             _cluster.DataStreams.WaitFor(x => x.ConnectedDataStreams.Count == 2, ref links);
             Assert.Contains("SoftReset", Encoding.UTF8.GetString((await _session.GetLogs()).Single(x => x.Id == 2).Log));
         }

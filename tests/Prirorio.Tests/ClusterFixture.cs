@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Prirorio.ClusterStandIn;
 using Prirorio.Events;
 using Prirorio.Model;
@@ -62,6 +65,7 @@ namespace Prirorio.Tests
     /// </summary>
     public sealed class ClusterFixture : IDisposable
     {
+        public static readonly Guid VolumeId = Guid.NewGuid();
         public readonly Cluster StandIn = new Cluster("TestCluster", 2);
         public readonly IClusterCommunicator Communicator = Connect();
         public readonly Events<ClusterStatus> Statuses = new Events<ClusterStatus>();
@@ -95,6 +99,34 @@ namespace Prirorio.Tests
             .Create(new ClusterInfo("TestCluster", new IPEndPoint(IPAddress.Loopback, Cluster.DiscoveryPort)), new Configuration(), null);
 
         public ICommunicationSession Session => Communicator.Communicate().Result;
+
+        public static bool IsIdle(ClusterStatus status) =>
+            status.ManagerStatus.General == GeneralState.Ready || status.ManagerStatus.General == GeneralState.ReadyLive;
+
+        public static string TempDirectory() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+
+        public void WaitForStates(ref int at, params Func<ClusterStatus, bool>[] states)
+        {
+            foreach (var state in states)
+                Statuses.WaitFor(state, ref at);
+        }
+
+        /// <summary>
+        /// Records one scene of about 300 ms, through Recording, Stopping and back to idle.
+        /// </summary>
+        public async Task<Scene> Record(string name)
+        {
+            var session = Session;
+            await session.PowerOnDevices();
+            var at = Statuses.Count;
+            var recordId = Guid.NewGuid();
+            await session.StartRecording("Volume", name, "Scene 1", VolumeId, recordId, Guid.NewGuid());
+            await Task.Delay(300);
+            await session.TriggerRecording();
+            await session.StopRecording();
+            WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.Recording, x => x.ManagerStatus.General == GeneralState.Stopping, IsIdle);
+            return (await session.EnumerateMedia(MediaLocation.Embedded, recordId)).Scenes.Single();
+        }
 
         public void Dispose()
         {

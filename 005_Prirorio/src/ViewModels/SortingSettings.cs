@@ -1,5 +1,4 @@
 using Prirorio.Controls;
-using Prism.Mvvm;
 
 namespace Prirorio.ViewModels
 {
