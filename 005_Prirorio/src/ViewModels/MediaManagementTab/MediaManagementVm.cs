@@ -95,15 +95,16 @@ namespace Prirorio.ViewModels.MediaManagementTab
         public float GeneralStorageFreeSpace => _storageManager.GetStorageStatus(MediaLocation.General).FreeSpace / BytesPerGigabyte;
 
         /// <summary>
-        /// The export settings the user picks; a null camera name exports every camera.
+        /// The export settings the user picks; an empty camera name exports every camera.
         /// </summary>
         public StartExportRequest Export { get; } = new StartExportRequest
         {
+            CameraName = "",
             ExportFormat = StartExportRequest.Format.mp4_h264,
             Quality = StartExportRequest.CompressionQuality.high
         };
 
-        public string[] CameraNames => new string[] { null }.Concat(_machineRepository.GetDevices<Camera>().Select(x => x.Name)).ToArray();
+        public string[] CameraNames => new[] { "" }.Concat(_machineRepository.GetDevices<Camera>().Select(x => x.Name)).ToArray();
         public Array Formats { get; } = Enum.GetValues(typeof(StartExportRequest.Format));
         public Array Qualities { get; } = Enum.GetValues(typeof(StartExportRequest.CompressionQuality));
 
