@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 
@@ -75,11 +76,23 @@ namespace Prirorio.Model
 		/// </summary>
 		public bool IsHex { get; set; }
 		public override object GetDefaultValue() => 0L;
+		public override bool TryParse(string str, out object value)
+		{
+			var result = long.TryParse(str, IsHex ? NumberStyles.HexNumber : NumberStyles.Integer, CultureInfo.InvariantCulture, out var x);
+			value = result ? x : GetDefaultValue();
+			return result;
+		}
 	}
 	public class FloatDeviceParameterDefinition : DeviceParameterDefinition
 	{
 		public FloatDeviceParameterDefinition(int id, string title, string tooltip, bool isHardCore) : base(id, title, tooltip, isHardCore) { }
 		public override object GetDefaultValue() => 0.0;
+		public override bool TryParse(string str, out object value)
+		{
+			var result = double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out var x);
+			value = result ? x : GetDefaultValue();
+			return result;
+		}
 	}
 	public class DeviceParameterEnumValue
 	{

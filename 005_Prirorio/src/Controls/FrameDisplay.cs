@@ -69,10 +69,10 @@ namespace Prirorio.Controls
         readonly BufferDesc[] _decodedImages;
         int _readyBuffer = -1;
 
-        readonly Thread _decodingThread;
+        Thread _decodingThread;
         bool _stopDecodingThread = false;
 
-        readonly JpegDecompressor _jpegDecompressor = new JpegDecompressor();
+        JpegDecompressor _jpegDecompressor;
 
         DispatcherTimer _updateTimer;
         bool _showImagePending = false;
@@ -111,7 +111,6 @@ namespace Prirorio.Controls
             // Two buffers let the decoder fill one while the UI thread may still be copying the
             // other.
             _decodedImages = new BufferDesc[2];
-            _decodingThread = new Thread(DecodeFrame) { IsBackground = true };
         }
 
         void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
@@ -120,7 +119,17 @@ namespace Prirorio.Controls
             // arrives.
             _updateTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Render, OnTimer, Dispatcher);
             _updateTimer.Start();
+            // A new decoder each time, since unloading ends the previous one; the stream handler
+            // removed on unloading comes back.
+            _stopDecodingThread = false;
+            _jpegDecompressor = new JpegDecompressor();
+            _decodingThread = new Thread(DecodeFrame) { IsBackground = true };
             _decodingThread.Start();
+            if (Stream != null)
+            {
+                Stream.FrameReceived -= OnNewFrame;
+                Stream.FrameReceived += OnNewFrame;
+            }
         }
 
         void OnTimer(object sender, EventArgs e)
@@ -491,9 +500,11 @@ namespace Prirorio.Controls
                 // Reject empty/0-size frames
                 using (Stream stream = e.FrameData.GetStream())
                 {
-                    // This return leaves the reference just added unreleased.
                     if (stream.Length == 0)
+                    {
+                        e.FrameData.Release();
                         return;
+                    }
                 }
 
                 e.StartProcessingTs = DateTime.UtcNow;

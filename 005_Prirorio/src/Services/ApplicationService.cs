@@ -237,6 +237,9 @@ namespace Prirorio.Services
                 _appContainer.RegisterType<MediaManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<NotificationService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<KeyboardService, KeyboardService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
+                // The tabs are session singletons too, so they are disposed with the session.
+                foreach (var page in _configuration.Pages)
+                    _appContainer.RegisterType(page, new Unity.Lifetime.ContainerControlledLifetimeManager());
                 // Resolved early so status events published through SetReady and ResetError can
                 // carry the repository.
                 _appMachineRepository = _appContainer.Resolve<IMachineRepository>();

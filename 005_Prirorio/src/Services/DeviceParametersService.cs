@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
 using Prirorio.Model;
 using Prirorio.ViewModels;
 using Prirorio.ViewModels.PropertyEditor;
@@ -23,6 +25,14 @@ namespace Prirorio.Services
         {
             return _configuration.DeviceSettingVmFactory?.Create(owner, definition, deviceParameters, root, parent)
                    ?? new DeviceSettingVm((DeviceSettingsVm)owner, definition, deviceParameters, root, parent);
+        }
+
+        /// <summary>
+        /// The first template the configured selectors give; null when none does.
+        /// </summary>
+        public DataTemplate SelectPropertyEditorTemplate(DeviceParameterDefinition definition)
+        {
+            return _configuration.PropertyEditors.Select(x => x.SelectPropertyEditorTemplate(definition)).FirstOrDefault(x => x != null);
         }
     }
 }

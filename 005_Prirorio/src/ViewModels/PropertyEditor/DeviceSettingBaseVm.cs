@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Prirorio.Annotations;
@@ -40,6 +41,15 @@ namespace Prirorio.ViewModels.PropertyEditor
 
         public object Value
         {
+            get
+            {
+                // Enum choices are stored by their Id; the editor picks among the definition's
+                // values.
+                _deviceParameters.TryGetValue(Definition.Id, out var value);
+                if (value != null && Definition is EnumDeviceParameterDefinition enumDefinition)
+                    return enumDefinition.Values.FirstOrDefault(x => x.Id == Convert.ToInt64(value));
+                return value;
+            }
             set
             {
                 // String settings are never stored or forwarded; only a change notification is

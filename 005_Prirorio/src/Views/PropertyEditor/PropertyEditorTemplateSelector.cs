@@ -1,6 +1,5 @@
 using Prirorio.Model;
 using Prirorio.Services;
-using Prirorio.Utilities;
 using Prirorio.ViewModels.PropertyEditor;
 using System.Windows;
 using System.Windows.Controls;

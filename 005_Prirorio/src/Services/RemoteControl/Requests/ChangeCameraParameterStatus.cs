@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace Prirorio.Services.RemoteControl.Requests
 {
     /// <summary>
@@ -5,5 +7,14 @@ namespace Prirorio.Services.RemoteControl.Requests
     /// </summary>
     public class ChangeCameraParameterStatus
     {
+        [JsonProperty("camera_name")]
+        public string CameraName { get; set; }
+        [JsonProperty("parameter_name")]
+        public string ParameterName { get; set; }
+        /// <summary>
+        /// Null when the value was applied.
+        /// </summary>
+        [JsonProperty("error")]
+        public string Error { get; set; }
     }
 }
