@@ -56,7 +56,6 @@ namespace Prirorio.Tests
         {
             _ui.Invoke(() => { _vm.Dispose(); return 0; });
             _repository.Dispose();
-            _ui.Dispose();
         }
 
         private static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
@@ -158,9 +157,10 @@ namespace Prirorio.Tests
     }
 
     /// <summary>
-    /// A UI thread: what is posted runs there, one at a time, in order.
+    /// A UI thread: what is posted runs there, one at a time, in order. It stays for late posts of
+    /// what the test started.
     /// </summary>
-    internal sealed class UiThread : SynchronizationContext, IDisposable
+    internal sealed class UiThread : SynchronizationContext
     {
         private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
 
@@ -197,7 +197,5 @@ namespace Prirorio.Tests
             }, null);
             return result.Task.Result;
         }
-
-        public void Dispose() => _queue.CompleteAdding();
     }
 }
