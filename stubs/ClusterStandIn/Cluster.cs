@@ -231,7 +231,8 @@ namespace Prirorio.ClusterStandIn
                 MachineStatus = _machines.Select(x => new MachineStatus
                 {
                     MachineId = x.Id, General = x.Offline ? GeneralState.Offline : _state, Endpoint = x.Endpoint,
-                    RecoveryEndpoint = x.RecoveryEndpoint, Subsystem = { CaptureDevicePowered = _powered }
+                    RecoveryEndpoint = x.RecoveryEndpoint, Subsystem = { CaptureDevicePowered = _powered },
+                    StreamingDevices = _devices.Where(d => d.Machine == x && x.IsLive((uint)d.Id.Id)).Select(d => d.Id).ToArray()
                 }).ToArray(),
                 StorageStatuses = new[] { MediaLocation.Embedded, MediaLocation.General }.Select(x =>
                 {

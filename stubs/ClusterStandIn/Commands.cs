@@ -143,6 +143,7 @@ namespace Prirorio.ClusterStandIn
                         DeviceId = stream.DeviceId, StreamId = stream.StreamId, End = ulong.MaxValue, Step = camera.FramePeriod,
                         FramePeriod = camera.FramePeriod, PeriodMs = (int)(camera.FramePeriod / 1000)
                     });
+                    SetState(_state);
                     return ack;
                 case NetCommand.StreamSetParameters:
                     var parameters = Read<NetPacketStreamSetParameters>(body);
@@ -151,6 +152,7 @@ namespace Prirorio.ClusterStandIn
                 case NetCommand.StreamStop:
                     var stop = Read<NetPacketStreamStop>(body);
                     Camera(stop.DeviceType, (int)stop.DeviceId).Machine.Stop(x => x.DeviceId == stop.DeviceId);
+                    SetState(_state);
                     return ack;
                 case NetCommand.SetCameraPowerState:
                     _powered = Read<NetPacketSetCameraPowerState>(body).IsPowered;

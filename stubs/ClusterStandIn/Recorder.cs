@@ -72,6 +72,15 @@ namespace Prirorio.ClusterStandIn
             }
         }
 
+        /// <summary>
+        /// The cameras whose live preview runs (a playback stream has an end).
+        /// </summary>
+        public bool IsLive(uint deviceId)
+        {
+            lock (_streams)
+                return _streams.TryGetValue(deviceId, out var stream) && stream.End == ulong.MaxValue;
+        }
+
         public void ChangeSpeed(uint deviceId, ulong step, int periodMs)
         {
             lock (_streams)
