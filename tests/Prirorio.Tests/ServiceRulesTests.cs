@@ -134,18 +134,13 @@ namespace Prirorio.Tests
             Assert.Null(camera.Name);
         }
 
-        internal static RmtEventAggregator NewRmtEventAggregator() => OnPlainContext(() => new RmtEventAggregator());
-
-        /// <summary>
-        /// Built on a plain context, the aggregator runs UIThread subscribers on the thread pool.
-        /// </summary>
-        internal static T OnPlainContext<T>(Func<T> create)
+        internal static RmtEventAggregator NewRmtEventAggregator()
         {
             var context = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
             try
             {
-                return create();
+                return new RmtEventAggregator();
             }
             finally
             {

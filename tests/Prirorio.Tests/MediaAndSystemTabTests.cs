@@ -18,36 +18,42 @@ using Xunit;
 namespace Prirorio.Tests
 {
     /// <summary>
-    /// The media manager and system tabs on the session's services against the stand-in, built in
-    /// the session's order: tabs first, then the configuration and initialization callbacks. Remote
-    /// requests go through the query service as the HTTP API sends them. No dialog service: its
-    /// dialogs need WPF.
+    /// The media manager and System tabs on the session's services against the stand-in, built on a
+    /// UI thread in the session's order: tabs first, then the configuration and initialization
+    /// callbacks. Remote requests go through the query service as the HTTP API sends them. No dialog
+    /// service: it needs WPF.
     /// </summary>
     [Collection("Cluster")]
-    public class TabTests : IAsyncLifetime
+    public class MediaAndSystemTabTests : IAsyncLifetime
     {
         private readonly ClusterFixture _cluster;
-        private readonly EventAggregator _events = ServiceRulesTests.OnPlainContext(() => new EventAggregator());
-        private readonly RmtEventAggregator _remote = ServiceRulesTests.NewRmtEventAggregator();
+        private readonly UiThread _ui = new UiThread();
         private readonly ClusterEventsService _clusterEvents = new ClusterEventsService();
-        private readonly MachineRepository _repository;
-        private readonly LongRunningTaskManager _tasks;
-        private readonly StorageManager _storage;
-        private readonly MediaManager _media;
-        private readonly MediaManagementVm _tab;
-        private readonly SystemVm _system;
+        private EventAggregator _events;
+        private RmtEventAggregator _remote;
+        private MachineRepository _repository;
+        private LongRunningTaskManager _tasks;
+        private StorageManager _storage;
+        private MediaManager _media;
+        private MediaManagementVm _tab;
+        private SystemVm _system;
 
-        public TabTests(ClusterFixture cluster)
+        public MediaAndSystemTabTests(ClusterFixture cluster)
         {
             _cluster = cluster;
             var communicator = cluster.Communicator;
-            _repository = new MachineRepository(communicator, _events, _clusterEvents, Mock.Of<IConfigurationService>());
-            _tasks = new LongRunningTaskManager(_repository, _events, communicator);
-            _storage = new StorageManager(communicator, _events, new Configuration(), _repository, _clusterEvents, new RmtRequestSubscriber(_remote));
-            _media = new MediaManager(_events, communicator, _clusterEvents, _storage, _repository, _tasks, new RmtRequestSubscriber(_remote));
-            _tab = new MediaManagementVm(_media, _storage, _tasks, _repository, communicator, _clusterEvents, _events, null, new RmtRequestSubscriber(_remote));
-            _system = new SystemVm(_repository, communicator, _events, null,
-                new MachineManager(_repository, communicator, _events, null, new Configuration(), null, null));
+            _ui.Invoke(() =>
+            {
+                _events = new EventAggregator();
+                _remote = new RmtEventAggregator();
+                _repository = new MachineRepository(communicator, _events, _clusterEvents, Mock.Of<IConfigurationService>());
+                _tasks = new LongRunningTaskManager(_repository, _events, communicator);
+                _storage = new StorageManager(communicator, _events, new Configuration(), _repository, _clusterEvents, new RmtRequestSubscriber(_remote));
+                _media = new MediaManager(_events, communicator, _clusterEvents, _storage, _repository, _tasks, new RmtRequestSubscriber(_remote));
+                _tab = new MediaManagementVm(_media, _storage, _tasks, _repository, communicator, _clusterEvents, _events, null, new RmtRequestSubscriber(_remote));
+                return _system = new SystemVm(_repository, communicator, _events, null,
+                    new MachineManager(_repository, communicator, _events, null, new Configuration(), null, null));
+            });
         }
 
         public async Task InitializeAsync()
@@ -59,12 +65,15 @@ namespace Prirorio.Tests
 
         public Task DisposeAsync()
         {
-            _tab.Dispose();
-            _media.Dispose();
-            _storage.Dispose();
-            _tasks.Dispose();
-            _repository.Dispose();
-            return Task.CompletedTask;
+            return _ui.Invoke(() =>
+            {
+                _tab.Dispose();
+                _media.Dispose();
+                _storage.Dispose();
+                _tasks.Dispose();
+                _repository.Dispose();
+                return Task.CompletedTask;
+            });
         }
 
         private Task<RmtSimpleResponse<object>> Query<T>(T request) where T : RmtRequestBase<RmtSimpleResponse<object>>, new() =>
