@@ -235,8 +235,6 @@ namespace Prirorio.Services
                 _appContainer.RegisterType<IPreviewManager, PreviewManager>();
                 _appContainer.RegisterType<LongRunningTaskManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<MediaManager>(new Unity.Lifetime.ContainerControlledLifetimeManager());
-                // The tab answers remote requests, so it is disposed with the session.
-                _appContainer.RegisterType<ViewModels.MediaManagementTab.MediaManagementVm>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<NotificationService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 _appContainer.RegisterType<KeyboardService, KeyboardService>(new Unity.Lifetime.ContainerControlledLifetimeManager());
                 // The tabs are session singletons too, so they are disposed with the session.
