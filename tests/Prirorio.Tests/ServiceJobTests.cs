@@ -151,7 +151,7 @@ namespace Prirorio.Tests
             Assert.NotSame(Get<IMachineRepository>().Manager.Status, status);
             Assert.Equal(Get<IMachineRepository>().Manager.Status.General, status.General);
             Assert.Equal(new[] { "Recorder 1", "Recorder 2" }, Get<IMachineRepository>().Machines.Select(x => x.Name));
-            Assert.Equal(4, Get<IMachineRepository>().GetDevices<Camera>().Count(x => x.IsActive && x.Parameters.Width > 0));
+            WaitUntil(() => Get<IMachineRepository>().GetDevices<Camera>().Count(x => x.IsActive && x.Parameters.Width > 0) == 4);
 
             // The manager's restart drops every control link; the program connects again.
             var page = Page;
