@@ -143,6 +143,7 @@ namespace Prirorio.ClusterStandIn
                         DeviceId = stream.DeviceId, StreamId = stream.StreamId, End = ulong.MaxValue, Step = camera.FramePeriod,
                         FramePeriod = camera.FramePeriod, PeriodMs = (int)(camera.FramePeriod / 1000)
                     });
+                    SetState(_state);
                     return ack;
                 case NetCommand.StreamSetParameters:
                     var parameters = Read<NetPacketStreamSetParameters>(body);
@@ -151,6 +152,7 @@ namespace Prirorio.ClusterStandIn
                 case NetCommand.StreamStop:
                     var stop = Read<NetPacketStreamStop>(body);
                     Camera(stop.DeviceType, (int)stop.DeviceId).Machine.Stop(x => x.DeviceId == stop.DeviceId);
+                    SetState(_state);
                     return ack;
                 case NetCommand.SetCameraPowerState:
                     _powered = Read<NetPacketSetCameraPowerState>(body).IsPowered;
@@ -414,10 +416,12 @@ namespace Prirorio.ClusterStandIn
 
         /// <summary>
         /// Writes each exported camera's frames between StartTime and EndTime (µs, 0 = the end)
-        /// as one motion-JPEG file in DestPath.
+        /// as one motion-JPEG file in DestPath, and logs the settings asked for.
         /// </summary>
         private void Export(MediaListSceneItem scene, NetPacketExportStart export)
         {
+            var settings = export.Devices.Select(x => x.Settings).OfType<CameraExportSettings>().Select(x => $"{x.Container} {x.Compression} {x.Quality}");
+            Log(0, $"Exporting {scene.Name}, {export.StartTime}-{export.EndTime} (flags {export.Flags}), into {export.DestPath} as {string.Join(", ", settings)}");
             Directory.CreateDirectory(export.DestPath);
             foreach (var id in export.Devices.SelectMany(x => x.DeviceIds))
             {
