@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -34,9 +35,20 @@ namespace Prirorio.Tests
     /// </summary>
     public sealed class RemoteProgram : IDisposable
     {
-        public readonly Configuration Configuration = new Configuration { RmtShortTimeout = 3000, RmtLongTimeout = 8000, Pages = { typeof(RecordingVm), typeof(MediaManagementVm) } };
+        public readonly Configuration Configuration = new Configuration { RmtShortTimeout = 3000, RmtLongTimeout = 8000, Pages = { typeof(WithoutWpf), typeof(RecordingVm), typeof(MediaManagementVm) } };
         public readonly UnityContainer Container = new UnityContainer();
         public readonly HttpClient Http = new HttpClient();
+        internal readonly UiThread Ui = new UiThread();
+
+        /// <summary>
+        /// The first page: MachineManager's dialog and user-activity services need WPF, which Mono
+        /// lacks, so the session gets one without them before the tabs that use it.
+        /// </summary>
+        public class WithoutWpf
+        {
+            public WithoutWpf(IUnityContainer session) => session.RegisterInstance(new MachineManager(session.Resolve<IMachineRepository>(),
+                session.Resolve<IClusterCommunicator>(), session.Resolve<IEventAggregator>(), null, session.Resolve<Configuration>(), session.Resolve<PreviewManager>(), null));
+        }
 
         public RemoteProgram()
         {
@@ -46,9 +58,7 @@ namespace Prirorio.Tests
             port.Stop();
             Http.BaseAddress = new Uri(Configuration.RmtUrl);
 
-            var context = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
-            try
+            App = Ui.Invoke(() =>
             {
                 Container.RegisterInstance(Configuration);
                 Container.RegisterInstance<IEventAggregator>(new EventAggregator());
@@ -60,17 +70,14 @@ namespace Prirorio.Tests
                 Container.RegisterInstance((DialogService)FormatterServices.GetUninitializedObject(typeof(DialogService)));
                 Container.RegisterType<KeyboardService>();
                 foreach (var type in new[] { typeof(MainVm), typeof(RmtQueryService), typeof(RemoteApiService), typeof(ApplicationService),
-                             typeof(ConfigurationService), typeof(SecurityService), typeof(DeviceParametersService) })
+                             typeof(ConfigurationService), typeof(SecurityService) })
                     Container.RegisterType(type, new ContainerControlledLifetimeManager());
                 Container.RegisterType<IConfigurationService, ConfigurationService>();
+                Container.RegisterInstance(new DeviceParametersService(Configuration));
                 Container.RegisterType<IDeviceParametersService, DeviceParametersService>();
                 Container.Resolve<RemoteApiService>().Initialize();
-                App = Container.Resolve<ApplicationService>();
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(context);
-            }
+                return Container.Resolve<ApplicationService>();
+            });
             // Initialize's search ends in WPF's Application.Shutdown if nothing is found, which Mono
             // cannot load: the stand-in is taken as found and connected as Initialize does.
             typeof(ApplicationService).GetField("_currentCluster", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(App, ClusterFixture.Info);
@@ -85,6 +92,8 @@ namespace Prirorio.Tests
             App.Restart().Wait();
             for (var i = 0; i < 100 && !App.IsReady; i++)
                 Thread.Sleep(100);
+            if (!App.IsReady)
+                throw new TimeoutException("Not ready: " + App.LastError);
         }
 
         public async Task<(HttpStatusCode Status, JToken Body)> Send(string path, string body = null)
@@ -113,6 +122,112 @@ namespace Prirorio.Tests
             _program = program;
         }
 
+        /// <summary>
+        /// The reply's response, which must come with no error.
+        /// </summary>
+        private async Task<JToken> Post(string path, object body = null)
+        {
+            var (code, reply) = await _program.Send(path, body == null ? "" : JsonConvert.SerializeObject(body));
+            Assert.True(code == HttpStatusCode.OK && reply["error"] == null, $"{code} {reply}");
+            return reply["response"];
+        }
+
+        private static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
+        {
+            for (var i = 0; i < 200; i++, await Task.Delay(50))
+            {
+                var value = await read();
+                if (done(value))
+                    return value;
+            }
+            throw new TimeoutException();
+        }
+
+        private Task<ClusterStatus> UntilIdle() => Until(() => _cluster.Session.QueryStatus(), x => x.ManagerStatus.General == GeneralState.Ready || x.ManagerStatus.General == GeneralState.ReadyLive);
+
+        private Task<JToken> ReadyForRecording() => Until(async () => (await _program.Send("api/status")).Body["response"], x => x?["ready_for_recording"]?.Value<bool>() == true);
+
+        private async Task Record(string recording, string scene)
+        {
+            await _cluster.Session.PowerOnDevices();
+            Assert.Equal("ok", await Post("api/recording/set_name", new { recording_name = recording, scene_name = scene }));
+            await ReadyForRecording();
+            Assert.Equal("ok", await Post("api/recording/start"));
+            await Task.Delay(300);
+            Assert.Equal("ok", await Post("api/recording/stop"));
+            await UntilIdle();
+        }
+
+        private async Task<Scene[]> StandInScenes() => (await _cluster.Session.EnumerateMedia(MediaLocation.Embedded)).Scenes;
+
+        [Fact]
+        public async Task StatusFollowsTheClusterAndWaitAnswersAChange()
+        {
+            await _cluster.Session.PowerOnDevices();
+            var status = await ReadyForRecording();
+            var state = (await UntilIdle()).ManagerStatus.General;
+            Assert.Equal(new JObject { ["is_ready"] = true, ["state"] = (int)state, ["capture_devices_powered"] = true, ["general_storage_is_full"] = false,
+                ["recording_storage_is_full"] = false, ["ready_for_recording"] = true }, status);
+
+            // A posted status other than the current one is answered at once with the current one.
+            var other = (JObject)status.DeepClone();
+            other["is_ready"] = false;
+            Assert.Equal(status, await Post("api/status/wait?timeout=20000", other));
+            var changed = Post("api/status/wait?timeout=20000", status);
+            await _cluster.Session.PowerOffDevices();
+            Assert.False((bool)(await changed)["capture_devices_powered"]);
+            await _cluster.Session.PowerOnDevices();
+
+            // No request left a listener that would collect the status again.
+            var aggregator = _program.Container.Resolve<RmtEventAggregator>();
+            var queries = 0;
+            using (aggregator.EventForRequest<SystemStatusRequest>().Subscribe(x => Interlocked.Increment(ref queries), ThreadOption.PublisherThread, true))
+            {
+                aggregator.NotifyStatusChanged();
+                await Task.Delay(300);
+            }
+            Assert.Equal(0, queries);
+        }
+
+        [Fact]
+        public async Task RecordingIsNamedStartedAndStoppedAndCameraParametersSet()
+        {
+            await Record("Remote", "Take 1");
+            Assert.Contains(await StandInScenes(), x => x.Recording.RecordingName == "Remote" && x.SceneName == "Take 1");
+
+            var results = await Post("api/recording/set_parameter", new
+            {
+                parameters = new[] { ("Camera 1", "2.5"), ("Camera 9", "1") }.Select(x => new { camera_name = x.Item1, parameter_name = "Gain", parameter_value = x.Item2 })
+            });
+            Assert.Equal(@"{""results"":[{""camera_name"":""Camera 1"",""parameter_name"":""Gain""},{""camera_name"":""Camera 9"",""parameter_name"":""Gain"",""error"":""No such camera""}]}",
+                results.ToString(Formatting.None));
+        }
+
+        [Fact]
+        public async Task ScenesAndRecordingsAreDeletedByNameAndById()
+        {
+            await Record("Deleted A", "Take");
+            await Record("Deleted B", "Take");
+            var scene = new { recording_name = "Deleted A", scene_name = "Take", location = "recording_storage" };
+
+            // A tab switch that times out while the UI thread is busy stops the command.
+            var timeout = _program.Configuration.RmtLongTimeout;
+            _program.Configuration.RmtLongTimeout = 300;
+            _program.Ui.Post(_ => Thread.Sleep(1000), null);
+            var refused = (await _program.Send("api/storage/delete_scene", JsonConvert.SerializeObject(scene))).Body;
+            _program.Configuration.RmtLongTimeout = timeout;
+            Assert.Equal(@"{""response"":""error"",""error"":{""message"":""Timeout""}}", refused.ToString(Formatting.None));
+            _program.Ui.Invoke(() => 0);
+            Assert.Contains(await StandInScenes(), x => x.Recording.RecordingName == "Deleted A");
+
+            await Post("api/storage/delete_scene", scene);
+            Assert.Equal("Unable to find scene \"Take\" in recording \"Deleted A\"", (string)(await _program.Send("api/storage/delete_scene", JsonConvert.SerializeObject(scene))).Body["error"]["message"]);
+
+            var list = (await _program.Send("api/storage/list")).Body["response"];
+            await Post("api/storage/delete_recording", new { recording_id = list["recordings"].Single(x => (string)x["name"] == "Deleted B")["id"], location = "recording_storage" });
+            Assert.DoesNotContain(await StandInScenes(), x => x.Recording.RecordingName.StartsWith("Deleted"));
+        }
+
         [Fact]
         public async Task StorageListAndStatusComeFromTheCluster()
         {
@@ -129,6 +244,34 @@ namespace Prirorio.Tests
             var body = (await _program.Send("api/storage/status")).Body["response"];
             Assert.Equal(status.Single(x => x.Location == MediaLocation.Embedded).FreeSpace, (float)body["recording_storage_available"]);
             Assert.Equal(status.Single(x => x.Location == MediaLocation.General).FreeSpace, (float)body["general_storage_available"]);
+        }
+
+        [Fact]
+        public async Task CopyAndExportStartAndStop()
+        {
+            await Record("Copied", "Take");
+            foreach (var (start, stop, body, state) in new[]
+            {
+                ("start_copy", "stop_copy", (object)new { recording_name = "Copied", scene_name = "Take" }, GeneralState.Operational),
+                ("start_export", "stop_export", new { recording_name = "Copied", scene_name = "Take", camera_name = "Camera 1", format = "png", export_path = Path.GetTempPath() }, GeneralState.Export)
+            })
+            {
+                var at = _cluster.Statuses.Count;
+                await Post("api/storage/" + start, body);
+                _cluster.Statuses.WaitFor(x => x.ManagerStatus.General == state, ref at);
+                await Post("api/storage/" + stop);
+                await UntilIdle();
+            }
+        }
+
+        [Fact]
+        public async Task GeneralStoragePathIsSet()
+        {
+            var path = await _cluster.Session.GetGeneralStoragePath();
+            var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            await Post("api/storage/set_lts_path", new { path = directory });
+            Assert.Equal(directory, await _cluster.Session.GetGeneralStoragePath());
+            await _cluster.Session.SetLtsStoragePath(path);
         }
 
         [Fact]
