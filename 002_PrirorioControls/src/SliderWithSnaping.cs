@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -256,26 +257,8 @@ namespace Prirorio.Controls
         /// </summary>
         protected override Visual GetVisualChild(int index)
         {
-            switch (index)
-            {
-                case 0:
-                    return _rangeSliderBackground ?? _children[index];
-
-                case 1:
-                    return _snapMark ?? _children[index];
-
-                case 2:
-                    return _thumb ?? _children[index];
-
-                case 3:
-                    return _minMark ?? _children[index];
-
-                case 4:
-                    return _maxMark ?? _children[index];
-
-                default:
-                    return _children[index];
-            }
+            // Only the parts that are set are children.
+            return new[] { _rangeSliderBackground, _snapMark, _thumb, _minMark, _maxMark }.Where(x => x != null).ElementAt(index);
         }
 
         /// <summary>

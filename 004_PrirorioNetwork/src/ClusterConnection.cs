@@ -312,6 +312,8 @@ namespace Prirorio.Network
 				{
 					Logger.Error(ex, "Failed to send identity packet to Manager");
 					socket.Dispose();
+					// Receiving on the closed socket ends at once and reports the link lost.
+					connection.Start();
 					return;
 				}
 			}

@@ -116,8 +116,17 @@ namespace Prirorio.Network
                     return new CommandResponse(new object[0]);
 
                 var timeout = command.LongOperation ? LongOperationTimeout : OperationTimeout;
-                if (await Task.WhenAny(reply.Task, Task.Delay(timeout)).ConfigureAwait(false) != reply.Task)
-                    throw new TimeoutException($"No reply to {command.Command} within {timeout} ms");
+                using (var delay = new CancellationTokenSource())
+                {
+                    if (await Task.WhenAny(reply.Task, Task.Delay(timeout, delay.Token)).ConfigureAwait(false) != reply.Task)
+                    {
+                        // Replies carry no request id, so a late one would answer the next command:
+                        // the link is closed and dialled anew.
+                        Close(false);
+                        throw new TimeoutException($"No reply to {command.Command} within {timeout} ms");
+                    }
+                    delay.Cancel();
+                }
                 return await reply.Task.ConfigureAwait(false);
             }
             finally
@@ -152,9 +161,13 @@ namespace Prirorio.Network
                         CompleteReply(command, status, body);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is SocketException)
             {
                 Logger.Trace(ex, "Manager link closed");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "Manager link dropped");
             }
 
             Close(false);

@@ -12,9 +12,7 @@ namespace Prism.Events
         /// <summary>The subscriber runs synchronously on the publisher's thread.</summary>
         PublisherThread,
         /// <summary>The subscriber is posted to the context captured when the aggregator was built.</summary>
-        UIThread,
-        /// <summary>The subscriber runs on the thread pool.</summary>
-        BackgroundThread
+        UIThread
     }
 
     public interface IEventAggregator
@@ -132,9 +130,6 @@ namespace Prism.Events
                 {
                     case ThreadOption.UIThread:
                         SynchronizationContext.Post(_ => action(payload), null);
-                        break;
-                    case ThreadOption.BackgroundThread:
-                        ThreadPool.QueueUserWorkItem(_ => action(payload));
                         break;
                     default:
                         action(payload);

@@ -104,7 +104,9 @@ namespace Prirorio.Tests
         public static bool IsIdle(ClusterStatus status) =>
             status.ManagerStatus.General == GeneralState.Ready || status.ManagerStatus.General == GeneralState.ReadyLive;
 
-        public static string TempDirectory() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        private static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "Prirorio.Tests." + Guid.NewGuid());
+
+        public static string TempDirectory() => Directory.CreateDirectory(Path.Combine(TempRoot, Guid.NewGuid().ToString())).FullName;
 
         public void WaitForStates(ref int at, params Func<ClusterStatus, bool>[] states)
         {
@@ -133,6 +135,8 @@ namespace Prirorio.Tests
         {
             Communicator.Dispose();
             StandIn.Dispose();
+            if (Directory.Exists(TempRoot))
+                Directory.Delete(TempRoot, true);
         }
     }
 

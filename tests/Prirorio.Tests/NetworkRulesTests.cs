@@ -83,19 +83,28 @@ namespace Prirorio.Tests
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            client.Connect(listener.LocalEndpoint);
-            using (var server = listener.AcceptTcpClient())
+            ManagerConnection Connect()
             {
+                var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                client.Connect(listener.LocalEndpoint);
                 var connection = new ManagerConnection(client, new UdpClient(), Context) { OperationTimeout = 200, LongOperationTimeout = 60000 };
                 connection.Start();
-
-                await Assert.ThrowsAsync<TimeoutException>(() => connection.SendCommand(new NetPacketStatusRequest()));
-
-                var pending = connection.SendCommand(new NetPacketRecordingStop());
-                server.Close();
-                await Assert.ThrowsAsync<System.IO.IOException>(() => pending);
+                return connection;
             }
+
+            var timedOut = Connect();
+            var dropped = new TaskCompletionSource<bool>();
+            timedOut.Disconnected += (sender, args) => dropped.TrySetResult(true);
+            using (listener.AcceptTcpClient())
+            {
+                await Assert.ThrowsAsync<TimeoutException>(() => timedOut.SendCommand(new NetPacketStatusRequest()));
+                // A late reply would answer the next command, so the link is dropped.
+                Assert.Same(dropped.Task, await Task.WhenAny(dropped.Task, Task.Delay(5000)));
+            }
+
+            var pending = Connect().SendCommand(new NetPacketRecordingStop());
+            listener.AcceptTcpClient().Close();
+            await Assert.ThrowsAsync<System.IO.IOException>(() => pending);
             listener.Stop();
         }
     }
