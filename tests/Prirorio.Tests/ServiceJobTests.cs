@@ -37,6 +37,7 @@ namespace Prirorio.Tests
         private readonly ClusterFixture _cluster;
         private readonly Configuration _configuration = new Configuration { Pages = { typeof(SessionPage) }, CameraParametersUpdateTimeout = 50, SyncClientLogLevelWithServer = true };
         private readonly MainVm _mainVm;
+        private readonly Events<bool> _readiness = new Events<bool>();
         private readonly ApplicationService _app;
         private readonly RmtQueryService _remote;
 
@@ -64,6 +65,7 @@ namespace Prirorio.Tests
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
             var master = new UnityContainer();
             var events = new EventAggregator();
+            events.GetEvent<SystemStatusChangedEvent>().Subscribe(x => _readiness.Add(x.IsReady), ThreadOption.PublisherThread, true);
             var remote = new RmtEventAggregator();
             _mainVm = new MainVm(_configuration, events, new RmtRequestSubscriber(remote));
             master.RegisterInstance(_configuration);
@@ -155,11 +157,19 @@ namespace Prirorio.Tests
 
             // The manager's restart drops every control link; the program connects again.
             var page = Page;
-            await Get<IClusterCommunicator>().RestartMachine(MachineId.Zero, false);
-            WaitUntil(() => !_app.IsReady);
-            WaitUntil(() => _app.IsReady && Page != page);
-            Assert.Null(_app.LastError);
-            WaitForTheFixtureLink();
+            var at = _readiness.Count;
+            try
+            {
+                await Get<IClusterCommunicator>().RestartMachine(MachineId.Zero, false);
+                _readiness.WaitFor(x => !x, ref at);
+                _readiness.WaitFor(x => x, ref at);
+                WaitUntil(() => Page != page);
+                Assert.Null(_app.LastError);
+            }
+            finally
+            {
+                WaitForTheFixtureLink();
+            }
         }
 
         [Fact]

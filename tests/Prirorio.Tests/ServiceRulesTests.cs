@@ -36,16 +36,16 @@ namespace Prirorio.Tests
         }
 
         [Fact]
-        public async Task TasksFollowTheClusterStateAndANewTaskWaitsForTheTrackedOne()
+        public async Task TasksFollowTheClusterStateAndANewTaskIsRefusedWhileOneRuns()
         {
             var tasks = new LongRunningTaskManager(_repository, _aggregator, _communicator.Object);
             var recording = new List<bool>();
             _aggregator.GetEvent<RecordingStateChangedEvent>().Subscribe(x => recording.Add(x.IsRecording), ThreadOption.PublisherThread, true);
+            RecordingTask Recording() => new RecordingTask(_aggregator, _repository, new Configuration(), "Rec", Guid.NewGuid(), "Take", Guid.NewGuid());
 
             SetState(GeneralState.Operational);
             Assert.True(tasks.TryTrackLongRunningTask(new MoveTask(_aggregator, _repository), out var move));
-            var start = tasks.StartLongRunningTask(new RecordingTask(_aggregator, _repository, new Configuration(), "Rec", Guid.NewGuid(), "Take", Guid.NewGuid()), _session.Object);
-            Assert.False(start.IsCompleted);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => tasks.StartLongRunningTask(Recording(), _session.Object));
 
             // A full general storage aborts the move; the move ends when the cluster leaves Operational.
             SetState(GeneralState.Operational, true);
@@ -53,7 +53,7 @@ namespace Prirorio.Tests
             SetState(GeneralState.Ready);
             await move.WaitForCompletion();
 
-            var container = await start.WithTimeout();
+            var container = await tasks.StartLongRunningTask(Recording(), _session.Object).WithTimeout();
             _session.Verify(x => x.StartRecording("Volume", "Rec", "Take", It.IsAny<Guid>(), It.IsAny<Guid>(), It.IsAny<Guid>()));
             SetState(GeneralState.Recording);
             Assert.False(container.WaitForCompletion().IsCompleted);

@@ -170,16 +170,16 @@ namespace Prirorio.Services
         }
 
         /// <summary>
-        /// Waits for any running task to finish, installs the new one, then starts it.
+        /// Installs the new task, then starts it; refused while another task runs.
         /// </summary>
         public async Task<ILongRunningTaskContainer> StartLongRunningTask(
             ILongRunningTask longRunningTask,
             ICommunicationSession communicationSession)
         {
             var newTask = new LongRunningTaskContainer(longRunningTask, _clusterCommunicator);
+            await WaitForAndChangeLongRunningTask(newTask);
             try
             {
-                await WaitForAndChangeLongRunningTask(newTask);
                 await newTask.Start(communicationSession);
             }
             finally
@@ -385,8 +385,9 @@ namespace Prirorio.Services
 
         /// <summary>
         /// Waits until no task is tracked or the tracked one has completed (it stays tracked while
-        /// it runs, so it can complete), then, with a non-null newTask, swaps it in and disables
-        /// tracking. With null it only waits.
+        /// it runs, so it can complete). A non-null newTask is swapped in and tracking disabled
+        /// when the slot is free; while another task runs it is refused, because its caller holds
+        /// the cluster session that stopping the running task needs.
         /// </summary>
         private async Task WaitForAndChangeLongRunningTask(LongRunningTaskContainer newTask)
         {
@@ -407,6 +408,12 @@ namespace Prirorio.Services
                         }
 
                         return;
+                    }
+
+                    if (newTask != null)
+                    {
+                        throw new InvalidOperationException("Long running task " + taskContainer.Name +
+                                                            " is already running");
                     }
                 }
 

@@ -282,9 +282,13 @@ namespace Prirorio.ViewModels.MediaManagementTab
             return null;
         }
 
+        /// <summary>
+        /// Only a copy or move is stopped: Abort stops whatever task runs, a recording too.
+        /// </summary>
         private async Task<object> StopUpload()
         {
-            await _mediaManager.Abort();
+            if (_mediaManager.IsProcessing)
+                await _mediaManager.Abort();
             return null;
         }
 
