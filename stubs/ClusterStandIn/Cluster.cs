@@ -268,7 +268,7 @@ namespace Prirorio.ClusterStandIn
             {
                 for (var step = 1; step <= 10; step++)
                 {
-                    Thread.Sleep(30);
+                    Thread.Sleep(100);
                     lock (_sync)
                     {
                         if (operation != _operation)
