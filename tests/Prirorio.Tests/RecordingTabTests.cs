@@ -49,7 +49,7 @@ namespace Prirorio.Tests
                 return (repository, new RmtQueryService(rmt), new RecordingVm(recording, previews, machines, repository, communicator, events,
                     clusterEvents, new DeviceParametersService(configuration), new RmtRequestSubscriber(rmt)));
             });
-            _ui.Invoke(() => clusterEvents.InvokeConfigurationSubsriptions(cluster.Session)).Wait();
+            Assert.True(_ui.Invoke(() => clusterEvents.InvokeConfigurationSubsriptions(cluster.Session)).Wait(10000));
         }
 
         public void Dispose()
@@ -198,7 +198,7 @@ namespace Prirorio.Tests
                     result.SetException(e);
                 }
             }, null);
-            return result.Task.Result;
+            return result.Task.Wait(10000) ? result.Task.Result : throw new TimeoutException();
         }
     }
 }

@@ -89,7 +89,7 @@ namespace Prirorio.Tests
         /// <summary>A new session on a new connection, ready when this returns.</summary>
         public void Connect()
         {
-            App.Restart().Wait();
+            Assert.True(App.Restart().Wait(10000));
             for (var i = 0; i < 100 && !App.IsReady; i++)
                 Thread.Sleep(100);
             if (!App.IsReady)

@@ -256,12 +256,12 @@ namespace Prirorio.Tests
             var at = Page.Backup.Count;
             var aborted = media.Start(MediaProcessingAction.Move, kept);
             Assert.True(Page.Backup.WaitFor(x => true, ref at));
-            await media.Abort();
-            await aborted;
+            await media.Abort().WithTimeout();
+            await aborted.WithTimeout();
             Assert.NotNull((await storage.GetStorage(MediaLocation.Embedded)).FindScene(kept.SceneId));
 
             WaitUntil(() => IsIdle);
-            await media.Start(MediaProcessingAction.Move, kept);
+            await media.Start(MediaProcessingAction.Move, kept).WithTimeout();
             Assert.Null((await storage.GetStorage(MediaLocation.Embedded)).FindScene(kept.SceneId));
             Assert.NotNull((await storage.GetStorage(MediaLocation.General)).FindScene(kept.SceneId));
         }
@@ -320,11 +320,11 @@ namespace Prirorio.Tests
             var scene = await Record("Exported", "Take");
             var tasks = Get<LongRunningTaskManager>();
             var cameras = Get<IMachineRepository>().GetDevices<Camera>().Take(2).ToArray<IDeviceMetadata>();
-            var destination = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var destination = Path.Combine(ClusterFixture.TempDirectory(), "Export");
             ILongRunningTaskContainer Export()
             {
-                using (var session = Get<IClusterCommunicator>().Communicate().Result)
-                    return tasks.StartLongRunningTask(new ExportTask(Get<IMachineRepository>(), scene, destination, cameras, 0, 0, 0, null), session).Result;
+                using (var session = Get<IClusterCommunicator>().Communicate().WithTimeout().Result)
+                    return tasks.StartLongRunningTask(new ExportTask(Get<IMachineRepository>(), scene, destination, cameras, 0, 0, 0, null), session).WithTimeout().Result;
             }
 
             var stopped = Export();

@@ -51,7 +51,7 @@ namespace Prirorio.Tests
             SetState(GeneralState.Operational, true);
             _session.Verify(x => x.StopBackup(), Times.Once());
             SetState(GeneralState.Ready);
-            await move.WaitForCompletion();
+            await move.WaitForCompletion().WithTimeout();
 
             var container = await tasks.StartLongRunningTask(Recording(), _session.Object).WithTimeout();
             _session.Verify(x => x.StartRecording("Volume", "Rec", "Take", It.IsAny<Guid>(), It.IsAny<Guid>(), It.IsAny<Guid>()));

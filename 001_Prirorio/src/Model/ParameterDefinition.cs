@@ -104,6 +104,11 @@ namespace Prirorio.Model
 			Id = id;
 			Title = title;
 		}
+
+		/// <summary>
+		/// What a read-only view shows.
+		/// </summary>
+		public override string ToString() => Title;
 	}
 
 	public class EnumDeviceParameterDefinition : DeviceParameterDefinition

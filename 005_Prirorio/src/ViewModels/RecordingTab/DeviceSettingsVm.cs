@@ -12,7 +12,7 @@ namespace Prirorio.ViewModels.RecordingTab
     /// </summary>
     public class DeviceSettingsVm : DeviceSettingsBaseVm, IPrivateParametersContainer
     {
-        private readonly HashSet<int> _privateParameters = new HashSet<int>();
+        private readonly HashSet<(DeviceId, int)> _privateParameters = new HashSet<(DeviceId, int)>();
         private readonly MachineManager _machineManager;
         private readonly IDeviceParametersService _deviceParametersService;
         private ICaptureDevice _device;
@@ -38,17 +38,17 @@ namespace Prirorio.ViewModels.RecordingTab
 
         public void SetPrivate(DeviceParameterDefinition definition)
         {
-            _privateParameters.Add(definition.Id);
+            _privateParameters.Add((_device.Id, definition.Id));
         }
 
         public void UnsetPrivate(DeviceParameterDefinition definition)
         {
-            _privateParameters.Remove(definition.Id);
+            _privateParameters.Remove((_device.Id, definition.Id));
         }
 
         public bool IsPrivate(DeviceParameterDefinition definition)
         {
-            return _privateParameters.Contains(definition.Id);
+            return _device != null && _privateParameters.Contains((_device.Id, definition.Id));
         }
 
         protected override DeviceSettingBaseVm CreateSetting(DeviceParameterDefinition definition, Dictionary<int, object> deviceParameters, DeviceSettingBaseVm root, DeviceSettingBaseVm parent)

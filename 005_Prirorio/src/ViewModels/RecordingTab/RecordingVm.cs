@@ -128,8 +128,6 @@ namespace Prirorio.ViewModels.RecordingTab
         public ICommand StopCommand { get; }
         public ICommand TriggerCommand { get; }
         public ICommand CalibrateCommand { get; }
-        public ICommand PowerOnCommand { get; }
-        public ICommand PowerOffCommand { get; }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -155,8 +153,6 @@ namespace Prirorio.ViewModels.RecordingTab
             StopCommand = Command(() => Stop(this));
             TriggerCommand = Command(() => Run(recordingManager.Trigger, "Failed to trigger", this));
             CalibrateCommand = Command(() => Run(recordingManager.CalibrateMotionDetection, "Failed to calibrate motion detection", this));
-            PowerOnCommand = Command(() => Run(machineManager.PowerOnCameras, "Failed to power on the cameras", this));
-            PowerOffCommand = Command(() => Run(machineManager.PowerOffCameras, "Failed to power off the cameras", this));
 
             eventAggregator.GetEvent<RecordingStateChangedEvent>().Subscribe(OnRecordingStateChanged, ThreadOption.UIThread);
             eventAggregator.GetEvent<ClusterStatusChangedEvent>().Subscribe(OnClusterStatusChanged, ThreadOption.UIThread);
