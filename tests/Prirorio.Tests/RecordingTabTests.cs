@@ -153,7 +153,7 @@ namespace Prirorio.Tests
             var received = Enumerable.Range(0, 3).Select(x => frames.WaitFor(f => true, ref at)).ToArray();
             Assert.All(received, x => Assert.Equal(preview.Camera.Id, x.DeviceId));
             Assert.False(received[0].FrameData.TryAddReference());
-            Assert.True(preview.Camera.IsStreaming);
+            await Until(() => preview.Camera.IsStreaming);
             _ui.Invoke(() => { preview.Dispose(); return 0; });
             await Until(() => !preview.Camera.IsStreaming);
         }

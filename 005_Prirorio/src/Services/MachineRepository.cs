@@ -113,8 +113,9 @@ namespace Prirorio.Services
             var changed = false;
             foreach (var machine in Machines)
             {
-                machine.Status = _status?.MachineStatus?.FirstOrDefault(x => x.MachineId == machine.Id) ?? machine.Status;
-                var state = machine.Status == null || machine.Status.General == GeneralState.Offline || machine.Status.General == GeneralState.Unknown
+                // A machine the status does not list yet is Unknown, never without a status.
+                machine.Status = _status?.MachineStatus?.FirstOrDefault(x => x.MachineId == machine.Id) ?? machine.Status ?? new MachineStatus { MachineId = machine.Id };
+                var state = machine.Status.General == GeneralState.Offline || machine.Status.General == GeneralState.Unknown
                     ? MachineConnectionState.Booting
                     : MachineConnectionState.Connected;
                 changed |= machine.ConnectionState != state;
