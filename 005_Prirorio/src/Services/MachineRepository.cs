@@ -26,6 +26,7 @@ namespace Prirorio.Services
         private readonly ObjectDifferenceBuilder _differenceBuilder = new ObjectDifferenceBuilder();
         private readonly AsyncLock _lock = new AsyncLock();
         private ClusterStatus _status;
+        private DataStreamConnectionInfo _dataStreams;
         private bool? _areCamerasPowered;
 
         public Manager Manager { get; private set; }
@@ -118,6 +119,8 @@ namespace Prirorio.Services
                 var state = machine.Status.General == GeneralState.Offline || machine.Status.General == GeneralState.Unknown
                     ? MachineConnectionState.Booting
                     : MachineConnectionState.Connected;
+                if (_dataStreams != null)
+                    machine.DataConnectionState = _dataStreams.ConnectedDataStreams.ContainsKey(machine.Id) ? MachineConnectionState.Connected : MachineConnectionState.Booting;
                 changed |= machine.ConnectionState != state;
                 machine.ConnectionState = state;
             }
@@ -163,17 +166,20 @@ namespace Prirorio.Services
         {
             if (e.IsConnected)
                 return;
+            _dataStreams = null;
             foreach (var machine in Machines)
                 machine.ConnectionState = machine.DataConnectionState = MachineConnectionState.Booting;
             UpdateDevices();
             OnMachinesConnectionChanged();
         }
 
+        /// <summary>
+        /// Kept, so machines loaded later by the configuration get the links that came up meanwhile.
+        /// </summary>
         private void OnDataStreamConnectivityChanged(object sender, DataStreamConnectionInfo e)
         {
-            foreach (var machine in Machines)
-                machine.DataConnectionState = e.ConnectedDataStreams.ContainsKey(machine.Id) ? MachineConnectionState.Connected : MachineConnectionState.Booting;
-            UpdateDevices();
+            _dataStreams = e;
+            UpdateMachines();
             OnMachinesConnectionChanged();
         }
 
