@@ -180,20 +180,11 @@ namespace Prirorio.Network
         {
             // The metadata takes its fields from deviceInfo; the data pointer and size are not
             // read.
-            return new UnknownDeviceRecordingMetadata((DeviceMetadata)new UnknownDeviceMetadata(0, id)
+            return deviceInfo.CopyTo(new UnknownDeviceRecordingMetadata((DeviceMetadata)new UnknownDeviceMetadata(0, id)
             {
                 Name = deviceInfo.Name,
                 Position = devicePosition,
-            })
-            {
-                FramesCount = (long)deviceInfo.FramesCount,
-                FirstFrameTime = (long)deviceInfo.FirstFrameTs,
-                LastFrameTime = (long)deviceInfo.LastTimeTs,
-                TsResolution = (long)deviceInfo.TsResolution,
-                AbsoluteTimeDelta = (long)deviceInfo.AbsoluteTimeDelta,
-                Compressed = deviceInfo.Compressed,
-                MediaPath = deviceInfo.MediaPath,
-            };
+            }));
         }
     }
 

@@ -56,5 +56,20 @@ namespace Prirorio.Model
 		public long AbsoluteTimeDelta { get; set; }
 		public bool Compressed { get; set; }
 		public string MediaPath { get; set; }
+
+		/// <summary>
+		/// Fills the recording fields of the metadata of this device.
+		/// </summary>
+		public T CopyTo<T>(T metadata) where T : DeviceRecordingMetadata
+		{
+			metadata.FramesCount = (long)FramesCount;
+			metadata.FirstFrameTime = (long)FirstFrameTs;
+			metadata.LastFrameTime = (long)LastTimeTs;
+			metadata.TsResolution = (long)TsResolution;
+			metadata.AbsoluteTimeDelta = AbsoluteTimeDelta;
+			metadata.Compressed = Compressed;
+			metadata.MediaPath = MediaPath;
+			return metadata;
+		}
 	}
 }

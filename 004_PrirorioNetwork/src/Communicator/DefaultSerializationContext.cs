@@ -63,16 +63,7 @@ namespace Prirorio.Network.Communicator
         {
             if (id.Type != typeof(Camera))
                 return null;
-            return new CameraRecordingMetadata(new Camera(id, MachineId.Zero, 0) { Name = deviceInfo.Name, Position = devicePosition })
-            {
-                FramesCount = (long)deviceInfo.FramesCount,
-                FirstFrameTime = (long)deviceInfo.FirstFrameTs,
-                LastFrameTime = (long)deviceInfo.LastTimeTs,
-                TsResolution = (long)deviceInfo.TsResolution,
-                AbsoluteTimeDelta = (long)deviceInfo.AbsoluteTimeDelta,
-                Compressed = deviceInfo.Compressed,
-                MediaPath = deviceInfo.MediaPath
-            };
+            return deviceInfo.CopyTo(new CameraRecordingMetadata(new Camera(id, MachineId.Zero, 0) { Name = deviceInfo.Name, Position = devicePosition }));
         }
     }
 }
