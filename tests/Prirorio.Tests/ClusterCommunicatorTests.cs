@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using Prirorio.Imaging;
 using Prirorio.Model;
 using Prirorio.Network;
 using Prirorio.Services;
@@ -185,13 +183,7 @@ namespace Prirorio.Tests
             await _session.StopPreview(camera);
             Assert.Equal((camera.Id, 64, 48), (frame.DeviceId, frame.Width, frame.Height));
 
-            var pixels = new byte[frame.Width * frame.Height * 4];
-            var source = GCHandle.Alloc(jpeg, GCHandleType.Pinned);
-            var target = GCHandle.Alloc(pixels, GCHandleType.Pinned);
-            using (var decompressor = new JpegDecompressor())
-                Assert.Equal(0, decompressor.Decompress(source.AddrOfPinnedObject(), jpeg.Length, target.AddrOfPinnedObject(), pixels.Length));
-            source.Free();
-            target.Free();
+            Assert.Equal(0, JpegDecompressorTests.Decompress(jpeg, new byte[frame.Width * frame.Height * 4]));
         }
 
         [Fact]

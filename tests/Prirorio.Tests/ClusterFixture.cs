@@ -101,8 +101,9 @@ namespace Prirorio.Tests
 
         public ICommunicationSession Session => Communicator.Communicate().Result;
 
-        public static bool IsIdle(ClusterStatus status) =>
-            status.ManagerStatus.General == GeneralState.Ready || status.ManagerStatus.General == GeneralState.ReadyLive;
+        public static bool IsIdle(ClusterStatus status) => IsIdle(status.ManagerStatus);
+
+        public static bool IsIdle(ManagerStatus status) => status.General == GeneralState.Ready || status.General == GeneralState.ReadyLive;
 
         private static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "Prirorio.Tests." + Guid.NewGuid());
 

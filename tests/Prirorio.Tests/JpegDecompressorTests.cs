@@ -11,7 +11,7 @@ namespace Prirorio.Tests
         private static readonly byte[] Jpeg = File.ReadAllBytes(Path.Combine(
             Path.GetDirectoryName(typeof(JpegDecompressorTests).Assembly.Location), "Data", "red-blue-16x8.jpg"));
 
-        private static int Decompress(byte[] source, byte[] target)
+        internal static int Decompress(byte[] source, byte[] target)
         {
             using (var decompressor = new JpegDecompressor())
             {

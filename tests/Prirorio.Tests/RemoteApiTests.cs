@@ -143,7 +143,7 @@ namespace Prirorio.Tests
             throw new TimeoutException();
         }
 
-        private Task<ClusterStatus> UntilIdle() => Until(() => _cluster.Session.QueryStatus(), x => x.ManagerStatus.General == GeneralState.Ready || x.ManagerStatus.General == GeneralState.ReadyLive);
+        private Task<ClusterStatus> UntilIdle() => Until(() => _cluster.Session.QueryStatus(), ClusterFixture.IsIdle);
 
         private Task<JToken> ReadyForRecording() => Until(async () => (await _program.Send("api/status")).Body["response"], x => x?["ready_for_recording"]?.Value<bool>() == true);
 
@@ -253,7 +253,7 @@ namespace Prirorio.Tests
             foreach (var (start, stop, body, state) in new[]
             {
                 ("start_copy", "stop_copy", (object)new { recording_name = "Copied", scene_name = "Take" }, GeneralState.Operational),
-                ("start_export", "stop_export", new { recording_name = "Copied", scene_name = "Take", camera_name = "Camera 1", format = "png", export_path = Path.GetTempPath() }, GeneralState.Export)
+                ("start_export", "stop_export", new { recording_name = "Copied", scene_name = "Take", camera_name = "Camera 1", format = "png", export_path = ClusterFixture.TempDirectory() }, GeneralState.Export)
             })
             {
                 var at = _cluster.Statuses.Count;
@@ -268,7 +268,7 @@ namespace Prirorio.Tests
         public async Task GeneralStoragePathIsSet()
         {
             var path = await _cluster.Session.GetGeneralStoragePath();
-            var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var directory = ClusterFixture.TempDirectory();
             await Post("api/storage/set_lts_path", new { path = directory });
             Assert.Equal(directory, await _cluster.Session.GetGeneralStoragePath());
             await _cluster.Session.SetLtsStoragePath(path);

@@ -124,7 +124,7 @@ namespace Prirorio.Tests
         private MachineManager Machines() =>
             new MachineManager(Get<IMachineRepository>(), Get<IClusterCommunicator>(), Get<IEventAggregator>(), null, _configuration, Get<PreviewManager>(), null);
 
-        private bool IsIdle => Get<IMachineRepository>().Manager.Status.General == GeneralState.Ready || Get<IMachineRepository>().Manager.Status.General == GeneralState.ReadyLive;
+        private bool IsIdle => ClusterFixture.IsIdle(Get<IMachineRepository>().Manager.Status);
 
         private Task<TResponse> Query<TRequest, TResponse>(TRequest request) where TRequest : RmtRequestBase<TResponse>, new() where TResponse : RmtResponseBase, new() =>
             _remote.Query<TRequest, TResponse>(request, 10000);
@@ -298,7 +298,7 @@ namespace Prirorio.Tests
         {
             var storage = Get<StorageManager>();
             var previous = Get<IMachineRepository>().Manager.GeneralStoragePath;
-            var path = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var path = ClusterFixture.TempDirectory();
             Directory.CreateDirectory(Path.Combine(path, "Folder"));
             try
             {
@@ -310,7 +310,6 @@ namespace Prirorio.Tests
             finally
             {
                 await storage.SetLtsStoragePath(previous);
-                Directory.Delete(path, true);
             }
         }
 
