@@ -14,13 +14,22 @@ namespace Prirorio.Network
     {
         private readonly MemBlock[] _blocks;
         private int _references = 1;
+        private byte[] _bytes;
 
         public DataFrame(MemBlock[] blocks)
         {
             _blocks = blocks;
         }
 
+        /// <summary>
+        /// The blocks are joined once; every stream reads that copy.
+        /// </summary>
         public Stream GetStream()
+        {
+            return new MemoryStream(LazyInitializer.EnsureInitialized(ref _bytes, Join), false);
+        }
+
+        private byte[] Join()
         {
             var bytes = new byte[_blocks.Sum(x => x.Size)];
             var offset = 0;
@@ -29,7 +38,7 @@ namespace Prirorio.Network
                 System.Buffer.BlockCopy(block.Bytes, 0, bytes, offset, block.Size);
                 offset += block.Size;
             }
-            return new MemoryStream(bytes, false);
+            return bytes;
         }
 
         public bool TryAddReference()
