@@ -177,14 +177,14 @@ namespace Prirorio.Services
             ICommunicationSession communicationSession)
         {
             var newTask = new LongRunningTaskContainer(longRunningTask, _clusterCommunicator);
-            await WaitForAndChangeLongRunningTask(newTask);
+            InstallLongRunningTask(newTask);
             try
             {
                 await newTask.Start(communicationSession);
             }
             finally
             {
-                // Runs even when waiting or starting throws, so tracking is re-enabled and the
+                // Runs even when starting throws, so tracking is re-enabled and the
                 // first state of the installed container is processed.
                 LongRunningTaskState? state;
 
@@ -266,12 +266,12 @@ namespace Prirorio.Services
         {
             if (timeout == 0)
             {
-                await WaitForAndChangeLongRunningTask(null);
+                await WaitForTrackedLongRunningTask();
             }
             else
             {
                 var timeoutTask = Task.Delay(timeout);
-                var task = WaitForAndChangeLongRunningTask(null);
+                var task = WaitForTrackedLongRunningTask();
 
                 var finished = await Task.WhenAny(task, timeoutTask);
                 if (finished == timeoutTask)
@@ -384,12 +384,30 @@ namespace Prirorio.Services
         }
 
         /// <summary>
-        /// Waits until no task is tracked or the tracked one has completed (it stays tracked while
-        /// it runs, so it can complete). A non-null newTask is swapped in and tracking disabled
-        /// when the slot is free; while another task runs it is refused, because its caller holds
-        /// the cluster session that stopping the running task needs.
+        /// Swaps the new task in and disables tracking while the slot is free. While another task
+        /// runs it is refused, not awaited: its caller holds the cluster session that stopping the
+        /// running task needs.
         /// </summary>
-        private async Task WaitForAndChangeLongRunningTask(LongRunningTaskContainer newTask)
+        private void InstallLongRunningTask(LongRunningTaskContainer newTask)
+        {
+            lock (_sync)
+            {
+                if (_longRunningTaskContainer != null && !_longRunningTaskContainer.WaitForCompletion().IsCompleted)
+                {
+                    throw new InvalidOperationException("Long running task " + _longRunningTaskContainer.Name +
+                                                        " is already running");
+                }
+
+                _trackLongRunningTaskStatus = false;
+                _longRunningTaskContainer = newTask;
+            }
+        }
+
+        /// <summary>
+        /// Waits until no task is tracked or the tracked one has completed (it stays tracked while
+        /// it runs, so it can complete).
+        /// </summary>
+        private async Task WaitForTrackedLongRunningTask()
         {
             while (true)
             {
@@ -401,19 +419,7 @@ namespace Prirorio.Services
 
                     if (taskContainer == null || taskContainer.WaitForCompletion().IsCompleted)
                     {
-                        if (newTask != null)
-                        {
-                            _trackLongRunningTaskStatus = false;
-                            _longRunningTaskContainer = newTask;
-                        }
-
                         return;
-                    }
-
-                    if (newTask != null)
-                    {
-                        throw new InvalidOperationException("Long running task " + taskContainer.Name +
-                                                            " is already running");
                     }
                 }
 

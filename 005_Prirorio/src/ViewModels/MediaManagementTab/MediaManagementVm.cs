@@ -234,7 +234,8 @@ namespace Prirorio.ViewModels.MediaManagementTab
             var recording = (item as RecordingItemVm)?.Recording;
             if (!await _dialogService.ShowConfirmation($"Are you sure you want to delete \"{scene?.SceneName ?? recording.RecordingName}\"?", string.Empty)) return;
 
-            Edit(scene != null
+            // MediaManager loads the storages again itself.
+            await Report(scene != null
                 ? _mediaManager.Delete(scene.Recording.MediaLocation, scene)
                 : _mediaManager.Delete(recording.MediaLocation, recording), "Failed to delete");
         }
@@ -251,17 +252,21 @@ namespace Prirorio.ViewModels.MediaManagementTab
         /// </summary>
         private async void Edit(Task edit, string error)
         {
+            await Report(edit, error);
+            Reload();
+        }
+
+        private async Task Report(Task task, string error)
+        {
             try
             {
-                await edit;
+                await task;
             }
             catch (Exception e)
             {
                 Logger.Error(e, error);
                 _dialogReporter.Report(error, e.Message);
             }
-
-            Reload();
         }
 
         private void OnBrowseStoragePath()
