@@ -215,11 +215,12 @@ namespace Prirorio.ClusterStandIn
         {
             _state = state;
             Push(NetCommand.NotificationStatus, Status());
+            var used = (ulong)(Used(MediaLocation.Embedded) / _machines.Count);
+            var usedGeneral = (ulong)(Used(MediaLocation.General) / _machines.Count);
             foreach (var machine in _machines)
             {
-                var used = (ulong)(Used(MediaLocation.Embedded) / _machines.Count);
-                Push(NetCommand.NotificationMetrics, new MachineMetrics(machine.Id, used,
-                    (ulong)(Used(MediaLocation.General) / _machines.Count), Capacity(machine), Capacity(machine)));
+                var capacity = Capacity(machine);
+                Push(NetCommand.NotificationMetrics, new MachineMetrics(machine.Id, used, usedGeneral, capacity, capacity));
             }
         }
 
