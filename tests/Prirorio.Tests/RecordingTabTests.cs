@@ -103,6 +103,10 @@ namespace Prirorio.Tests
             var started = await Query(new StartRecordingRequest());
             Assert.Equal((ChangeRecordingStateResult.Ok, null), (started.Data, started.Error));
             Assert.Equal(ChangeRecordingStateResult.Recoding, (await Query(new GetRecordingStatusRequest())).Data);
+            // The previews go on while it records.
+            var frames = 0;
+            _vm.Cameras[0].Stream.FrameReceived += (sender, frame) => frames++;
+            await Until(() => frames >= 3);
             Assert.Equal(ChangeRecordingStateResult.Ok, (await Query(new StopRecordingRequest())).Data);
             await Until(async () => (await Query(new GetRecordingStatusRequest())).Data == ChangeRecordingStateResult.NotRecording);
             Assert.Equal(ChangeRecordingStateResult.NotRecording, (await Query(new StopRecordingRequest())).Data);
@@ -136,6 +140,10 @@ namespace Prirorio.Tests
             _ui.Invoke(() => exposure.Value = "20000");
             await Until(() => Equals(camera.Parameters[4], 20000L));
             Assert.Equal(20000L, await StandInValue(camera, 4));
+            // The frame rate waits on the cluster until it is applied.
+            _ui.Invoke(() => _vm.Settings.Settings.Single(x => x.Definition.Title == "Frame rate").Value = "50");
+            await Until(() => Equals(camera.Parameters[3], 50.0));
+            Assert.Equal(50.0, await StandInValue(camera, 3));
 
             _ui.Invoke(() => { _vm.Settings.Settings.Single(x => x.Definition is ButtonDeviceParameterDefinition).ExecuteCommand.Execute(null); return 0; });
             await Until(() => Equals(exposure.Value, 10000L));

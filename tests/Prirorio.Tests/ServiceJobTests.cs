@@ -337,12 +337,17 @@ namespace Prirorio.Tests
         [Fact]
         public async Task TheClientLogLevelFollowsTheServers()
         {
-            var rule = new LoggingRule("*", LogLevel.Trace, new NullTarget());
-            LogManager.Configuration = new LoggingConfiguration { LoggingRules = { rule } };
+            LogManager.Configuration = new XmlLoggingConfiguration(Path.Combine(Path.GetDirectoryName(typeof(ApplicationService).Assembly.Location), "NLog.config"));
+            var rule = LogManager.Configuration.LoggingRules.Single();
+            var file = ((FileTarget)LogManager.Configuration.AllTargets.Single()).FileName.Render(LogEventInfo.CreateNullEvent());
+            File.Delete(file);
+            Assert.True(rule.IsLoggingEnabledForLevel(LogLevel.Debug));
             using (var session = await Get<IClusterCommunicator>().Communicate())
                 await _app.ConfigureSession(session);
             // The stand-in's level 3 switches off the two lowest levels.
             Assert.Equal(new[] { false, false, true, true, true, true }, LogLevel.AllLoggingLevels.Select(rule.IsLoggingEnabledForLevel));
+            LogManager.Flush();
+            Assert.Contains("Changing log level to 'Info'", File.ReadAllText(file));
         }
     }
 }

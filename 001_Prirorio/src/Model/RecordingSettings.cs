@@ -37,6 +37,7 @@ namespace Prirorio.Model
 
 	public enum RecordingMode
 	{
+		Normal,
 		Burst
 	}
 

@@ -176,6 +176,10 @@ namespace Prirorio.Services
                     try
                     {
                         await t.EditContext.SaveChanges(session);
+                        // Hard-core parameters wait on the cluster until applied; the previews
+                        // follow a changed frame buffer.
+                        await _repository.ApplyDeferredSettings(session);
+                        _previewManager.UpdateStreams();
                         t.Tcs.TrySetResult(t.ReferenceObject);
                     }
                     catch (Exception e)
