@@ -346,7 +346,8 @@ namespace Prirorio.ClusterStandIn
                     {
                         Streams = _devices.Where(x => x.Machine == machine).Select(x => new StreamTelemetry
                         {
-                            Id = x.Id, Name = x.Name, CapturedFrames = _recording == null ? 0 : Frames(x, DateTime.UtcNow - _recording.Time)
+                            Id = x.Id, Name = x.Name,
+                            CapturedFrames = _recording != null ? Frames(x, DateTime.UtcNow - _recording.Time) : _captured.TryGetValue(x.Id.Id, out var frames) ? frames : 0
                         }).ToArray()
                     }
                 });

@@ -40,6 +40,7 @@ namespace Prirorio.ClusterStandIn
         private readonly NetEntityConfiguration _config;
         private readonly List<MediaListItem> _media = new List<MediaListItem>();
         private readonly Dictionary<Guid, Dictionary<int, ulong>> _frames = new Dictionary<Guid, Dictionary<int, ulong>>();
+        private Dictionary<int, ulong> _captured = new Dictionary<int, ulong>();
         private readonly Dictionary<(int Type, string Name), Dictionary<int, Dictionary<int, object>>> _storedSets =
             new Dictionary<(int, string), Dictionary<int, Dictionary<int, object>>>();
         private MediaListSceneItem _recording, _openScene;
@@ -197,9 +198,7 @@ namespace Prirorio.ClusterStandIn
                 case NetCommand.RecordingStop:
                     if (_state != GeneralState.Recording)
                         throw new InvalidOperationException("No recording is running");
-                    SetState(GeneralState.Stopping);
-                    var time = DateTime.UtcNow - _recording.Time;
-                    Later(200, () => StopRecording(time));
+                    StopRecording(DateTime.UtcNow - _recording.Time);
                     return ack;
                 case NetCommand.TriggerRecording:
                     if (_state != GeneralState.Recording)
@@ -219,7 +218,7 @@ namespace Prirorio.ClusterStandIn
                         throw new InvalidOperationException("Only scenes on recording storage move, and only while there is a general storage");
                     RunOperation(GeneralState.Operational, () =>
                     {
-                        Remove(moved.Recording, moved.Scene);
+                        var copy = Read<MediaListSceneItem>(Json(moved.Scene));
                         var target = _media.FirstOrDefault(x => x.MediaLocation == MediaLocation.General && x.Id == moved.Recording.Id);
                         if (target == null)
                             _media.Add(target = new MediaListItem
@@ -227,7 +226,7 @@ namespace Prirorio.ClusterStandIn
                                 MediaLocation = MediaLocation.General, Id = moved.Recording.Id, VolumeId = moved.Recording.VolumeId,
                                 VolumeName = moved.Recording.VolumeName, Name = moved.Recording.Name, Time = moved.Recording.Time, Scenes = new MediaListSceneItem[0]
                             });
-                        target.Scenes = target.Scenes.Concat(new[] { moved.Scene }).ToArray();
+                        target.Scenes = target.Scenes.Where(x => x.Id != copy.Id).Concat(new[] { copy }).ToArray();
                     });
                     return ack;
                 case NetCommand.ExportStart:
@@ -378,14 +377,20 @@ namespace Prirorio.ClusterStandIn
             SetState(GeneralState.Recording);
         }
 
+        /// <summary>
+        /// The scene is complete, and listed, from the stop on. Every machine's final telemetry goes
+        /// out before Stopping, so that the client compares the machines at one instant.
+        /// </summary>
         private void StopRecording(TimeSpan time)
         {
-            _frames[_recording.Id] = _devices.ToDictionary(x => x.Id.Id, x => Frames(x, time));
+            _captured = _frames[_recording.Id] = _devices.ToDictionary(x => x.Id.Id, x => Frames(x, time));
             _recording.Duration = time.Ticks / 10;
             _recording.MinFrames = _frames[_recording.Id].Values.Min();
             _recording.MaxFrames = _frames[_recording.Id].Values.Max();
             _recording = null;
-            SetState(Idle);
+            _machines.ForEach(x => x.SendTelemetry());
+            SetState(GeneralState.Stopping);
+            Later(200, () => SetState(Idle));
         }
 
         /// <summary>

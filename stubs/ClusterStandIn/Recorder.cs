@@ -33,6 +33,7 @@ namespace Prirorio.ClusterStandIn
         private readonly Dictionary<uint, Stream> _streams = new Dictionary<uint, Stream>();
         private readonly byte[] _jpeg;
         private readonly Timer _telemetry;
+        private readonly Func<Recorder, byte[]> _telemetryBody;
 
         public MachineId Id { get; }
         public IPEndPoint Endpoint { get; }
@@ -55,11 +56,17 @@ namespace Prirorio.ClusterStandIn
                 }
             });
             Cluster.Listen(_recovery, type => recover(this, type));
-            _telemetry = new Timer(_ =>
-            {
-                if (!Offline)
-                    Send(Frame(StreamType.Telemetery, Cluster.Bytes(new TelemetryStreamHeader { DataType = TelemetryStreamHeader.ValueType.Values }), telemetry(this)));
-            }, null, 500, 500);
+            _telemetryBody = telemetry;
+            _telemetry = new Timer(_ => SendTelemetry(), null, 500, 500);
+        }
+
+        /// <summary>
+        /// The machine's recording telemetry: every half second, and when a recording stops.
+        /// </summary>
+        public void SendTelemetry()
+        {
+            if (!Offline)
+                Send(Frame(StreamType.Telemetery, Cluster.Bytes(new TelemetryStreamHeader { DataType = TelemetryStreamHeader.ValueType.Values }), _telemetryBody(this)));
         }
 
         public void Play(Stream stream)

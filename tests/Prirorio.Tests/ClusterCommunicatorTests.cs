@@ -142,7 +142,8 @@ namespace Prirorio.Tests
             await _session.StartMove(scene);
             Assert.Equal(2, _cluster.Progress.WaitFor(x => x.Progress == 1f, ref progress).StorageStatus.Length);
             _cluster.WaitForStates(ref at, x => x.ManagerStatus.General == GeneralState.Operational, ClusterFixture.IsIdle);
-            Assert.Empty((await _session.EnumerateMedia(MediaLocation.Embedded, scene.Recording.RecordingId)).Scenes);
+            // The cluster copies; the program deletes the source of a move itself.
+            Assert.Single((await _session.EnumerateMedia(MediaLocation.Embedded, scene.Recording.RecordingId)).Scenes);
             var moved = (await _session.EnumerateMedia(MediaLocation.General, scene.Recording.RecordingId)).Scenes.Single();
 
             var destination = ClusterFixture.TempDirectory();

@@ -105,6 +105,7 @@ namespace Prirorio.Tests
             var byNames = await Record("Copied by names");
             Assert.Null((await Query(new StartUploadRequest { SceneId = byId.SceneId })).Error);
             await Until(() => Listed(_tab.GeneralStorage, byId));
+            Assert.True(Listed(_tab.RecordingStorage, byId));
             Assert.Null((await Query(new StartUploadRequest { RecordingName = "Copied by names", SceneName = "Scene 1" })).Error);
             await Until(() => Listed(_tab.GeneralStorage, byNames));
             var unknown = Guid.NewGuid();
@@ -113,6 +114,13 @@ namespace Prirorio.Tests
             var stopped = await Record("Stopped");
             await Query(new StartUploadRequest { SceneId = stopped.SceneId });
             await Until(() => _tab.CurrentOperation == OperationCode.Move.GetDescription());
+            // A Copy press while it runs starts nothing.
+            _ui.Invoke(() =>
+            {
+                _tab.RecordingStorage.SelectMany(x => x.Scenes).First().IsSelected = true;
+                _tab.CopyCommand.Execute(null);
+                return 0;
+            });
             Assert.Null((await Query(new StopUploadRequest())).Error);
             await Until(() => Listed(_tab.RecordingStorage, stopped) && !_tab.IsProcessing);
             Assert.False(Listed(_tab.GeneralStorage, stopped));

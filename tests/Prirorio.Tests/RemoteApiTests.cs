@@ -153,6 +153,8 @@ namespace Prirorio.Tests
             Assert.Equal("ok", await Post("api/recording/set_name", new { recording_name = recording, scene_name = scene }));
             await ReadyForRecording();
             Assert.Equal("ok", await Post("api/recording/start"));
+            // A list taken while it records does not hold the new scene yet.
+            await _program.Send("api/storage/list");
             await Task.Delay(300);
             Assert.Equal("ok", await Post("api/recording/stop"));
             await UntilIdle();
@@ -194,6 +196,8 @@ namespace Prirorio.Tests
         {
             await Record("Remote", "Take 1");
             Assert.Contains(await StandInScenes(), x => x.Recording.RecordingName == "Remote" && x.SceneName == "Take 1");
+            var media = _program.Container.Resolve<MainVm>().Tabs.OfType<MediaManagementVm>().Single();
+            await Until(() => Task.FromResult(media.RecordingStorage), x => x.Any(r => r.Name == "Remote" && r.Scenes.Any(s => s.Scene.SceneName == "Take 1")));
 
             var results = await Post("api/recording/set_parameter", new
             {

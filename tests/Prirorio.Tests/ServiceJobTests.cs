@@ -48,11 +48,16 @@ namespace Prirorio.Tests
         {
             public readonly IUnityContainer Container;
             public readonly Events<bool> Recording = new Events<bool>(), Powered = new Events<bool>(), Backup = new Events<bool>();
+            public string Errors;
 
             public SessionPage(IUnityContainer container, IEventAggregator events)
             {
                 Container = container;
-                events.GetEvent<RecordingStateChangedEvent>().Subscribe(x => Recording.Add(x.IsRecording), ThreadOption.PublisherThread, true);
+                events.GetEvent<RecordingStateChangedEvent>().Subscribe(x =>
+                {
+                    Errors = x.Errors;
+                    Recording.Add(x.IsRecording);
+                }, ThreadOption.PublisherThread, true);
                 events.GetEvent<CamerasPowerChangedEvent>().Subscribe(x => Powered.Add(x.ArePowered), ThreadOption.PublisherThread, true);
                 events.GetEvent<BackupStateChangedEvent>().Subscribe(x => Backup.Add(x.IsRunning), ThreadOption.PublisherThread, true);
             }
@@ -141,6 +146,7 @@ namespace Prirorio.Tests
             await Task.Delay(300);
             await Get<RecordingManager>().StopRecording();
             Assert.False(Page.Recording.WaitFor(x => true, ref at));
+            Assert.True(string.IsNullOrEmpty(Page.Errors), Page.Errors);
             WaitUntil(() => IsIdle);
             return (await Get<StorageManager>().GetStorage(MediaLocation.Recordings)).FindScene(info.SceneId);
         }

@@ -102,6 +102,8 @@ namespace Prirorio.Services
                     }
                 }
 
+                // The scene is read again: a list taken while it recorded did not hold it.
+                _eventAggregator.GetEvent<StorageAffectedEvent>().Publish(new StorageAffectedEventArgs(MediaLocation.Ssd, _recordingId, _sceneId));
                 _eventAggregator.GetEvent<RecordingStateChangedEvent>().Publish(new RecordingStateChangedEventArgs(false, errors, hasWarnings));
             }
 

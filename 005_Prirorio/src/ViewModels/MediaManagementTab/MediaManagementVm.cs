@@ -137,6 +137,7 @@ namespace Prirorio.ViewModels.MediaManagementTab
             eventAggregator.GetEvent<MediaManagerProcessingCompletedEvent>().Subscribe(OnProcessingCompleted, ThreadOption.UIThread);
             eventAggregator.GetEvent<StorageMetricUpdatedEvent>().Subscribe(OnStorageMetricUpdated, ThreadOption.UIThread);
             eventAggregator.GetEvent<OperationProgressChanged>().Subscribe(OnOperationProgressChanged, ThreadOption.UIThread);
+            eventAggregator.GetEvent<RecordingStateChangedEvent>().Subscribe(OnRecordingStateChanged, ThreadOption.UIThread);
             // After the storage and media managers (priority 1).
             clusterEventsService.SubscribeForClusterInitialization(OnClusterInitialized, 2);
 
@@ -212,6 +213,15 @@ namespace Prirorio.ViewModels.MediaManagementTab
             OnPropertyChanged(nameof(Progress));
         }
 
+        /// <summary>
+        /// A recording that ended is listed.
+        /// </summary>
+        private void OnRecordingStateChanged(RecordingStateChangedEventArgs e)
+        {
+            if (!e.IsRecording)
+                Reload();
+        }
+
         private void OnProcessingStarted(MediaManagerProcessingStartedEventArgs obj) => IsProcessing = true;
 
         private void OnProcessingCompleted(MediaManagerProcessingCompletedEventArgs e)
@@ -224,7 +234,7 @@ namespace Prirorio.ViewModels.MediaManagementTab
         private void Process(MediaProcessingAction action)
         {
             var scenes = RecordingStorage.SelectMany(x => x.Scenes).Where(x => x.IsSelected).Select(x => x.Scene).ToArray();
-            if (scenes.Length > 0)
+            if (scenes.Length > 0 && !_mediaManager.IsProcessing)
                 _mediaManager.Start(action, scenes);
         }
 
