@@ -193,8 +193,6 @@ namespace Prirorio.Network
                 StatusUpdated?.Invoke(this, new AsyncMessage<ClusterStatus>(status));
             else if (message is MachineMetrics metrics)
                 MetricsUpdated?.Invoke(this, metrics);
-            else if (message is ClusterError error)
-                AsyncMessage?.Invoke(this, new AsyncMessage<object>(error));
             else
                 AsyncMessage?.Invoke(this, new AsyncMessage<object>(message));
         }

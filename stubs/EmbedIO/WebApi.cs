@@ -39,7 +39,7 @@ namespace EmbedIO.WebApi
     public sealed class WebApiModule : WebModuleBase
     {
         /// <summary>Newtonsoft settings that read the key names of Swan's [JsonProperty] too.</summary>
-        private static readonly JsonSerializerSettings Json = new JsonSerializerSettings { ContractResolver = new SwanNamesResolver() };
+        internal static readonly JsonSerializerSettings Json = new JsonSerializerSettings { ContractResolver = new SwanNamesResolver() };
         private readonly ResponseSerializerCallback _serializer;
         private readonly List<(string Path, HttpVerbs Verb, MethodInfo Method, Func<object> Factory)> _routes = new List<(string, HttpVerbs, MethodInfo, Func<object>)>();
 

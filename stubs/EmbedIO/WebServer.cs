@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using EmbedIO.WebApi;
+using Newtonsoft.Json;
 
 namespace EmbedIO
 {
@@ -26,6 +27,17 @@ namespace EmbedIO
     public interface IHttpContext
     {
         HttpListenerResponse Response { get; }
+    }
+
+    public static class HttpContextExtensions
+    {
+        /// <summary>Sends the data as JSON, written as the Web API modules read request bodies.</summary>
+        public static Task SendDataAsync(this IHttpContext context, object data)
+        {
+            var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(data, WebApiModule.Json));
+            context.Response.ContentType = "application/json; charset=utf-8";
+            return context.Response.OutputStream.WriteAsync(body, 0, body.Length);
+        }
     }
 
     internal sealed class HttpContext : IHttpContext

@@ -374,7 +374,7 @@ namespace Prirorio.Services
                 lock (_sync)
                 {
                     // Clearing the container frees the slot for the next StartLongRunningTask or
-                    // TryTrackLongRunningTask, unless a waiting one has already taken it.
+                    // TryTrackLongRunningTask, unless a new task has already been installed.
                     if (_longRunningTaskContainer == container)
                     {
                         _longRunningTaskContainer = null;

@@ -115,7 +115,9 @@ namespace Prirorio.Services
             foreach (var machine in Machines)
             {
                 // A machine the status does not list yet is Unknown, never without a status.
-                machine.Status = _status?.MachineStatus?.FirstOrDefault(x => x.MachineId == machine.Id) ?? machine.Status ?? new MachineStatus { MachineId = machine.Id };
+                machine.Status = _status?.MachineStatus?.FirstOrDefault(x => x.MachineId == machine.Id) ??
+                                 machine.Status ??
+                                 new MachineStatus { MachineId = machine.Id };
                 var state = machine.Status.General == GeneralState.Offline || machine.Status.General == GeneralState.Unknown
                     ? MachineConnectionState.Booting
                     : MachineConnectionState.Connected;
@@ -187,7 +189,11 @@ namespace Prirorio.Services
         {
             var machine = Machines.FirstOrDefault(x => x.Id == e.MachineId);
             if (machine != null)
-                machine.Metrics = new Machine.MetricsInfo(e.Metrics.StsTotalSpace - e.Metrics.StsUsedSpace, e.Metrics.LtsTotalSpace - e.Metrics.LtsUsedSpace, e.Metrics.StsTotalSpace, e.Metrics.LtsTotalSpace);
+                machine.Metrics = new Machine.MetricsInfo(
+                    e.Metrics.StsTotalSpace - e.Metrics.StsUsedSpace,
+                    e.Metrics.LtsTotalSpace - e.Metrics.LtsUsedSpace,
+                    e.Metrics.StsTotalSpace,
+                    e.Metrics.LtsTotalSpace);
         }
 
         private void OnTelemetryReceived(object sender, TelemetryReceivedEventArgs e)

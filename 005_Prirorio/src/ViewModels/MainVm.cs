@@ -25,6 +25,8 @@ namespace Prirorio.ViewModels
         private readonly SynchronizationContext _synchronizationContext = SynchronizationContext.Current;
         private object _selectedTab;
         private IDialog _currentDialog;
+        private bool _isReady;
+        private string _error;
 
         public ObservableCollection<object> Tabs { get; } = new ObservableCollection<object>();
 
@@ -51,12 +53,28 @@ namespace Prirorio.ViewModels
             }
         }
 
-        public bool IsReady { get; private set; }
+        public bool IsReady
+        {
+            get => _isReady;
+            private set
+            {
+                _isReady = value;
+                OnPropertyChanged();
+            }
+        }
 
         /// <summary>
         /// The last error's message; null when there is none.
         /// </summary>
-        public string Error { get; private set; }
+        public string Error
+        {
+            get => _error;
+            private set
+            {
+                _error = value;
+                OnPropertyChanged();
+            }
+        }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -93,8 +111,6 @@ namespace Prirorio.ViewModels
         {
             IsReady = status.IsReady;
             Error = status.Error?.Message;
-            OnPropertyChanged(nameof(IsReady));
-            OnPropertyChanged(nameof(Error));
         }
 
         /// <summary>
@@ -107,7 +123,7 @@ namespace Prirorio.ViewModels
                 : tabType == SwitchTabType.MediaManager ? typeof(MediaManagementTab.MediaManagementVm)
                 : typeof(SystemTab.SystemVm);
             var tab = Tabs.FirstOrDefault(x => x.GetType() == type);
-            if (tab == null || CurrentDialog is { AllowSystemNavigation: false })
+            if (tab == null || CurrentDialog != null && !CurrentDialog.AllowSystemNavigation)
             {
                 reporter.Report(tab == null ? "No " + tabType + " tab" : "A dialog is open", null);
                 return SwitchTabResult.Error;

@@ -59,7 +59,7 @@ namespace Prirorio.Services.RemoteControl
                     .WithWebApi("/api/recording", SerializeResponse, m => m.WithController(() => new RecordingController(_rmtQueryService, _config)))
                     .WithWebApi("/api/status", SerializeResponse, m => m.WithController(() => new StatusController(_rmtQueryService, _eventAggregator, _config)))
                     .WithWebApi("/api/storage", SerializeResponse, m => m.WithController(() => new StorageController(_rmtQueryService, _config)))
-                    .WithModule(new ActionModule("/",HttpVerbs.Any, ctx => SerializeResponse(ctx, new Requests.RmtResponseBase()
+                    .WithModule(new ActionModule("/",HttpVerbs.Any, ctx => ctx.SendDataAsync(new Requests.RmtResponseBase()
                     {
                         Error = new Requests.RmtErrorInfo()
                         {

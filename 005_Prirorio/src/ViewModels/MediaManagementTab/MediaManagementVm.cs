@@ -143,11 +143,11 @@ namespace Prirorio.ViewModels.MediaManagementTab
 
             CopyCommand = new DelegateCommand(() => Process(MediaProcessingAction.Copy));
             MoveCommand = new DelegateCommand(() => Process(MediaProcessingAction.Move));
-            AbortCommand = new DelegateCommand(() => _ = _mediaManager.Abort());
+            AbortCommand = new DelegateCommand(OnAbort);
             DeleteCommand = new DelegateCommand<object>(OnDelete);
-            ExportCommand = new DelegateCommand<SceneItemVm>(x => _ = StartExport(x.Scene, Export, _dialogReporter));
-            StopExportCommand = new DelegateCommand(() => _ = StopExport(_dialogReporter));
-            SetStoragePathCommand = new DelegateCommand<string>(x => _ = SetStoragePath(x, _dialogReporter));
+            ExportCommand = new DelegateCommand<SceneItemVm>(OnExport);
+            StopExportCommand = new DelegateCommand(OnStopExport);
+            SetStoragePathCommand = new DelegateCommand<string>(OnSetStoragePath);
             BrowseStoragePathCommand = new DelegateCommand(OnBrowseStoragePath);
 
             ConfigureRmtAccess();
@@ -238,6 +238,26 @@ namespace Prirorio.ViewModels.MediaManagementTab
                 _mediaManager.Start(action, scenes);
         }
 
+        private async void OnAbort()
+        {
+            await _mediaManager.Abort();
+        }
+
+        private async void OnExport(SceneItemVm item)
+        {
+            await StartExport(item.Scene, Export, _dialogReporter);
+        }
+
+        private async void OnStopExport()
+        {
+            await StopExport(_dialogReporter);
+        }
+
+        private async void OnSetStoragePath(string path)
+        {
+            await SetStoragePath(path, _dialogReporter);
+        }
+
         private async void OnDelete(object item)
         {
             var scene = (item as SceneItemVm)?.Scene;
@@ -279,11 +299,11 @@ namespace Prirorio.ViewModels.MediaManagementTab
             }
         }
 
-        private void OnBrowseStoragePath()
+        private async void OnBrowseStoragePath()
         {
             var path = _dialogService.OpenSelectFolderDialog(GeneralStoragePath);
             if (path != null)
-                _ = SetStoragePath(path, _dialogReporter);
+                await SetStoragePath(path, _dialogReporter);
         }
 
         /// <summary>
@@ -293,8 +313,13 @@ namespace Prirorio.ViewModels.MediaManagementTab
         {
             var scene = await _storageManager.FindSceneForRequest(request, reporter);
             if (scene != null)
-                _ = _mediaManager.Start(MediaProcessingAction.Copy, scene);
+                Copy(scene);
             return null;
+        }
+
+        private async void Copy(Scene scene)
+        {
+            await _mediaManager.Start(MediaProcessingAction.Copy, scene);
         }
 
         /// <summary>
@@ -354,10 +379,10 @@ namespace Prirorio.ViewModels.MediaManagementTab
                 return;
             }
 
-            _ = ShowErrorsAtEnd(container, task);
+            ShowErrorsAtEnd(container, task);
         }
 
-        private async Task ShowErrorsAtEnd(ILongRunningTaskContainer container, ExportTask task)
+        private async void ShowErrorsAtEnd(ILongRunningTaskContainer container, ExportTask task)
         {
             await container.WaitForCompletion();
             lock (task.Errors)

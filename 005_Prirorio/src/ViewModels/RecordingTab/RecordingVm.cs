@@ -250,7 +250,7 @@ namespace Prirorio.ViewModels.RecordingTab
         /// </summary>
         private async Task<ChangeCameraParametersResult> SetCameraParameters(SetCameraParametersRequest request)
         {
-            var updates = new List<(Camera Camera, KeyValuePair<int, object> Value, ChangeCameraParameterStatus Status)>();
+            var updates = new List<Tuple<Camera, KeyValuePair<int, object>, ChangeCameraParameterStatus>>();
             var statuses = request.Parameters.Select(item =>
             {
                 var status = new ChangeCameraParameterStatus { CameraName = item.CameraName, ParameterName = item.ParameterName };
@@ -263,20 +263,20 @@ namespace Prirorio.ViewModels.RecordingTab
                 else if (!definition.TryParse(item.ParameterValue, out var value))
                     status.Error = "Invalid value";
                 else
-                    updates.Add((camera, new KeyValuePair<int, object>(definition.Id, value), status));
+                    updates.Add(Tuple.Create(camera, new KeyValuePair<int, object>(definition.Id, value), status));
                 return status;
             }).ToArray();
 
-            foreach (var group in updates.GroupBy(x => x.Camera))
+            foreach (var group in updates.GroupBy(x => x.Item1))
             {
                 try
                 {
-                    await _machineManager.UpdateBasicSingle(group.Key, group.Select(x => x.Value).ToArray());
+                    await _machineManager.UpdateBasicSingle(group.Key, group.Select(x => x.Item2).ToArray());
                 }
                 catch (Exception e)
                 {
                     foreach (var update in group)
-                        update.Status.Error = e.Message;
+                        update.Item3.Error = e.Message;
                 }
             }
 
