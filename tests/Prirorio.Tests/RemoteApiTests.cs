@@ -282,7 +282,7 @@ namespace Prirorio.Tests
         public async Task OtherPathsVerbsAndBodiesAreRefused()
         {
             var (code, body) = await _program.Send("api");
-            Assert.Equal((HttpStatusCode.OK, "Internal Error"), (code, (string)body["error"]["message"]));
+            Assert.Equal((HttpStatusCode.OK, @"{""error"":{""message"":""Internal Error"",""details"":null}}"), (code, body.ToString(Formatting.None)));
             Assert.Equal(HttpStatusCode.NotFound, (await _program.Send("api/storage/other")).Status);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, (await _program.Send("api/recording/stop")).Status);
             Assert.Equal(HttpStatusCode.BadRequest, (await _program.Send("api/storage/delete_scene", @"{""scene_id"":")).Status);
