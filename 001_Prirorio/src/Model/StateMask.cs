@@ -30,8 +30,7 @@ namespace Prirorio.Model
 			var sb = new StringBuilder();
 			var b = false;
 			sb.Append('(');
-			// The loop stops at 63, so id 64 is never listed even when that bit is set.
-			for (var i = 1; i < 64; i++)
+			for (var i = 1; i <= 64; i++)
 			{
 				if (IsActive(i))
 				{

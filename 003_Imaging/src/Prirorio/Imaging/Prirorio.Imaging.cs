@@ -58,6 +58,12 @@ namespace Prirorio.Imaging
 			NativeMethods.tjDestroy(_decompressor);
 		}
 
+		// A decompressor that is never disposed still releases its native handle.
+		~JpegDecompressor()
+		{
+			DestroyDecompressor();
+		}
+
 		protected virtual unsafe void Dispose(bool disposing)
 		{
 			// Release happens only on the disposing path.
