@@ -290,6 +290,12 @@ namespace Prirorio.Tests
         }
 
         [Fact]
+        public void AnErrorWithAnEmptyMessageAndNoDetailsIsEmpty()
+        {
+            Assert.True(new RmtErrorInfo { Message = "" }.IsEmpty());
+        }
+
+        [Fact]
         public void EveryRequestHasOneHandlerAfterANewSession()
         {
             _program.Connect();

@@ -134,6 +134,16 @@ namespace Prirorio.Tests
             Assert.Null(camera.Name);
         }
 
+        [Fact]
+        public void TemplatesAreBuiltForReadOnlyDatesAndTypesReferringBackToThemselves()
+        {
+            // Scene's Date is a read-only DateTime, and its Recording lists Scenes again.
+            var scene = new Scene(Guid.NewGuid(), null, "Take", DateTime.Now, TimeSpan.Zero);
+            var edited = new Scene(scene.SceneId, null, "Take", scene.Date, TimeSpan.Zero) { Note = "Changed" };
+            var template = new ObjectDifferenceBuilder().BuildObjectDifferenceTempate(typeof(Scene));
+            Assert.Single(template.BuildDifference(scene, edited).Changes);
+        }
+
         internal static RmtEventAggregator NewRmtEventAggregator()
         {
             var context = SynchronizationContext.Current;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Prirorio.Network;
+using Prirorio.Services;
 using Prirorio.Services.Settings;
 using Prirorio.ViewModels.MediaManagementTab;
 using Prirorio.ViewModels.RecordingTab;
@@ -77,6 +78,7 @@ namespace Prirorio.Tests
             Assert.False(security.SettingsUnlockPasswordSet());
             security.UpdateSettingsUlockPassword("1234");
 
+            Assert.DoesNotContain("1234", File.ReadAllText(UserSettings));
             security = new SecurityService(new ConfigurationService());
             Assert.True(security.SettingsUnlockPasswordSet());
             Assert.True(security.ValidateSettingsUnlockPassword("1234"));
@@ -85,6 +87,21 @@ namespace Prirorio.Tests
             // characters "", so this is not read back from the file.)
             security.UpdateSettingsUlockPassword("");
             Assert.False(security.SettingsUnlockPasswordSet());
+        }
+
+        [Fact]
+        public void ASaveAfterTheFileWasBrieflyLockedKeepsTheOtherSettings()
+        {
+            using (var writer = new ConfigurationService().Edit())
+                writer.SetValue("Kept", "1");
+            var service = new ConfigurationService();
+            IConfigurationWriter edit;
+            using (new FileStream(UserSettings, FileMode.Open, FileAccess.Read, FileShare.None))
+                edit = service.Edit();
+            using (edit)
+                edit.SetValue("Changed", "2");
+            service = new ConfigurationService();
+            Assert.Equal(("1", "2"), (service.GetValue<string>("Kept"), service.GetValue<string>("Changed")));
         }
     }
 }

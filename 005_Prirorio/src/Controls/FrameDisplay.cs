@@ -277,7 +277,8 @@ namespace Prirorio.Controls
             int bufferIndex;
 
             // _decodedFrameId changes only when a new buffer is ready, so repeated calls for the
-            // same frame return early.
+            // same frame return early. The ready buffer is copied under the lock, so the decoder
+            // cannot make the other buffer ready and start writing into this one meanwhile.
             lock (_sync)
             {
                 _showImagePending = false;
@@ -291,44 +292,43 @@ namespace Prirorio.Controls
                 {
                     return;
                 }
-            }
 
+                int width = _decodedImages[bufferIndex].Width;
+                int height = _decodedImages[bufferIndex].Height;
 
-            int width = _decodedImages[bufferIndex].Width;
-            int height = _decodedImages[bufferIndex].Height;
+                // The buffer is checked against its own dimensions before the raw copy, because
+                // memcpy would overrun a short array.
+                if (width <= 0
+                    || height <= 0
+                    || _decodedImages[bufferIndex].Data == null
+                    || _decodedImages[bufferIndex].Data.Length < (long)width * height * 4)
+                {
+                    return;
+                }
 
-            // The buffer is checked against its own dimensions before the raw copy, because memcpy
-            // would overrun a short array.
-            if (width <= 0
-                || height <= 0
-                || _decodedImages[bufferIndex].Data == null
-                || _decodedImages[bufferIndex].Data.Length < (long)width * height * 4)
-            {
-                return;
-            }
+                _currentFrameNumber = _decodedImages[bufferIndex].FrameNumber;
 
-            _currentFrameNumber = _decodedImages[bufferIndex].FrameNumber;
+                if (_output == null 
+                    || _output.PixelWidth != width 
+                    || _output.PixelHeight != height)
+                {
+                    _output = new WriteableBitmap(width, height, 96, 96, PixelFormats.Bgra32, null);
 
-            if (_output == null 
-                || _output.PixelWidth != width 
-                || _output.PixelHeight != height)
-            {
-                _output = new WriteableBitmap(width, height, 96, 96, PixelFormats.Bgra32, null);
+                    Source = _output;
+                }
+                else if (Source != _output)
+                {
+                    Source = _output;
+                }
 
-                Source = _output;
-            }
-            else if (Source != _output)
-            {
-                Source = _output;
-            }
+                _output.Lock();
 
-            _output.Lock();
-
-            fixed (byte* data = _decodedImages[bufferIndex].Data)
-            {
-                // The copy assumes a stride of exactly width*4, which holds for Bgra32 without
-                // padding.
-                Interop.memcpy(_output.BackBuffer, (IntPtr)data, _output.PixelWidth * _output.PixelHeight * 4);
+                fixed (byte* data = _decodedImages[bufferIndex].Data)
+                {
+                    // The copy assumes a stride of exactly width*4, which holds for Bgra32 without
+                    // padding.
+                    Interop.memcpy(_output.BackBuffer, (IntPtr)data, _output.PixelWidth * _output.PixelHeight * 4);
+                }
             }
 
             _output.AddDirtyRect(new Int32Rect(0, 0, _output.PixelWidth, _output.PixelHeight));

@@ -78,9 +78,9 @@ namespace Prirorio.Controls
                 _gridLinesPen = new Pen(GridLines, Thickness);
             }
 
-            // Maps a value of MaxValue to the full height, e.g. Height 100 and MaxValue 60 give
-            // about 1.67 px per unit.
-            var vScale = Height / MaxValue;
+            // Maps a value of MaxValue to the full height, e.g. ActualHeight 100 and MaxValue 60
+            // give about 1.67 px per unit.
+            var vScale = ActualHeight / MaxValue;
             var figure = BuildGraph(Data, new Point(0, 0), HorizontalScale, vScale);
 
             var geometry = new PathGeometry();
@@ -88,12 +88,12 @@ namespace Prirorio.Controls
 
             // One line per GridLinesStep; with step 5 and the scale above, lines fall every 8.33
             // px and are truncated to whole pixels: 0, 8, 16, 25.
-            for (var i = 0d; i < Height; i += GridLinesStep * vScale)
-                drawingContext.DrawLine(_gridLinesPen, new Point(0, (int)i), new Point(Width, (int)i));
+            for (var i = 0d; i < ActualHeight; i += GridLinesStep * vScale)
+                drawingContext.DrawLine(_gridLinesPen, new Point(0, (int)i), new Point(ActualWidth, (int)i));
 
             // Values above MaxValue would draw past the control's bounds, so the chart is clipped
-            // to Width by Height.
-            drawingContext.PushClip(new RectangleGeometry { Rect = new Rect(0, 0, Width, Height) });
+            // to ActualWidth by ActualHeight.
+            drawingContext.PushClip(new RectangleGeometry { Rect = new Rect(0, 0, ActualWidth, ActualHeight) });
             drawingContext.DrawGeometry(null, _graphPen, geometry);
             drawingContext.Pop();
         }

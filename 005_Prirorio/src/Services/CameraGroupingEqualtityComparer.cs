@@ -16,8 +16,8 @@ namespace Prirorio.Services
 		private const int DeviceParameterSemanticDeviceModelSemanticId = 2;
 
 		/// <summary>
-		/// Hashes by reference, so definitions that compare equal may still land in different hash
-		/// buckets.
+		/// The definition's own hash covers the Id tree and child counts, which Equals compares too,
+		/// so definitions that compare equal land in the same hash bucket.
 		/// </summary>
 		public int GetHashCode(DeviceParameterDefinition obj)
 		{

@@ -82,6 +82,7 @@ namespace Prirorio.Services
 		/// </summary>
 		private void MainWindowOnDeactivated(object sender, EventArgs e)
 		{
+			_prevModifiers = ModifierKeys.None;
 			_eventAggregator.GetEvent<KeyboardModifiersChangedEvent>().Publish(new KeyboardModifiersChangedEvent.EventArgs(ModifierKeys.None));
 		}
 

@@ -54,8 +54,12 @@ namespace Prirorio.Services
                     continue;
                 }
                 // Recurses on the declared property type, so members only present on a runtime
-                // subtype are not seen. A type that refers back to itself would not end the
-                // recursion.
+                // subtype are not seen. A type already on the path (a read-only DateTime's Date, a
+                // property referring back to its own type) is not walked again.
+                if (System.Linq.Enumerable.Any(path, p => p.ReflectedType == property.PropertyType))
+                {
+                    continue;
+                }
                 LinearizeObject(property.PropertyType, path, accessors);
             }
         }

@@ -157,6 +157,8 @@ namespace Prirorio.Services
 
         public void Dispose()
         {
+            System.Windows.Application.Current.Activated -= ApplicationActivated;
+            System.Windows.Application.Current.Deactivated -= ApplicationDeactivated;
             _idleCheckTimer.Dispose();
         }
 

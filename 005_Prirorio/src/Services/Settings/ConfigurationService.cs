@@ -14,6 +14,7 @@ public class ConfigurationService : IConfigurationService
     private Configuration _defaultConfigValues;
     private Configuration _currentConfig;
     private bool _isLoaded;
+    private bool _isUnreadable;
     private readonly string _configurationPath;
     private string _appConfigPath;
 
@@ -121,6 +122,7 @@ public class ConfigurationService : IConfigurationService
             return;
 
         _settings.Clear();
+        _isUnreadable = false;
 
         if (!File.Exists(_configurationPath))
             return;
@@ -140,6 +142,8 @@ public class ConfigurationService : IConfigurationService
         }
         catch (Exception ex)
         {
+            // A file that is locked or cannot be read is not overwritten by a save (SaveSettings).
+            _isUnreadable = ex is IOException || ex is UnauthorizedAccessException;
             Logger.Error(ex, "Failed to read saved settings");
         }
     }
@@ -148,6 +152,15 @@ public class ConfigurationService : IConfigurationService
     {
         lock (_settings)
         {
+            // Read again, as the file may have been locked only briefly; one still unreadable
+            // keeps its other settings rather than being overwritten with the changed ones.
+            LoadConfigurationFile();
+            if (_isUnreadable)
+            {
+                Logger.Error("User settings not saved: the saved settings could not be read");
+                return;
+            }
+
             foreach (string key in deleted)
             {
                 _settings.Remove(key);

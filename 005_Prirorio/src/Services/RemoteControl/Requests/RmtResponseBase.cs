@@ -11,7 +11,7 @@ namespace Prirorio.Services.RemoteControl.Requests
 
         public bool IsEmpty()
         {
-            return Message == null || (Message.Length == 0 && Details.Length == 0);
+            return Message == null || (Message.Length == 0 && string.IsNullOrEmpty(Details));
         }
     }
 
