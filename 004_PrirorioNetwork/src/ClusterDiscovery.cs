@@ -108,10 +108,11 @@ namespace Prirorio.Network
 
             // Created before the worker is queued so that Stop always has the current run's source
             // to await.
-            _waitForStop = new TaskCompletionSource<object>();
+            var waitForStop = _waitForStop = new TaskCompletionSource<object>();
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 var client = new System.Net.Sockets.UdpClient();
+                Exception error = null;
 
                 client.EnableBroadcast = true;
                 client.MulticastLoopback = false;
@@ -168,22 +169,29 @@ namespace Prirorio.Network
                 }
                 catch (Exception ex)
                 {
-                    // Any failure ends discovery for good. It is reported once through Error, and
-                    // StartDiscovery must be called again to resume.
-                    if (syncContext != null)
-                        syncContext.Post(state => OnError(ex), null);
-                    else
-                        OnError(ex);
+                    error = ex;
                 }
                 finally
                 {
+                    client.Close();
                     // The flag is cleared before Stop is released, so a StartDiscovery called
-                    // right after Stop returns is not rejected.
+                    // right after Stop returns is not rejected. This run's own source is
+                    // completed, not that of a run started since.
                     lock (_sync)
                     {
                         _isDiscovering = false;
                     }
-                    _waitForStop.TrySetResult(null);
+                    waitForStop.TrySetResult(null);
+                }
+
+                // Any failure ends discovery for good. It is reported once through Error, after the
+                // flag is cleared, and StartDiscovery must be called again to resume.
+                if (error != null)
+                {
+                    if (syncContext != null)
+                        syncContext.Post(state => OnError(error), null);
+                    else
+                        OnError(error);
                 }
             });
         }

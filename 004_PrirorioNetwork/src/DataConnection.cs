@@ -191,8 +191,11 @@ namespace Prirorio.Network
                     disposed = true;
                     break;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // A close from this side is not a failure; anything else is logged.
+                    if (!_isClosed)
+                        Logger.Error(ex, $"Data link to machine {MachineId.Id} dropped");
                     break;
                 }
             }

@@ -56,8 +56,8 @@ namespace Prirorio.Network
 
         private static void CreateConstructor(TypeBuilder typeBuilder)
         {
-            // Family | FamANDAssem combines to protected internal; Activator.CreateInstance with
-            // arguments only finds public constructors by default.
+            // Family | FamANDAssem combines to Public, as Activator.CreateInstance with arguments
+            // only finds public constructors by default.
             ConstructorBuilder constructor = typeBuilder.DefineConstructor(
             MethodAttributes.Family | MethodAttributes.FamANDAssem |
                 MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,

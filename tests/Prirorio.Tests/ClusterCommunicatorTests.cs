@@ -241,5 +241,31 @@ namespace Prirorio.Tests
                 await discovery.Stop();
             }
         }
+
+        [Fact]
+        public async Task DiscoveryResumesWhenItsErrorHandlerStartsItAgain()
+        {
+            // A failing ClusterFound handler ends the run; Error's handler starts it again.
+            var discovery = new ClusterDiscovery();
+            var found = new Events<ClusterInfo>();
+            discovery.ClusterFound += (sender, e) =>
+            {
+                found.Add(e);
+                if (found.Count == 1)
+                    throw new InvalidOperationException();
+            };
+            discovery.Error += (sender, e) => discovery.StartDiscovery();
+            await Task.Run(discovery.StartDiscovery);
+            var at = 0;
+            try
+            {
+                found.WaitFor(x => true, ref at);
+                found.WaitFor(x => x.Name == "TestCluster", ref at);
+            }
+            finally
+            {
+                await discovery.Stop();
+            }
+        }
     }
 }
