@@ -14,6 +14,7 @@ using Prirorio.Events;
 using Prirorio.Model;
 using Prirorio.Network;
 using Prirorio.Services;
+using Prirorio.Services.Application;
 using Prirorio.Services.RemoteControl;
 using Prirorio.Services.RemoteControl.Requests;
 using Prirorio.Services.Settings;
@@ -179,6 +180,22 @@ namespace Prirorio.Tests
         }
 
         [Fact]
+        public async Task ConnectsAgainThroughACommunicatorSwappedIn()
+        {
+            var manager = (ClusterCommunicatorManager)Get<IClusterCommunicator>();
+            var old = (IDisposable)typeof(ClusterCommunicatorManager).GetField("_clusterCommunicator", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
+            var page = Page;
+            var communicator = new ClusterCommunicatorFactory().Create(new ClusterInfo("TestCluster", new IPEndPoint(IPAddress.Loopback, Cluster.DiscoveryPort)), _configuration, null);
+            manager.SetCommunicator(communicator);
+            old.Dispose();
+            WaitUntil(() => !_app.IsReady);
+            communicator.Start();
+            WaitUntil(() => _app.IsReady && Page != page);
+            using (await Get<IClusterCommunicator>().Communicate().WithTimeout())
+                Assert.Null(_app.LastError);
+        }
+
+        [Fact]
         public async Task PowersCamerasOffAndOn()
         {
             var machines = Machines();
@@ -199,8 +216,10 @@ namespace Prirorio.Tests
             var cameras = Get<IMachineRepository>().GetDevices<Camera>().ToArray();
             var before = await _cluster.Session.LoadDeviceSettings(typeof(Camera), (IDeviceParameterDefinitionResolver)null);
             var first = machines.UpdateBasicSingle(cameras[0], new[] { new KeyValuePair<int, object>(4, 20000L) });
+            // An edit that fails leaves the pending one to be released by the next.
+            await Assert.ThrowsAsync<NullReferenceException>(() => machines.UpdateBasicSingle(cameras[0], null));
             var last = machines.UpdateBasicSingle(cameras[0], new[] { new KeyValuePair<int, object>(4, 30000L) });
-            Assert.Null(await first);
+            Assert.Null(await first.WithTimeout());
             Assert.Equal(30000L, (await last).Parameters[4]);
             await machines.UpdateBasicMultiple(cameras[0], new[] { new KeyValuePair<DeviceParameterUpdateId, object>(new DeviceParameterUpdateId(5, 0), 2.5) });
 

@@ -69,10 +69,12 @@ namespace Prirorio.Tests
             var recording = new Recording(MediaLocation.Recordings, new Volume(Guid.NewGuid(), "V"), Guid.NewGuid(), "Rec", DateTime.Now);
             var scene = new Scene(Guid.NewGuid(), recording, "Take", DateTime.Now, TimeSpan.Zero);
             var calls = new List<string>();
+            Action whileLoading = null;
             _session.Setup(x => x.EnumerateMedia(MediaLocation.Recordings, It.IsAny<Guid?>(), It.IsAny<Guid?>()))
                 .ReturnsAsync((MediaLocation l, Guid? r, Guid? s) =>
                 {
                     calls.Add(r == null ? "all" : s == null ? "recording" : "scene");
+                    whileLoading?.Invoke();
                     var scenes = s == null || scene.SceneName != "Gone" ? new[] { scene } : new Scene[0];
                     return new MediaList(l, new StorageStatus { Location = l }, scenes);
                 });
@@ -95,6 +97,61 @@ namespace Prirorio.Tests
             _aggregator.GetEvent<MachinesConnectionChangedEvent>().Publish(new MachinesConnectionChangedEventArgs());
             await storage.GetStorage(MediaLocation.Recordings);
             Assert.Equal(new[] { "all", "scene", "recording", "all", "all" }, calls);
+
+            // A mark made while a load awaits the cluster is read by the next load.
+            whileLoading = () =>
+            {
+                whileLoading = null;
+                affected.Publish(new StorageAffectedEventArgs(MediaLocation.Recordings, recording.RecordingId, scene.SceneId));
+            };
+            affected.Publish(new StorageAffectedEventArgs(MediaLocation.Recordings, recording.RecordingId, Guid.NewGuid()));
+            await storage.GetStorage(MediaLocation.Recordings);
+            _session.Invocations.Clear();
+            await storage.GetStorage(MediaLocation.Recordings);
+            _session.Verify(x => x.EnumerateMedia(MediaLocation.Recordings, recording.RecordingId, scene.SceneId));
+        }
+
+        [Fact]
+        public async Task SubscriptionsWithClosuresAndStaticMethodsAreCalled()
+        {
+            var events = new ClusterEventsService();
+            SubscribeListing(events, "Folder");
+            events.SubscribeForClusterConfiguration(QueryStatus, 0);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            await events.InvokeInitializationSubsriptions(_session.Object).WithTimeout();
+            await events.InvokeConfigurationSubsriptions(_session.Object).WithTimeout();
+            _session.Verify(x => x.GetDirectoryList("Folder"));
+            _session.Verify(x => x.QueryStatus());
+        }
+
+        private static void SubscribeListing(ClusterEventsService events, string path) =>
+            events.SubscribeForClusterInitialization(session => session.GetDirectoryList(path), 0);
+
+        private static Task QueryStatus(ICommunicationSession session) => session.QueryStatus();
+
+        [Fact]
+        public async Task PreviewsRestartWithNewCapsAndResumeAfterAFailedStop()
+        {
+            var camera = new Camera(new DeviceId(1, typeof(Camera)), new MachineId(1), 1) { IsActive = true, Parameters = new CameraParameters(new DeviceParameterDefinition(0, "Root", null, false)) };
+            Mock.Get(_repository).Setup(x => x.GetDevices<Camera>()).Returns(new[] { camera });
+            Mock.Get(_repository).Setup(x => x.GetDevice<Camera>(camera.Id)).Returns(camera);
+            var caps = new List<uint>();
+            _session.Setup(x => x.StartPreview(camera, It.IsAny<ulong>(), It.IsAny<uint>(), It.IsAny<object>()))
+                .Callback((ICaptureDevice d, ulong id, uint c, object p) => { camera.IsStreaming = true; caps.Add(c); }).ReturnsAsync(1UL);
+            _session.Setup(x => x.StopPreview(camera)).Callback(() => camera.IsStreaming = false).Returns(Task.CompletedTask);
+            var previews = new PreviewManager(_communicator.Object, _aggregator, _repository, new ClusterEventsService());
+            _aggregator.GetEvent<CamerasPowerChangedEvent>().Publish(new CamerasPowerChangedEventArgs(true));
+
+            previews.StartPreview(camera.Id, Mock.Of<IScaleSelector>(), 1);
+            Assert.True(SpinWait.SpinUntil(() => caps.Count == 1, 10000));
+            previews.StartPreview(camera.Id, Mock.Of<IScaleSelector>(), 2);
+            Assert.True(SpinWait.SpinUntil(() => caps.Count == 2, 10000));
+            Assert.Equal(new uint[] { 1, 2 }, caps);
+
+            _session.Setup(x => x.StopCapturingFrames()).ThrowsAsync(new InvalidOperationException());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => previews.WithPreivew(session => Task.CompletedTask));
+            Assert.True(SpinWait.SpinUntil(() => caps.Count == 3, 10000));
         }
 
         [Fact]

@@ -323,9 +323,11 @@ namespace Prirorio.Services
                     updateTask = new UpdateTask(await _repository.EditConfiguration());
                 }
 
-                _updates[triggerCamera] = updateTask;
-
                 updateTask.ReferenceObject = update(updateTask.EditContext);
+
+                // Replaced only once the edit applied, so a failed edit leaves the previous caller
+                // pending and it still gets its result.
+                _updates[triggerCamera] = updateTask;
             }
 
             // Each call pushes the flush back by the full timeout, so continuous edits delay

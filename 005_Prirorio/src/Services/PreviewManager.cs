@@ -160,9 +160,9 @@ namespace Prirorio.Services
                     {
                         _isPreivewPaused = true;
 
-                        await StopPreview(connection);
                         try
                         {
+                            await StopPreview(connection);
                             await action(connection);
                         }
                         finally
@@ -290,6 +290,7 @@ namespace Prirorio.Services
                     // forced.
                     if (caps != 0)
                     {
+                        pg.StreamCaps = caps;
                         pg.Restart = true;
                     }
                 }

@@ -278,13 +278,20 @@ public class StorageManager : IDisposable
         private HashSet<Guid> _dirtyRecordings = new HashSet<Guid>();
         private HashSet<Tuple<Guid, Guid>> _dirtyScenes = new HashSet<Tuple<Guid, Guid>>();
         private bool _completeReloadNeeded = true;
+        private int _version;
 
         public bool CompleteReloadNeeded => _completeReloadNeeded;
+
+        /// <summary>
+        /// Changes with every mark, so a load can tell whether marks came in while it ran.
+        /// </summary>
+        public int Version => _version;
 
         public bool IsDirty => CompleteReloadNeeded || _dirtyRecordings.Count > 0 || _dirtyScenes.Count > 0;
 
         public void SetSceneDirty(Guid recordingId, Guid sceneId)
         {
+            _version++;
             // This covers only a recording marked before the scene. SetRecordingDirty clears the
             // scene entries in the opposite order.
             if(_dirtyRecordings.Contains(recordingId))
@@ -298,6 +305,7 @@ public class StorageManager : IDisposable
 
         public void SetRecordingDirty(Guid recordingId)
         {
+            _version++;
             // since the whole recording and all its scenes will be reloaded, no point tracking scenes inside the recording
             _dirtyScenes.RemoveWhere(scene => scene.Item1 == recordingId);
             _dirtyRecordings.Add(recordingId);
@@ -305,13 +313,21 @@ public class StorageManager : IDisposable
 
         public void RequestCompleteReload()
         {
+            _version++;
             _completeReloadNeeded = true;
             _dirtyScenes.Clear();
             _dirtyRecordings.Clear();
         }
 
-        public void Reset()
+        /// <summary>
+        /// Does nothing when marks came in after the given version, so they are not lost.
+        /// </summary>
+        public void Reset(int version)
         {
+            if(version != _version)
+            {
+                return;
+            }
             _completeReloadNeeded = false;
             _dirtyRecordings.Clear();
             _dirtyScenes.Clear();
@@ -567,6 +583,7 @@ public class StorageManager : IDisposable
         }
 
         var storage = _storages[location];
+        var version = storageCacheState.Version;
 
         if(storageCacheState.CompleteReloadNeeded)
         {
@@ -582,7 +599,7 @@ public class StorageManager : IDisposable
         }
         else
         {
-            foreach(var recordingId in storageCacheState.GetDirtyRecording())
+            foreach(var recordingId in storageCacheState.GetDirtyRecording().ToArray())
             {
                 MediaList mediaList = await connection.EnumerateMedia(location, recordingId);
                 UpdateStorageMetricWithoutNotifications(mediaList.StorageStatus);
@@ -596,7 +613,7 @@ public class StorageManager : IDisposable
             // Dirty scenes are handled after dirty recordings. SetRecordingDirty has already
             // dropped scene entries for a recording marked later, so no scene is fetched twice in
             // that order.
-            foreach(var (recordingId, sceneId) in storageCacheState.GetDirtyScenes())
+            foreach(var (recordingId, sceneId) in storageCacheState.GetDirtyScenes().ToArray())
             {
                 MediaList mediaList = await connection.EnumerateMedia(location, recordingId, sceneId);
                 // An empty result means the scene no longer exists on the server.
@@ -617,8 +634,8 @@ public class StorageManager : IDisposable
         }
 
         // Reset happens only after every fetch succeeded. An exception leaves the flags set, so
-        // the next access retries.
-        storageCacheState.Reset();
+        // the next access retries; so do marks made while the fetches were awaited.
+        storageCacheState.Reset(version);
         _eventAggregator.GetEvent<StorageMetricUpdatedEvent>().Publish(new StorageMetricUpdatedEventArgs());
     }
 

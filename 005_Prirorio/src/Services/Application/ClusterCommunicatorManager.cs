@@ -110,6 +110,13 @@ namespace Prirorio.Services.Application
                     // The replacement task is cancelled, so sessions requested after the swap fail
                     // until a new initialization publishes a result.
                     _waitForClusterTask.SetCanceled();
+                    // The new communicator's first online status initializes again, and its events
+                    // stay gated until then.
+                    if (_initializationState == InitializationState.Initialized)
+                    {
+                        _initializationState = InitializationState.NotInitialized;
+                    }
+                    _allowEvents = false;
                     _clusterCommunicator = communicator;
                     SubscribeToEvents();
                     PlaybackEventsSink = _clusterCommunicator.PlaybackEventsSink;

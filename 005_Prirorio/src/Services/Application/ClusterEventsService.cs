@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -14,16 +15,18 @@ namespace Prirorio.Services.Application
     {
         /// <summary>
         /// Keeps only a weak reference to the callback target, so a subscription does not keep its
-        /// subscriber alive. Calls are marshalled back to the synchronization context that was
-        /// current when the subscription was made.
+        /// subscriber alive. A lambda's closure has no other owner, so it is held strongly, and a
+        /// static method needs no target. Calls are marshalled back to the synchronization context
+        /// that was current when the subscription was made.
         /// </summary>
         class Subscription
         {
             private readonly WeakReference _target;
+            private readonly object _closure;
             private readonly MethodInfo _method;
             private readonly SynchronizationContext _synchronizationContext;
 
-            public bool IsAlive => _target.IsAlive;
+            public bool IsAlive => _method.IsStatic || _target.IsAlive;
 
             public int Priority { get; }
 
@@ -32,13 +35,14 @@ namespace Prirorio.Services.Application
                 _synchronizationContext = SynchronizationContext.Current;
                 Priority = priority;
                 _target = new WeakReference(target);
+                _closure = target?.GetType().IsDefined(typeof(CompilerGeneratedAttribute), false) == true ? target : null;
                 _method = method;
             }
 
             public Task Invoke(ICommunicationSession clusterConnection)
             {
-                var target = _target.Target;
-                if (target == null)
+                var target = _closure ?? _target.Target;
+                if (target == null && !_method.IsStatic)
                 {
                     // A collected target counts as completed, so the chain of callbacks keeps
                     // going.
@@ -78,8 +82,6 @@ namespace Prirorio.Services.Application
         {
             lock (_initializationSubscriptions)
             {
-                // Static lambdas have a null Target. Such a subscription is never alive and is
-                // removed on the first invoke.
                 _initializationSubscriptions.Add(new Subscription(callback.Target, callback.Method, priority));
             }
         }
