@@ -196,7 +196,7 @@ namespace Prirorio.Services
 
                 if (state != null)
                 {
-                    ProcessLongRunningTaskStateChange(state.Value);
+                    ProcessLongRunningTaskStateChange(newTask, state.Value);
                 }
             }
 
@@ -234,7 +234,7 @@ namespace Prirorio.Services
 
             if (state != null)
             {
-                ProcessLongRunningTaskStateChange(state.Value);
+                ProcessLongRunningTaskStateChange((LongRunningTaskContainer)container, state.Value);
             }
 
             return true;
@@ -295,8 +295,7 @@ namespace Prirorio.Services
                 }
                 else
                 {
-                    // Stored awaiters are never removed here, so completed ones stay in the list
-                    // and are completed again by later events, which TrySetResult makes harmless.
+                    // Stored awaiters leave the list when a status event completes them.
                     _stateAwaiters.Add(awaiter);
                 }
             }
@@ -311,22 +310,26 @@ namespace Prirorio.Services
         {
             LongRunningTaskState? state = null;
             StateAwaiter[] awaiters;
+            LongRunningTaskContainer container;
 
             lock (_sync)
             {
-                if (_longRunningTaskContainer != null && _trackLongRunningTaskStatus)
+                container = _longRunningTaskContainer;
+                if (container != null && _trackLongRunningTaskStatus)
                 {
-                    state = _longRunningTaskContainer.Check(_machineRepository.Machines);
+                    state = container.Check(_machineRepository.Machines);
                 }
 
                 // Predicates are evaluated under the lock, but Complete runs outside it so
-                // continuations cannot run while the lock is held.
+                // continuations cannot run while the lock is held. Completed awaiters leave the
+                // list.
                 awaiters = _stateAwaiters.Where(x => x.Check(_machineRepository.Machines)).ToArray();
+                _stateAwaiters.RemoveAll(awaiters.Contains);
             }
 
             if (state != null)
             {
-                ProcessLongRunningTaskStateChange(state.Value);
+                ProcessLongRunningTaskStateChange(container, state.Value);
             }
 
             foreach (StateAwaiter awaiter in awaiters)
@@ -353,12 +356,11 @@ namespace Prirorio.Services
 
         /// <summary>
         /// async void: exceptions from state processing are swallowed so they cannot reach the
-        /// event thread.
+        /// event thread. The container is the one whose state was checked.
         /// </summary>
-        private async void ProcessLongRunningTaskStateChange(LongRunningTaskState stateChange)
+        private async void ProcessLongRunningTaskStateChange(LongRunningTaskContainer container, LongRunningTaskState stateChange)
         {
             bool isTaskCompleted = false;
-            var container = _longRunningTaskContainer;
 
             try
             {

@@ -437,7 +437,8 @@ public class StorageManager : IDisposable
         if(manager.GeneralStoragePath != path)
         {
             // The new path is stored and the reload flagged before the server call. If the server
-            // call fails, the path is reset to null, not to the previous value.
+            // call fails, the previous path is put back.
+            var previousPath = manager.GeneralStoragePath;
             manager.GeneralStoragePath = path;
             _storageCacheState[MediaLocation.Lts].RequestCompleteReload();
             await CloseMedia(session);
@@ -447,7 +448,7 @@ public class StorageManager : IDisposable
             }
             catch
             {
-                manager.GeneralStoragePath = null;
+                manager.GeneralStoragePath = previousPath;
                 throw;
             }
         }
