@@ -253,7 +253,10 @@ namespace Prirorio.Controls
       }
 
       // The control takes all the space offered; only the handle is sized to an ItemSize square.
-      return constraint;
+      // An unbounded side (a stack panel or scroll viewer) gets ItemSize, as layout needs a
+      // finite size.
+      return new Size(double.IsInfinity(constraint.Width) ? ItemSize : constraint.Width,
+                      double.IsInfinity(constraint.Height) ? ItemSize : constraint.Height);
     }
 
     protected override Size ArrangeOverride(Size arrangeBounds)

@@ -147,13 +147,14 @@ namespace Prirorio.Controls {
     } // CalculatePopupPlacement
 
     /// <summary>
-    /// Closed fires for Escape, the toggle click and outside clicks alike, so hit testing is
-    /// restored on every closing path.
+    /// Closed fires for Escape, the toggle click and outside clicks alike, so hit testing and the
+    /// unchecked state are restored on every closing path.
     /// </summary>
     private void PopupOnClosed(object sender, EventArgs e) {
       // reset the flag allowing interaction with the toggle button, otherwise
       // it appears IsEnabled is false when the toggle button is Checked.
       IsHitTestVisible = true;
+      IsChecked        = false;
     }
 
     /// <summary>   Closes the dropdown. </summary>

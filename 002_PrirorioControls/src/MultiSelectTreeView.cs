@@ -49,12 +49,10 @@ namespace Prirorio.Controls {
 
     #region Overrides
 
-    // Only A and Space are passed on to the default handling; every other key is marked handled here.
+    // Only A and Space are passed on to the base preview handling; every other key is left
+    // unhandled, so it still reaches the TreeView's own navigation and the items.
     protected override void OnPreviewKeyDown(KeyEventArgs e) {
-      // Arrow keys, Enter and the rest never reach the TreeView's own navigation, so keyboard
-      // movement between items is blocked.
       if (e.Key!=Key.A && e.Key!=Key.Space) {
-        e.Handled = true;
         return;
       }
 
@@ -120,8 +118,10 @@ namespace Prirorio.Controls {
           if ((Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift))!=(ModifierKeys.Control | ModifierKeys.Shift)) {
             if ((Keyboard.Modifiers & ModifierKeys.Control)==ModifierKeys.Control) {
               MakeToggleSelection(source);
+            } else if ((Keyboard.Modifiers & ModifierKeys.Shift)==ModifierKeys.Shift) {
+              MakeAnchorSelection(source, true);
             } else {
-              MakeToggleSelection(source);
+              MakeSingleSelection(source);
             }
           }
           break;
@@ -135,7 +135,7 @@ namespace Prirorio.Controls {
               // Note this as the anchor point in case we launch a context menu.
               _anchorItem = source;
             } else {
-              MakeToggleSelection(source);
+              MakeSingleSelection(source);
             }
           }
           break;
@@ -169,10 +169,10 @@ namespace Prirorio.Controls {
 
       foreach (var item in GetExpandedTreeViewItems(this)) {
         // Both ends are found in one top-down pass, so it does not matter which of the two comes
-        // first.
+        // first. When both are the same item, the range is that item alone.
         var isBoundary = item==_anchorItem || item==actionItem;
 
-        if (isBoundary) {
+        if (isBoundary && _anchorItem!=actionItem) {
           // Entering or leaving the range between the anchor and the actionItem.
           insideSelectRange = !insideSelectRange;
         }
@@ -182,7 +182,7 @@ namespace Prirorio.Controls {
         } else if (clearCurrent) {
           item.TryChangeState(false);
         } else {
-          break;  // In Shift+Click mode, we can bail out at this point if we're not in range.
+          break;  // Without clearCurrent, we bail out at this point if we're not in range.
         }
       }
     } // MakeAnchorSelection
@@ -208,8 +208,8 @@ namespace Prirorio.Controls {
     } // MakeSingleSelection
 
     private void MakeToggleSelection(MultiSelectTreeViewItem item) {
-      // Only ever sets the state to true, and makes the item the new anchor.
-      item.TryChangeState(true);
+      // Flips the item's state, and makes the item the new anchor.
+      item.TryChangeState(!item.IsActive);
       _anchorItem = item;
     } // MakeToggleSelection
 

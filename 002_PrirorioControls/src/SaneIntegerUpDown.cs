@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace Prirorio.Controls
 {
-    public class SaneIntegerUpDown : Xceed.Wpf.Toolkit.LongUpDown
+    public class SaneIntegerUpDown : Xceed.Wpf.Toolkit.IntegerUpDown
     {
         static SaneIntegerUpDown()
         {

@@ -34,11 +34,12 @@ namespace Prirorio.Controls
             new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsArrange));
 
         /// <summary>
-        /// A value of 0 turns snapping off. Changing it does not request a new arrange by itself.
+        /// A value of 0 turns snapping off. Changing it requests a new arrange, which moves the snap
+        /// mark.
         /// </summary>
         public static readonly DependencyProperty SnapToValueProperty = DependencyProperty.Register(
             "SnapToValue", typeof(double), typeof(SliderWithSnapping),
-            new PropertyMetadata(0.0));
+            new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsArrange));
 
         /// <summary>
         /// Visual children in the order they were assigned. GetVisualChild maps the first five
@@ -125,6 +126,7 @@ namespace Prirorio.Controls
                     _thumb.MouseLeftButtonDown -= RangeThumbOnMouseLeftButtonDown;
                     _thumb.MouseLeftButtonUp -= RangeThumbOnMouseLeftButtonUp;
                     _thumb.MouseLeave -= RangeThumbOnMouseLeave;
+                    _thumb.LostMouseCapture -= RangeThumbOnMouseLeave;
                     _thumb.MouseMove -= RangeThumbOnMouseMove;
                 }
 
@@ -138,6 +140,7 @@ namespace Prirorio.Controls
                     _thumb.MouseLeftButtonDown += RangeThumbOnMouseLeftButtonDown;
                     _thumb.MouseLeftButtonUp += RangeThumbOnMouseLeftButtonUp;
                     _thumb.MouseLeave += RangeThumbOnMouseLeave;
+                    _thumb.LostMouseCapture += RangeThumbOnMouseLeave;
                     _thumb.MouseMove += RangeThumbOnMouseMove;
                 }
             }
@@ -467,7 +470,8 @@ namespace Prirorio.Controls
 
         private void RangeThumbOnMouseLeave(object sender, MouseEventArgs args)
         {
-            // Leaving the thumb ends a drag just as releasing the button does.
+            // Leaving the thumb, or losing capture with no button-up (the window deactivated, the
+            // control disabled), ends a drag just as releasing the button does.
             if (_isDragging)
             {
                 StopDragging();

@@ -124,7 +124,9 @@ namespace Prirorio.Controls
 
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
         {
-            if (Expander != null)
+            // Loaded comes again after an unload (scrolling, a new template), when the expander is
+            // already a child.
+            if (Expander != null && !InternalChildrenGetter(this).Contains(Expander))
             {
                 // The expander becomes one of the base class's internal children, so it is
                 // measured, arranged and shown with the cells.
@@ -155,9 +157,9 @@ namespace Prirorio.Controls
                     // already used leaves 180, and never less than 0.
                     var widthConstraint = Math.Max(0.0, constraint.Width - totalDesiredWidth);
                     var state = (GridViewColumnState)StateGetter(column);
-                    // Indent is 10 per level. For example, Level 3 gives 30, and the tree column
-                    // then adds the expander's desired width on top.
-                    double endent = Level * 10;
+                    // Only the tree column is indented, as in arrange: 10 per level plus the
+                    // expander's desired width. For example, Level 3 gives 30 plus the expander.
+                    double endent = column is TreeListViewTreeColumn ? Level * 10 : 0;
                     var desiredWidth = DesiredWithGetter(column);
 
                     if (column is TreeListViewTreeColumn)
@@ -183,10 +185,14 @@ namespace Prirorio.Controls
                         // The indent is taken out of the width the cell may use, floored at 0 so a
                         // deep level never gives a negative size.
                         internalChildren[index].Measure(new Size(Math.Max(0.0, widthConstraint - endent), constraintHeight));
+                        // The column is made wide enough for the cell plus its indent, which
+                        // arrange takes off again.
                         if (IsOnCurrentPageGetter(this))
                         {
-                            EnsureWidthInvoker(column, internalChildren[index].DesiredSize.Width);
+                            EnsureWidthInvoker(column, internalChildren[index].DesiredSize.Width + endent);
                         }
+                        // Read again, since EnsureWidth may have widened it.
+                        desiredWidth = DesiredWithGetter(column);
                         desiredWidthList[index] = desiredWidth;
                         totalDesiredWidth += desiredWidth;
                     }
@@ -218,7 +224,9 @@ namespace Prirorio.Controls
         private void OnLayoutUpdated(object sender, EventArgs e)
         {
             // Forwards to the base class's non-public handler, which this class cannot subscribe
-            // to directly.
+            // to directly. The base handler removes only its own delegate, so this one removes
+            // itself, as the measure pass adds it again when needed.
+            LayoutUpdated -= OnLayoutUpdated;
             OnLayoutUpdatedInvoker(this, sender, e);
         }
 

@@ -122,13 +122,17 @@ namespace Prirorio.Controls
                     if (value)
                     {
                         // Rows for the visible subtree of each child are inserted right after this
-                        // node's row, one subtree after another.
+                        // node's row, one subtree after another. A node hidden by a collapsed
+                        // ancestor has no row (anchor -1); its children get rows when it is shown.
                         _isExpanded = true;
 
                         var offset = GetLinearizedAnchor() + 1;
-                        foreach (var child in Children)
+                        if (offset > 0)
                         {
-                            offset = child.Expand(offset);
+                            foreach (var child in Children)
+                            {
+                                offset = child.Expand(offset);
+                            }
                         }
                     }
                     else
@@ -215,11 +219,11 @@ namespace Prirorio.Controls
         void Collapse()
         {
             // Starting at -1 leaves this node out of the count, so only the rows below it are
-            // counted.
+            // counted. A node hidden by a collapsed ancestor (anchor -1) has no rows to remove.
             var count = CountExpandedDescendants(-1);
             var offset = GetLinearizedAnchor() + 1;
 
-            for (var i = 0; i < count; i++)
+            for (var i = 0; offset > 0 && i < count; i++)
             {
                 _linearized.RemoveAt(offset);
             }
@@ -316,7 +320,10 @@ namespace Prirorio.Controls
 
             if (IsExpanded)
             {
-                child.Expand(child.GetLinearizedAnchor());
+                // The anchor is -1 while a collapsed ancestor hides this node; the child then gets
+                // its rows when this node is shown.
+                var anchor = child.GetLinearizedAnchor();
+                if (anchor >= 0) { child.Expand(anchor); }
             }
         }
 
@@ -331,8 +338,9 @@ namespace Prirorio.Controls
             if (IsExpanded)
             {
                 var offset = child.GetLinearizedAnchor();
-                // Starting at 0 counts the child's own row as well as its visible descendants.
-                var count = child.CountExpandedDescendants(0);
+                // Starting at 0 counts the child's own row as well as its visible descendants. A
+                // child hidden by a collapsed ancestor (offset -1) has no rows.
+                var count = offset >= 0 ? child.CountExpandedDescendants(0) : 0;
 
                 for (var i = 0; i < count; i++)
                 {
@@ -378,13 +386,13 @@ namespace Prirorio.Controls
 
         void InsertItems(int startingIndex, IList items)
         {
-            var state = TreeItemState.Collapsed;
             // A negative index means the source gave no position. Without a sort the items are
             // appended.
             if (startingIndex < 0)
             {
                 foreach (var item in items)
                 {
+                    var state = TreeItemState.Collapsed;
                     var stateReportingTreeItem = item as IStateReportingTreeItem;
                     if (stateReportingTreeItem != null)
                     {
@@ -404,6 +412,7 @@ namespace Prirorio.Controls
 
                 for (var i = 0; i < items.Count; i++)
                 {
+                    var state = TreeItemState.Collapsed;
                     var stateReportingTreeItem = items[i] as IStateReportingTreeItem;
                     if (stateReportingTreeItem != null)
                     {
@@ -636,13 +645,15 @@ namespace Prirorio.Controls
                 for (var i = 0; i < Children.Count; i++)
                 {
                     // The new item goes before the first child that does not sort below it. If
-                    // every child sorts below it, or there is no sort, defaultIndex is used.
+                    // every child sorts below it, it goes last; with no sort defaultIndex is used.
                     var comparerResult = _sortComparer(Children[i].Data, item);
                     if (comparerResult >= 0)
                     {
                         return i;
                     }
                 }
+
+                return Children.Count;
             }
 
             return defaultIndex;

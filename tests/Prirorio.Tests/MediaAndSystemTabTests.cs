@@ -1,9 +1,14 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Moq;
+using Prirorio.Controls;
 using Prirorio.Events;
 using Prirorio.Model;
 using Prirorio.Services;
@@ -179,6 +184,45 @@ namespace Prirorio.Tests
             await _cluster.Communicator.RestartMachine(machine.Machine.Id, false);
             states.WaitFor(x => !x.IsConnected && x.Status == "Offline", ref at);
             states.WaitFor(x => x.IsConnected, ref at);
+        }
+
+        /// <summary>
+        /// A folder of the tree rows (the media tab's rows take their sort directions from the same
+        /// file); leaves are plain strings. Typed object: a Prirorio.Controls type in a signature here
+        /// loads that assembly at discovery, and Mono's XAML then fails the settings tests.
+        /// </summary>
+        private static object Folder(IEnumerable items) => Mock.Of<IObservableTreeItem>(x => x.GetChildren() == items && x.IsSelectable);
+
+        [Fact]
+        public void TreeRowsFollowChangesUnderACollapsedFolder()
+        {
+            var subItems = new ObservableCollection<object> { "X" };
+            var sub = Folder(subItems);
+            var a = Folder(new[] { sub });
+            var rows = new List<TreeNode>();
+            var aNode = TreeNode.Create(rows, Folder(new object[] { a, "B" })).Children[0];
+            aNode.Children[0].IsExpanded = true;
+            subItems.Add("Y");
+            Assert.Equal(new object[] { a, "B" }, rows.Select(x => x.Data));
+            aNode.IsExpanded = true;
+            Assert.Equal(new object[] { a, sub, "X", "Y", "B" }, rows.Select(x => x.Data));
+
+            aNode.IsExpanded = false;
+            subItems.RemoveAt(0);
+            aNode.Children[0].IsExpanded = false;
+            Assert.Equal(new object[] { a, "B" }, rows.Select(x => x.Data));
+            aNode.IsExpanded = true;
+            Assert.Equal(new object[] { a, sub, "B" }, rows.Select(x => x.Data));
+        }
+
+        [Fact]
+        public void SortedTreeRowsPutAnItemAddedAtTheTopInItsPlace()
+        {
+            var items = new ObservableCollection<object> { "bb", "a" };
+            var rows = new List<TreeNode>();
+            TreeNode.Create(rows, Folder(items)).SetSort(new[] { new SortDescription(nameof(string.Length), ListSortDirection.Ascending) });
+            items.Insert(0, "ccc");
+            Assert.Equal(new object[] { "a", "bb", "ccc" }, rows.Select(x => x.Data));
         }
     }
 }
