@@ -152,9 +152,11 @@ public class ConfigurationService : IConfigurationService
     {
         lock (_settings)
         {
-            // Read again, as the file may have been locked only briefly; one still unreadable
-            // keeps its other settings rather than being overwritten with the changed ones.
-            LoadConfigurationFile();
+            // A file that could not be read is read again, as it may have been locked only briefly;
+            // one still unreadable keeps its other settings rather than being overwritten with the
+            // changed ones.
+            if (_isUnreadable)
+                LoadConfigurationFile();
             if (_isUnreadable)
             {
                 Logger.Error("User settings not saved: the saved settings could not be read");
