@@ -196,12 +196,12 @@ namespace Prirorio.ClusterStandIn
                     StartRecording(Read<NetPacketRecordingStart>(body));
                     return ack;
                 case NetCommand.RecordingStop:
-                    if (_state != GeneralState.Recording)
+                    if (_recording == null)
                         throw new InvalidOperationException("No recording is running");
                     StopRecording(DateTime.UtcNow - _recording.Time);
                     return ack;
                 case NetCommand.TriggerRecording:
-                    if (_state != GeneralState.Recording)
+                    if (_recording == null)
                         throw new InvalidOperationException("No recording is running");
                     Log(0, "Trigger at " + (DateTime.UtcNow - _recording.Time));
                     return ack;
@@ -379,7 +379,10 @@ namespace Prirorio.ClusterStandIn
 
         /// <summary>
         /// The scene is complete, and listed, from the stop on. Every machine's final telemetry goes
-        /// out before Stopping, so that the client compares the machines at one instant.
+        /// out before Stopping, so that the client compares the machines at one instant. Stopping
+        /// comes a little later, and the final telemetry once more with it: the client reads the data
+        /// links apart from the control link, and a periodic telemetry taken before the stop may
+        /// still go out after the final one.
         /// </summary>
         private void StopRecording(TimeSpan time)
         {
@@ -389,8 +392,12 @@ namespace Prirorio.ClusterStandIn
             _recording.MaxFrames = _frames[_recording.Id].Values.Max();
             _recording = null;
             _machines.ForEach(x => x.SendTelemetry());
-            SetState(GeneralState.Stopping);
-            Later(200, () => SetState(Idle));
+            Later(100, () =>
+            {
+                _machines.ForEach(x => x.SendTelemetry());
+                SetState(GeneralState.Stopping);
+                Later(200, () => SetState(Idle));
+            });
         }
 
         /// <summary>
