@@ -28,7 +28,7 @@ namespace Prirorio.Imaging
 	{
 		unsafe void* _decompressor;
 
-		public unsafe JpegDecompressor() : base()
+		public unsafe JpegDecompressor()
 		{
 			// The returned handle belongs to this object until Dispose releases it.
 			_decompressor = NativeMethods.tjInitDecompress();
