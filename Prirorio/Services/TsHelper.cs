@@ -16,12 +16,12 @@ namespace Prirorio.Services
 		{
 			var t1 = ts - deviceFirstTs;
 			var t2 = (double)t1 / tsResolution;
-			return (long)(t2 * 1000000.0);
+			return (long)(t2 * GlobalTsResolution);
 		}
 
 		public static long ToDeviceSpecificTs(long globalTs, long deviceFirstTs, long deviceTsResolution)
 		{
-			var tmp = (double)deviceTsResolution / 1000000.0;
+			var tmp = (double)deviceTsResolution / GlobalTsResolution;
 			var x = (long)(globalTs * tmp);
 			return x + deviceFirstTs;
 		}
