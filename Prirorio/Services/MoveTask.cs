@@ -50,13 +50,13 @@ namespace Prirorio.Services
         public LongRunningTaskState Check(IMachinesCollection machines)
         {
             var state = _machineRepository.Manager.Status.General == GeneralState.Operational
-                ? LongRunningTaskState.Operational
-                : LongRunningTaskState.MoveIsStopable;
+                ? LongRunningTaskState.Running
+                : LongRunningTaskState.Completed;
             if (_machineRepository.Manager.Status.Subsystem.GeneralStorageIsFull)
             {
-                // A full general storage adds RouteManagerHasError to whichever base state
+                // A full general storage adds GeneralStorageIsFull to whichever base state
                 // applies.
-                state |= LongRunningTaskState.RouteManagerHasError;
+                state |= LongRunningTaskState.GeneralStorageIsFull;
             }
             return state;
         }

@@ -65,9 +65,9 @@ namespace Prirorio.Services
 
 		public LongRunningTaskState Check(IMachinesCollection machines)
 		{
-			// Good while the manager is processing, otherwise NotStarted; a full storage flag is
+			// Running while the manager is processing, otherwise Completed; a full storage flag is
 			// OR-ed onto either value.
-			LongRunningTaskState state = (_machineRepository.Manager.Status.General == GeneralState.Processing) ? LongRunningTaskState.Good : LongRunningTaskState.NotStarted;
+			LongRunningTaskState state = (_machineRepository.Manager.Status.General == GeneralState.Processing) ? LongRunningTaskState.Running : LongRunningTaskState.Completed;
 			if (_machineRepository.Manager.Status.Subsystem.GeneralStorageIsFull)
 			{
 				state |= LongRunningTaskState.GeneralStorageIsFull;
