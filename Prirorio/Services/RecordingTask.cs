@@ -50,8 +50,8 @@ namespace Prirorio.Services
 
         public async Task Start(ICommunicationSession connection)
         {
-            Guid pipeline = Guid.Parse("631F662B-AB08-4BB4-B2BE-7A5DA9C215EF");
-            await connection.StartRecording("Volume", _recordingName, _sceneName, pipeline, _recordingId, _sceneId);
+            Guid volumeId = Guid.Parse("631F662B-AB08-4BB4-B2BE-7A5DA9C215EF");
+            await connection.StartRecording("Volume", _recordingName, _sceneName, volumeId, _recordingId, _sceneId);
         }
 
         public async Task Stop(ICommunicationSession connection, LongRunningTaskState reason)
@@ -133,13 +133,13 @@ namespace Prirorio.Services
         {
             // Error maps to Failed and Stopping adds the Stopping flag; the Failed and Stopping
             // combination cannot occur because a single General state is read twice.
-            LongRunningTaskState failed = _machineRepository.Manager.Status.General == GeneralState.Error ? LongRunningTaskState.Failed : LongRunningTaskState.Success;
+            LongRunningTaskState state = _machineRepository.Manager.Status.General == GeneralState.Error ? LongRunningTaskState.Failed : LongRunningTaskState.Success;
             if (_machineRepository.Manager.Status.General == GeneralState.Stopping)
             {
-                failed |= LongRunningTaskState.Stopping;
+                state |= LongRunningTaskState.Stopping;
             }
 
-            return failed;
+            return state;
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace Prirorio.Services
             // Ties are resolved by dictionary enumeration order, so with counts 100, 100, 98, 98
             // either value may be chosen. An empty array would throw here, but the caller only
             // passes non-empty groups.
-            ulong residualMode = counters.OrderByDescending(x => x.Value).First().Key;
+            ulong mostCommonCapturedFrames = counters.OrderByDescending(x => x.Value).First().Key;
             var list = new List<string>();
             var localList = new List<string>();
             foreach (var item in telemetry)
@@ -186,7 +186,7 @@ namespace Prirorio.Services
                     localList.Add("Dropped frames: " + item.DroppedFrames);
                 }
 
-                bool framesOk = CheckNumberOfCapturedFrames(residualMode, item.CapturedFrames);
+                bool framesOk = CheckNumberOfCapturedFrames(mostCommonCapturedFrames, item.CapturedFrames);
                 if (!framesOk)
                 {
                     localList.Add("Number of captured frames is different from average of other cameras");
@@ -201,19 +201,19 @@ namespace Prirorio.Services
             return list.ToArray();
         }
 
-        private bool CheckNumberOfCapturedFrames(ulong meanCapturedFrames, ulong streamCapturedFrames)
+        private bool CheckNumberOfCapturedFrames(ulong referenceCapturedFrames, ulong streamCapturedFrames)
         {
             // Absolute difference computed without going below zero on unsigned values.
-            var difference = streamCapturedFrames > meanCapturedFrames
-                ? streamCapturedFrames - meanCapturedFrames
-                : meanCapturedFrames - streamCapturedFrames;
+            var difference = streamCapturedFrames > referenceCapturedFrames
+                ? streamCapturedFrames - referenceCapturedFrames
+                : referenceCapturedFrames - streamCapturedFrames;
 
             var threshold = ConfigurationHelper.GetMaxFramesThreshold(_configuration);
             if (threshold.IsPercents)
             {
                 // Percent threshold relative to the reference count: with 1000 frames and 2
                 // percent, up to 20 frames of difference pass.
-                return difference <= (meanCapturedFrames / 100.0) * threshold.Value;
+                return difference <= (referenceCapturedFrames / 100.0) * threshold.Value;
             }
 
             return difference <= threshold.Value;
