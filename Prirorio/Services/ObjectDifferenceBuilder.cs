@@ -15,20 +15,20 @@ namespace Prirorio.Services
         {
             // Templates are cached per type, so the reflection walk runs once per type; the cache
             // is not synchronized.
-            if (_templateCache.TryGetValue(objectType, out var type))
+            if (_templateCache.TryGetValue(objectType, out var template))
             {
-                return type;
+                return template;
             }
             var accessors = new List<IPropertyAccesssor>();
 
             // The walk starts with an empty property path at the root object.
             LinearizeObject(objectType, new PropertyInfo[0], accessors);
 
-            type = new ObjectDifferenceTemplate(objectType, accessors.ToArray());
+            template = new ObjectDifferenceTemplate(objectType, accessors.ToArray());
 
-            _templateCache.Add(objectType, type);
+            _templateCache.Add(objectType, template);
 
-            return type;
+            return template;
         }
 
         private void LinearizeObject(System.Type type, PropertyInfo[] currentPath, List<IPropertyAccesssor> accessors)

@@ -264,11 +264,11 @@ namespace Prirorio.Services
         {
             // The stream id is taken from the camera id, so every token and group for a camera
             // shares one stream id.
-            ulong streamType = (ulong)cameraId.Id;
+            ulong streamId = (ulong)cameraId.Id;
 
             PreviewToken previewToken = new PreviewToken()
             {
-                StreamId = streamType
+                StreamId = streamId
             };
 
             lock (_previewTokens)
@@ -280,7 +280,7 @@ namespace Prirorio.Services
                     {
                         ScaleSelector = new ScaleSelectorWrapper(scaleSelector),
                         StreamCaps = caps,
-                        StreamId = streamType
+                        StreamId = streamId
                     };
                     _previewTokens.Add(cameraId, pg);
                 }
