@@ -53,7 +53,7 @@ namespace Prirorio.Services.RemoteControl
 
         private WebServer CreateWebServer(string url)
         {
-            var server =
+            return
                 new WebServer(o => o.WithUrlPrefix(url).WithMode(HttpListenerMode.EmbedIO))
                     .WithLocalSessionManager()
                     .WithWebApi("/api/recording", SerializeResponse, m => m.WithController(() => new RecordingController(_rmtQueryService, _config)))
@@ -66,8 +66,6 @@ namespace Prirorio.Services.RemoteControl
                            Message = $"Internal Error"
                         }
                     })));
-
-            return server;
         }
 
         public void Dispose()

@@ -31,7 +31,7 @@ namespace Prirorio.Services.RemoteControl
                     {
                         if (completionSource.Task.Exception != null)
                         {
-                            var errorResponse = new TResponse
+                            return new TResponse
                             {
                                 Error = new RmtErrorInfo()
                                 {
@@ -39,20 +39,16 @@ namespace Prirorio.Services.RemoteControl
                                     Details = completionSource.Task.Exception.GetBaseException().ToString()
                                 }
                             };
-
-                            return errorResponse;
                         }
                         else
                         {
-                            var errorResponse = new TResponse
+                            return new TResponse
                             {
                                 Error = new RmtErrorInfo()
                                 {
                                     Message = $"Internal error"
                                 }
                             };
-
-                            return errorResponse;
                         }
                     }
                     else
@@ -62,15 +58,13 @@ namespace Prirorio.Services.RemoteControl
                 }
                 else
                 {
-                    var timeoutResponse = new TResponse
+                    return new TResponse
                     {
                         Error = new RmtErrorInfo()
                         {
                             Message = "Timeout",
                         }
                     };
-
-                    return timeoutResponse;
                 }
             }
             else

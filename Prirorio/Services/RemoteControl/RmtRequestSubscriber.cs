@@ -68,20 +68,18 @@ namespace Prirorio.Services.RemoteControl
             {
                 var reporter = new SimpleReporter();
                 var data = await implCallback(request, reporter);
-                var result = new RmtSimpleResponse<TResponse>()
+                return new RmtSimpleResponse<TResponse>()
                 {
                     Error = new RmtErrorInfo() {Details = reporter.Details, Message = reporter.Message}.IsEmpty() ? null : new RmtErrorInfo() { Details = reporter.Details, Message = reporter.Message },
                     Data = data
                 };
-
-                return result;
             });
         }
 
         public void RegisterRequest<TRequest, TResponse>(Func<IRmtRequestReporter, Task<TResponse>> implCallback)
             where TRequest : RmtRequestBase<RmtSimpleResponse<TResponse>>, new()
         {
-            RegisterRequest<TRequest, TResponse>((TRequest response, IRmtRequestReporter reporter) => implCallback(reporter));
+            RegisterRequest<TRequest, TResponse>((TRequest request, IRmtRequestReporter reporter) => implCallback(reporter));
         }
     }
 }

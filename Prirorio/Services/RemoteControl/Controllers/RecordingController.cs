@@ -58,9 +58,7 @@ namespace Prirorio.Services.RemoteControl.Controllers
                 };
             }
 
-            var result = await _rmtQueryService.Query<StartRecordingRequest, RmtSimpleResponse<ChangeRecordingStateResult>>(new StartRecordingRequest(), _configuration.RmtLongTimeout);
-
-            return result;
+            return await _rmtQueryService.Query<StartRecordingRequest, RmtSimpleResponse<ChangeRecordingStateResult>>(new StartRecordingRequest(), _configuration.RmtLongTimeout);
         }
 
         [Route(HttpVerbs.Post, "/stop")]
