@@ -167,7 +167,7 @@ namespace Prirorio.Services
 
         private void Show()
         {
-            long minid = long.MinValue;
+            long maxid = long.MinValue;
             int maxpriority = int.MinValue;
 
             Dialog selectedDialog = null;
@@ -181,14 +181,14 @@ namespace Prirorio.Services
                         maxpriority = d.Priority;
                         // Resets the tie-break for the new priority; real ids start at 1, so a
                         // later dialog with the same priority always beats -1.
-                        minid = -1;
+                        maxid = -1;
                         selectedDialog = d;
                     }
                     else if (d.Priority == maxpriority)
                     {
-                        if (minid < d.Id)
+                        if (maxid < d.Id)
                         {
-                            minid = d.Id;
+                            maxid = d.Id;
                             selectedDialog = d;
                         }
                     }
