@@ -73,7 +73,7 @@ namespace Prirorio.Services
             /// several flags is handled only by the first match. Returns true only for Completed,
             /// which tells the manager to drop this container.
             /// </summary>
-            public async Task<bool> ProcessStateChange(LongRunningTaskState state, IMachinesCollection localConfiguration)
+            public async Task<bool> ProcessStateChange(LongRunningTaskState state, IMachinesCollection machines)
             {
                 if (state.HasFlag(LongRunningTaskState.Completed))
                 {
@@ -81,7 +81,7 @@ namespace Prirorio.Services
                     // waiters never hang.
                     try
                     {
-                        await _longRunningTask.Stopped(localConfiguration);
+                        await _longRunningTask.Stopped(machines);
                     }
                     catch (Exception)
                     {

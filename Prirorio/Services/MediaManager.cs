@@ -286,10 +286,10 @@ namespace Prirorio.Services
                 // If either storage lookup throws here, the reload event is not published and the
                 // exception reaches StartInternal's handler.
                 var lts = await _storageManager.GetStorage(MediaLocation.General);
-                var s = await _storageManager.GetStorage(MediaLocation.Embedded);
+                var sts = await _storageManager.GetStorage(MediaLocation.Embedded);
 
                 _eventAggregator.GetEvent<MediaManagerReloadedEvent>()
-                    .Publish(new MediaManagerReloadedEventArgs(lts, s));
+                    .Publish(new MediaManagerReloadedEventArgs(lts, sts));
             }
         }
 
