@@ -248,7 +248,7 @@ namespace Prirorio.Services
 
                 // Registrations visible through the connection container, used below to skip those
                 // types.
-                var newRegistartions = connection.Registrations.Where(i => (typeof(IInitializable).IsAssignableFrom(i.MappedToType))).ToArray();
+                var connectionRegistrations = connection.Registrations.Where(i => (typeof(IInitializable).IsAssignableFrom(i.MappedToType))).ToArray();
 
                 var instancesRef = _appContainer.Registrations.Where(i => typeof(IInitializable).IsAssignableFrom(i.MappedToType));
 
@@ -259,9 +259,9 @@ namespace Prirorio.Services
                     // Only IInitializable types that are not also visible from the connection
                     // container are initialized here; resolving each one also creates its
                     // singleton.
-                    if (!newRegistartions.Any(x => x.RegisteredType == instanceRef.RegisteredType && x.MappedToType == instanceRef.MappedToType))
+                    if (!connectionRegistrations.Any(x => x.RegisteredType == instanceRef.RegisteredType && x.MappedToType == instanceRef.MappedToType))
                     {
-                        (_appContainer.Resolve((Type)instanceRef.RegisteredType) as IInitializable)?.Initialize();
+                        (_appContainer.Resolve(instanceRef.RegisteredType) as IInitializable)?.Initialize();
                     }
                 }
 
