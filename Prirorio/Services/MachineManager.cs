@@ -156,8 +156,7 @@ namespace Prirorio.Services
 
         private static void OnUpdateParameters(object state)
         {
-            var localImpl = (MachineManager)state;
-            localImpl.UpdateParameters();
+            ((MachineManager)state).UpdateParameters();
         }
 
         /// <summary>
