@@ -8,7 +8,7 @@ namespace Prirorio.Services
     public class RateEstimator
     {
         private readonly Stopwatch _timeTracker = new Stopwatch();
-        private readonly int _maxSamples;
+        private readonly int _minSamples;
         private double _prevSample;
         /// <summary>
         /// Each sample holds the change in progress and the elapsed time in milliseconds for that
@@ -19,12 +19,12 @@ namespace Prirorio.Services
         private int _count;
         private bool _isTimerStarted;
 
-        public RateEstimator(int maxSamples = 3)
+        public RateEstimator(int minSamples = 3)
         {
-            _maxSamples = maxSamples;
+            _minSamples = minSamples;
             // The buffer holds five times the minimum sample count. For example, the default of 3
             // keeps the 15 most recent samples.
-            _samples = new Tuple<double, double>[maxSamples*5];
+            _samples = new Tuple<double, double>[minSamples*5];
         }
 
         public bool TryComputeRate(out double rate)
@@ -49,7 +49,7 @@ namespace Prirorio.Services
             }
 
             rate = total/_count;
-            return _count >= _maxSamples;
+            return _count >= _minSamples;
         }
 
         public bool OnSample(double progress)
