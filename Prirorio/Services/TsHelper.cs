@@ -14,16 +14,16 @@ namespace Prirorio.Services
 		/// </summary>
 		public static long ToGlobalTs(long ts, long deviceFirstTs, long tsResolution)
 		{
-			var t1 = ts - deviceFirstTs;
-			var t2 = (double)t1 / tsResolution;
-			return (long)(t2 * GlobalTsResolution);
+			var elapsedTicks = ts - deviceFirstTs;
+			var elapsedSeconds = (double)elapsedTicks / tsResolution;
+			return (long)(elapsedSeconds * GlobalTsResolution);
 		}
 
 		public static long ToDeviceSpecificTs(long globalTs, long deviceFirstTs, long deviceTsResolution)
 		{
-			var tmp = (double)deviceTsResolution / GlobalTsResolution;
-			var x = (long)(globalTs * tmp);
-			return x + deviceFirstTs;
+			var ticksPerGlobalTick = (double)deviceTsResolution / GlobalTsResolution;
+			var elapsedTicks = (long)(globalTs * ticksPerGlobalTick);
+			return elapsedTicks + deviceFirstTs;
 		}
 
 		/// <summary>
@@ -43,7 +43,7 @@ namespace Prirorio.Services
 
 		public static string FormatTimestamp(ulong frameTs, double frameRate, ulong tsResolution, ulong lenght, PlaybackPositionDisplayFormat format)
 		{
-			string formatter;
+			string formatted;
 			double ms = ((double)frameTs / tsResolution) * 1000;
 			if (double.IsInfinity(ms) || double.IsNaN(ms) || (ms < 0))
 			{
@@ -64,24 +64,24 @@ namespace Prirorio.Services
 			if (frameRate > 1000)
 			{
 				double intMs = Math.Truncate(ms);
-				formatter = TimeSpan.FromMilliseconds(intMs).ToString(formatStr + @"\.fff");
+				formatted = TimeSpan.FromMilliseconds(intMs).ToString(formatStr + @"\.fff");
 				// Above 1000 fps a fourth fractional digit (tenths of a millisecond) is added
 				// after the truncated milliseconds.
 				long lastDigit = (long)Math.Truncate((ms - intMs) * 10);
-				formatter += lastDigit.ToString("D");
+				formatted += lastDigit.ToString("D");
 			}
 			else if (frameRate > 100)
 			{
-				formatter = TimeSpan.FromMilliseconds(ms).ToString(formatStr + @"\.fff");
+				formatted = TimeSpan.FromMilliseconds(ms).ToString(formatStr + @"\.fff");
 			}
 			else
 			{
 				// Adding 5 ms rounds to the nearest hundredth, since the two-digit format
 				// truncates.
-				formatter = TimeSpan.FromMilliseconds(ms + 5).ToString(formatStr + @"\.ff");
+				formatted = TimeSpan.FromMilliseconds(ms + 5).ToString(formatStr + @"\.ff");
 			}
 
-			return formatter;
+			return formatted;
 		}
 	}
 }
