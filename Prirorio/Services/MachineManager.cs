@@ -29,13 +29,13 @@ namespace Prirorio.Services
         /// </summary>
         private void Autosleep()
         {
-            bool mustHaveCamerasPowerOn =
+            bool camerasPowered =
                 _repository.Manager.Status.General != GeneralState.NoCluster &&
                 _repository.Manager.Status.Subsystem.CaptureDevicePowered;
 
             lock (_autosleepSync)
             {
-                if (mustHaveCamerasPowerOn)
+                if (camerasPowered)
                 {
                     if (!_autoSleepScheduled)
                     {

@@ -22,7 +22,7 @@ namespace Prirorio.Services
 		private readonly IClusterCommunicator _clusterCommunicator;
 		private readonly DialogService _dialogService;
 		private readonly System.Collections.Generic.Queue<ErrorMessage> _errorQueue = new System.Collections.Generic.Queue<ErrorMessage>();
-		private bool _showErrorsWorkingProc;
+		private bool _isDisplayingErrors;
 
 		public NotificationService(IClusterCommunicator clusterCommunicator, DialogService dialogService)
 		{
@@ -66,9 +66,9 @@ namespace Prirorio.Services
 				lock (_errorQueue)
 				{
 					_errorQueue.Enqueue(new ErrorMessage(builder.ToString()));
-					if (!_showErrorsWorkingProc)
+					if (!_isDisplayingErrors)
 					{
-						_showErrorsWorkingProc = true;
+						_isDisplayingErrors = true;
 						DisplayErrors();
 					}
 				}
@@ -92,7 +92,7 @@ namespace Prirorio.Services
 					}
 					else
 					{
-						_showErrorsWorkingProc = false;
+						_isDisplayingErrors = false;
 						break;
 					}
 				}

@@ -57,21 +57,21 @@ namespace Prirorio.Services.Application
 
             private Task InvokeInContext(object target, ICommunicationSession session)
             {
-                var completeConfigurationRequest = new TaskCompletionSource<object>();
+                var completion = new TaskCompletionSource<object>();
                 // The returned task finishes only when the posted async callback finishes, so
                 // callers can await work that runs on the subscriber's thread.
                 _synchronizationContext.Post(async _ =>{
                     try
                     {
                         await (Task)_method.Invoke(target, new object[] { session });
-                        completeConfigurationRequest.SetResult(null);
+                        completion.SetResult(null);
                     }
                     catch (Exception ex)
                     {
-                        completeConfigurationRequest.SetException(ex);
+                        completion.SetException(ex);
                     }
                 }, null);
-                return completeConfigurationRequest.Task;
+                return completion.Task;
             }
         }
 
