@@ -24,7 +24,7 @@ class ClusterSeacher
         FoundCluster cluster = _clusters.FirstOrDefault(x => x.Name == clusterInfo.Name);
         if (cluster != null)
         {
-            cluster.AndEndpoint(clusterInfo);
+            cluster.AddEndpoint(clusterInfo);
         }
         else
         {
@@ -71,7 +71,7 @@ class ClusterSeacher
             Name = clusterInfo.Name;
         }
 
-        public void AndEndpoint(ClusterInfo info)
+        public void AddEndpoint(ClusterInfo info)
         {
             if (Endpoints.Any(x => Equals(x.Endpoint, info.Endpoint)))
                 return;
