@@ -110,7 +110,7 @@ namespace Prirorio.Services
         }
 
 
-        private Task OnClusterInitialized([CanBeNull] ICommunicationSession arg)
+        private Task OnClusterInitialized([CanBeNull] ICommunicationSession session)
         {
             // If the capture machine is operational on cluster start, the running move is tracked
             // through a placeholder scene with an empty id. That empty id skips the move

@@ -20,14 +20,14 @@ namespace Prirorio.Services
             Changes = changes;
         }
 
-        public ObjectsDifference Intersect(ObjectsDifference a)
+        public ObjectsDifference Intersect(ObjectsDifference other)
         {
             var intersect = new List<IPropertyAccesssor>();
             foreach (var change in Changes)
             {
                 // Membership uses the accessors' Equals, so the match depends on how the accessor
                 // types define equality.
-                if (a.Changes.Contains(change))
+                if (other.Changes.Contains(change))
                 {
                     intersect.Add(change);
                 }
