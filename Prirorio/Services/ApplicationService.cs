@@ -327,8 +327,7 @@ namespace Prirorio.Services
                 dialogVm.Initialize();
                 // The dialog's close result is cast to ClusterInfo, so any other result object
                 // throws here.
-                object result = await _dialogService.ShowModal("ClusterConnectionSelectorView", dialogVm, 1);
-                var selectedCluster = (ClusterInfo)result;
+                var selectedCluster = (ClusterInfo)await _dialogService.ShowModal("ClusterConnectionSelectorView", dialogVm, 1);
                 // Discovery is stopped after every selection, including a cancel.
                 await _clusterDiscovery.Stop();
                 return selectedCluster;

@@ -65,11 +65,10 @@ namespace Prirorio.Services
             if (_machineRepository.Manager.Status.General == GeneralState.Recording)
             {
                 //Hook up with long running recording task
-                ILongRunningTaskContainer longRunningTaskContainer;
                 // A recording already running on the cluster is picked up, so its progress is
                 // tracked after the app reconnects.
                 RecordingTask task = new RecordingTask(_eventAggregator, _machineRepository, _configuration);
-                _longRunningTaskManager.TryTrackLongRunningTask(task, out longRunningTaskContainer);
+                _longRunningTaskManager.TryTrackLongRunningTask(task, out _);
             }
             return Task.FromResult(true);
         }
