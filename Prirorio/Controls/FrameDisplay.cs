@@ -81,9 +81,9 @@ namespace Prirorio.Controls
 
         ulong? _currentFrameNumber;
 
-        public static readonly DependencyProperty StreamIdProperty =
+        public static readonly DependencyProperty StreamProperty =
             DependencyProperty.Register(nameof(Stream), typeof(VideoStreamInfo), typeof(FrameDisplay),
-                new PropertyMetadata(null, StreamIdChanged));
+                new PropertyMetadata(null, StreamChanged));
 
         public static readonly DependencyProperty ShowFrameNumberProperty = 
             DependencyProperty.Register(nameof(ShowFrameNumber), typeof(bool), typeof(FrameDisplay), 
@@ -92,8 +92,8 @@ namespace Prirorio.Controls
 
         public VideoStreamInfo Stream
         {
-            get { return (VideoStreamInfo)GetValue(StreamIdProperty); }
-            set { SetValue(StreamIdProperty, value); }
+            get { return (VideoStreamInfo)GetValue(StreamProperty); }
+            set { SetValue(StreamProperty, value); }
         }
 
         public bool ShowFrameNumber
@@ -570,7 +570,7 @@ namespace Prirorio.Controls
                 Source = null;
             }
         }
-        static void StreamIdChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
+        static void StreamChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
             FrameDisplay frameDisplay = (FrameDisplay)sender;
             // The handler switch, reset and seeding with the current frame happen under one lock,
