@@ -365,8 +365,6 @@ namespace Prirorio.Controls
                             break;
                         }
 
-                        // receiveDelta is computed but never used.
-                        TimeSpan receiveDelta = _currentFrame != null ? _pendingFrame.ReceiveTs - _currentFrame.ReceiveTs : TimeSpan.Zero;
                         // The previous frame's reference is released before the new one is taken,
                         // so at most one frame is held here outside _pendingFrame.
                         _currentFrame?.FrameData.Release();
