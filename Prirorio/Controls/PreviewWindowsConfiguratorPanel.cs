@@ -208,14 +208,14 @@ namespace Prirorio.Controls
                 {
                     // Children are stored row by row, so slot (column, row) sits at column + row *
                     // maxHorizontal.
-                    var zIndex = column + row * maxHorizontal;
+                    var index = column + row * maxHorizontal;
 
                     // Stops at the last existing child, because cells may be missing when no
                     // template is set.
-                    if (zIndex >= Children.Count)
+                    if (index >= Children.Count)
                         return;
 
-                    var element = Children[zIndex];
+                    var element = Children[index];
 
                     if (column < horizontalCells && row < verticalCells)
                         VisualStateManager.GoToElementState((FrameworkElement)element, "Selected", false);
@@ -245,13 +245,13 @@ namespace Prirorio.Controls
 
                 for (var column = 0; column < horizontalNumLength; column++)
                 {
-                    var zIndex = column + row * horizontalNumLength;
+                    var index = column + row * horizontalNumLength;
 
-                    if (zIndex >= Children.Count)
+                    if (index >= Children.Count)
                         return new Size(width - padding.Width, height - padding.Height);
 
                     // Every cell is measured at CellSize, whatever space the panel is offered.
-                    Children[zIndex].Measure(size);
+                    Children[index].Measure(size);
                     width += size.Width + padding.Width;
                 }
 
@@ -283,13 +283,13 @@ namespace Prirorio.Controls
 
                 for (var column = 0; column < horizontalNumLength; column++)
                 {
-                    var zIndex = column + row * horizontalNumLength;
+                    var index = column + row * horizontalNumLength;
 
-                    if (zIndex >= Children.Count)
+                    if (index >= Children.Count)
                         return new Size(width - padding.Width, height - padding.Height);
 
                     // Each cell is placed at its running offset and given exactly CellSize.
-                    Children[zIndex].Arrange(new Rect(new Point(width, height), size));
+                    Children[index].Arrange(new Rect(new Point(width, height), size));
                     width += size.Width + padding.Width;
                 }
 
