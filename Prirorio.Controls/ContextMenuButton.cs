@@ -27,10 +27,10 @@ namespace Prirorio.Controls {
       // an outside click, and its own click also writes IsOpen.
       var binding = new Binding("DropDown.IsOpen") { Source = this };
       SetBinding(IsCheckedProperty, binding);
-      Click += OnMouseDown;
+      Click += OnButtonClick;
     }
 
-    private void OnMouseDown(object sender, EventArgs e) {
+    private void OnButtonClick(object sender, EventArgs e) {
       if (DropDown!=null) {
         // Lends the button's name scope to the menu so ElementName lookups inside it work.
         NameScope.SetNameScope(DropDown, NameScope.GetNameScope(this));

@@ -82,9 +82,8 @@ namespace Prirorio.Controls {
       _popup = new CustomPopup { PopupAnimation = PopupAnimation.Fade, Child = _popupContent = new ContentControl(), StaysOpen = false };
       _popup.KeyDown += PopupOnKeyDown;
 
-      // Click fires for keyboard activation as well as mouse clicks, whatever the handler is
-      // named.
-      Click += OnMouseDown;
+      // Click fires for keyboard activation as well as mouse clicks.
+      Click += OnButtonClick;
       _popup.Closed += PopupOnClosed;
       // This callback only takes effect because Placement is set to Custom each time the popup
       // opens.
@@ -175,7 +174,7 @@ namespace Prirorio.Controls {
       }
     }
 
-    private void OnMouseDown(object sender, EventArgs e) {
+    private void OnButtonClick(object sender, EventArgs e) {
       // A second click while the popup is open closes it instead of reopening it.
       if (_popup.IsOpen) {
         CloseDropdown();
