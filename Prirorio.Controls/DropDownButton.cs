@@ -109,10 +109,10 @@ namespace Prirorio.Controls {
       // on a control is computed in device independent pixel size, this
       // computation finds the transform required from device independent to
       // real pixels on the current monitor.
-      var visual  = PresentationSource.FromVisual(this);
+      var source  = PresentationSource.FromVisual(this);
       // Only M11 and M22 are used, so rotation or skew in the device transform is ignored. At 150%
       // scaling, a 100 by 20 button becomes 150 by 30 device pixels.
-      var matrix  = visual.CompositionTarget.TransformToDevice;
+      var matrix  = source.CompositionTarget.TransformToDevice;
       baseSize    = new Size(baseSize.Width * matrix.M11, baseSize.Height * matrix.M22);
       return CalculatePopupPlacement(popupsize, baseSize, offset);
     }
@@ -123,13 +123,13 @@ namespace Prirorio.Controls {
     /// <param name="offset">       The offset. </param>
     /// <returns>   The calculated popup placement. </returns>
     protected virtual CustomPopupPlacement[] CalculatePopupPlacement(Size popupsize, Size size, Point offset) {
-      var anchorBounds = new Point(0, 0);
+      var origin       = new Point(0, 0);
       // Offsets are measured from the target's top-left corner. For example, a target 150 wide and
       // 30 high with a popup 90 wide gives below at (30, 30), centred horizontally.
-      var below        = new Point(anchorBounds.X + (size.Width - popupsize.Width) / 2, anchorBounds.Y + size.Height);
-      var above        = new Point(anchorBounds.X + (size.Width - popupsize.Width) / 2, anchorBounds.Y - popupsize.Height);
-      var left         = new Point(anchorBounds.X - popupsize.Width, anchorBounds.Y + (size.Height - popupsize.Height) / 2);
-      var right        = new Point(anchorBounds.X + size.Width, anchorBounds.Y + (size.Height - popupsize.Height) / 2);
+      var below        = new Point(origin.X + (size.Width - popupsize.Width) / 2, origin.Y + size.Height);
+      var above        = new Point(origin.X + (size.Width - popupsize.Width) / 2, origin.Y - popupsize.Height);
+      var left         = new Point(origin.X - popupsize.Width, origin.Y + (size.Height - popupsize.Height) / 2);
+      var right        = new Point(origin.X + size.Width, origin.Y + (size.Height - popupsize.Height) / 2);
 
       if (PopupPlacement==DropDownButtonPopupPlacement.Everywhere) {
         // WPF prefers the earlier entries that fit on screen, so below is always tried before
