@@ -11,7 +11,7 @@ namespace Prirorio.Controls {
       DependencyProperty.RegisterAttached("FlipX",
                                           typeof(bool),
                                           typeof(FlipControl),
-                                          new UIPropertyMetadata(false, PropertyChangedCallback));
+                                          new UIPropertyMetadata(false, OnFlipXChanged));
 
     /// <summary>
     /// Called when [flip changed].
@@ -26,7 +26,7 @@ namespace Prirorio.Controls {
     /// Called for every element carrying FlipX. Elements other than FlipControl are ignored, and
     /// FlipChanged does nothing unless a subclass overrides it.
     /// </summary>
-    private static void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e) {
+    private static void OnFlipXChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
       if (d is FlipControl control) {
         control.FlipChanged();
       }
