@@ -16,7 +16,7 @@ namespace Prirorio.Controls
         /// against its CurrentItem. May be null; only PrepareContainerForItemOverride reads it, and
         /// it checks first.
         /// </summary>
-        private readonly MultiSelectTreeView _parent;
+        private readonly MultiSelectTreeView _treeView;
 
         /// <summary>
         /// Identifies the <see cref="IsActive"/> dependency property.
@@ -47,10 +47,10 @@ namespace Prirorio.Controls
         /// <summary>
         /// Initializes a new instance of the MultiSelectTreeViewItem class.
         /// </summary>
-        /// <param name="parent">The tree view that owns this item.</param>
-        public MultiSelectTreeViewItem(MultiSelectTreeView parent)
+        /// <param name="treeView">The tree view that owns this item.</param>
+        public MultiSelectTreeViewItem(MultiSelectTreeView treeView)
         {
-            this._parent = parent;
+            this._treeView = treeView;
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Prirorio.Controls
         {
             // Generated children get the same owner, so the CurrentItem check works on nested
             // levels too.
-            return new MultiSelectTreeViewItem(this._parent);
+            return new MultiSelectTreeViewItem(this._treeView);
         }
 
         /// <inheritdoc/>
@@ -131,7 +131,7 @@ namespace Prirorio.Controls
 
             // The comparison is reference equality on object, so only the same instance as
             // CurrentItem is selected, not an equal copy or another boxed value.
-            if (this._parent != null && this._parent.CurrentItem == item)
+            if (this._treeView != null && this._treeView.CurrentItem == item)
             {
                 ((MultiSelectTreeViewItem)element).IsSelected = true;
             }
