@@ -235,15 +235,15 @@ namespace Prirorio.Controls {
 
     private static MultiSelectTreeViewItem FindTreeViewItem(DependencyObject source) {
       // The recursion ends at the visual root, where GetParent returns null.
-      if (!(source is DependencyObject dependencyObject)) {
+      if (source==null) {
         return null;
       }
 
-      if (dependencyObject is MultiSelectTreeViewItem item) {
+      if (source is MultiSelectTreeViewItem item) {
         return item;
       }
 
-      return FindTreeViewItem(VisualTreeHelper.GetParent(dependencyObject));
+      return FindTreeViewItem(VisualTreeHelper.GetParent(source));
     } // FindTreeViewItem
 
     // This won't return any Items that are collapsed (i.e., under a collapsed parent).
