@@ -350,7 +350,7 @@ namespace Prirorio.Controls
         protected override Size ArrangeOverride(Size finalSize)
         {
             // calculate margin
-            var containerRange = MaxValue - MinValue;
+            var valueRange = MaxValue - MinValue;
             // Centers the track vertically on the thumb. A 20-high thumb and a 4-high track give
             // 8.
             var rangeMargin = (_thumb.DesiredSize.Height / 2) - (_rangeSliderBackground.DesiredSize.Height / 2);
@@ -360,13 +360,13 @@ namespace Prirorio.Controls
             var thumbPosition = 0.0;
             var snapPosition = 0.0;
 
-            if (containerRange != 0)
+            if (valueRange != 0)
             {
-                var widthPerDisplayItem = arrangedWidth / containerRange;
+                var pixelsPerValue = arrangedWidth / valueRange;
                 // With width 220, a 20-wide thumb, range 0..50 and Value 10: 200 / 50 = 4 px per
                 // unit, so the thumb sits at x 40.
-                thumbPosition = widthPerDisplayItem * (Math.Max(Math.Min(MaxValue, Value), MinValue) - MinValue);
-                snapPosition = widthPerDisplayItem * (Math.Max(Math.Min(MaxValue, SnapToValue), MinValue) - MinValue);
+                thumbPosition = pixelsPerValue * (Math.Max(Math.Min(MaxValue, Value), MinValue) - MinValue);
+                snapPosition = pixelsPerValue * (Math.Max(Math.Min(MaxValue, SnapToValue), MinValue) - MinValue);
             }
 
             if (_rangeSliderBackground != null)
@@ -505,10 +505,10 @@ namespace Prirorio.Controls
             {
                 OnUserStartsChangingPosition();
                 _currentDraggingItem = _thumb;
-                _controlValueSetter = l =>
+                _controlValueSetter = newValue =>
                 {
                     // Drag writes are clamped to MinValue..MaxValue.
-                    Value = Math.Min(MaxValue, Math.Max(l, MinValue));
+                    Value = Math.Min(MaxValue, Math.Max(newValue, MinValue));
                 };
                 _controlValueGetter = () => Value;
                 _stopDragging = _thumb.ReleaseMouseCapture;
