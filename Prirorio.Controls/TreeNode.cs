@@ -576,8 +576,8 @@ namespace Prirorio.Controls
                     return 0;
                 }
 
-                var comparable = valueA.GetType();
-                if (valueB.GetType() != comparable)
+                var valueType = valueA.GetType();
+                if (valueB.GetType() != valueType)
                 {
                     return 0;
                 }
@@ -774,16 +774,13 @@ namespace Prirorio.Controls
 
         protected virtual void OnIsExpandedChanged()
         {
-            var handler = IsExpandedChanged;
-
-            handler?.Invoke(this, EventArgs.Empty);
+            IsExpandedChanged?.Invoke(this, EventArgs.Empty);
         }
 
 
         protected virtual void OnHasChildrenChanged()
         {
-            var handler = HasChildrenChanged;
-            handler?.Invoke(this, EventArgs.Empty);
+            HasChildrenChanged?.Invoke(this, EventArgs.Empty);
         }
 
 
