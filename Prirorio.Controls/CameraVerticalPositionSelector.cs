@@ -205,7 +205,7 @@ namespace Prirorio.Controls
       // Pointer travel is scaled against the same span the handle moves through in arrange, so the
       // handle stays under the pointer. With a height of 264 and ItemSize 64, dragging 50 px down
       // over a 0..1 range lowers the value by 0.25.
-      var normalizedPosition = (positionY - _dragStartY) / (height - ItemSize);
+      var delta = (positionY - _dragStartY) / (height - ItemSize);
       var minPosition = MinPosition;
       var maxPosition = MaxPosition;
       var range = maxPosition - minPosition;
@@ -216,9 +216,9 @@ namespace Prirorio.Controls
         return;
       }
 
-      normalizedPosition *= range;
+      delta *= range;
       // Subtracted because screen Y grows downward while the value grows upward.
-      var newPosition = _originalPosition - normalizedPosition;
+      var newPosition = _originalPosition - delta;
       // If MinPosition exceeds MaxPosition, this branch wins and the value pins to MinPosition.
       if (newPosition < minPosition)
       {
