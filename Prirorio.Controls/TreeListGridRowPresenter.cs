@@ -38,7 +38,7 @@ namespace Prirorio.Controls
         private static readonly Func<object, UIElementCollection> InternalChildrenGetter;
         private static readonly Func<object, int> ColumnActualIndexGetter;
         private static readonly Func<object, List<double>> DesiredWidthListGetter;
-        private static readonly Func<object, double> DesiredWithGetter;
+        private static readonly Func<object, double> DesiredWidthGetter;
         private static readonly Func<object, bool> IsOnCurrentPageGetter;
         private static readonly Func<object, int> StateGetter;
         private static readonly Action<object> EnsureDesiredWidthListInvoker;
@@ -96,7 +96,7 @@ namespace Prirorio.Controls
 
             var internalChildren = typeof(GridViewRowPresenter).GetProperty("InternalChildren", bindingFlags);
             var isOnCurrentPage = typeof(GridViewRowPresenter).GetProperty("IsOnCurrentPage", bindingFlags);
-            var desiredWithList = typeof(GridViewRowPresenter).GetProperty("DesiredWidthList", bindingFlags);
+            var desiredWidthList = typeof(GridViewRowPresenter).GetProperty("DesiredWidthList", bindingFlags);
             var isOnCurrentPageValid = typeof(GridViewRowPresenter).GetField("_isOnCurrentPageValid", bindingFlags);
             var actualIndex = typeof(GridViewColumn).GetProperty("ActualIndex", bindingFlags);
             var desiredWidth = typeof(GridViewColumn).GetProperty("DesiredWidth", bindingFlags);
@@ -107,10 +107,10 @@ namespace Prirorio.Controls
 
             InternalChildrenGetter = o => (UIElementCollection)internalChildren.GetValue(o);
             ColumnActualIndexGetter = o => (int)actualIndex.GetValue(o);
-            DesiredWithGetter = o => (double)desiredWidth.GetValue(o);
+            DesiredWidthGetter = o => (double)desiredWidth.GetValue(o);
             StateGetter = o => (int)state.GetValue(o);
             IsOnCurrentPageGetter = o => (bool)isOnCurrentPage.GetValue(o);
-            DesiredWidthListGetter = o => (List<double>)desiredWithList.GetValue(o);
+            DesiredWidthListGetter = o => (List<double>)desiredWidthList.GetValue(o);
             IsOnCurrentPageValidSetter = (o, value) => isOnCurrentPageValid.SetValue(o, value);
             EnsureWidthInvoker = (o, value) => ensureWidth.Invoke(o, new object[] { value });
             EnsureDesiredWidthListInvoker = o => ensureDesiredWidthList.Invoke(o, new object[] { });
@@ -145,7 +145,7 @@ namespace Prirorio.Controls
             var totalDesiredWidth = 0.0;
             var totalDesiredHeight = 0.0;
             var constraintHeight = constraint.Height;
-            var isOnCurrentPageValid = false;
+            var desiredWidthListEnsured = false;
             List<double> desiredWidthList = null;
 
             foreach (var column in Columns)
@@ -159,40 +159,40 @@ namespace Prirorio.Controls
                     var state = (GridViewColumnState)StateGetter(column);
                     // Only the tree column is indented, as in arrange: 10 per level plus the
                     // expander's desired width. For example, Level 3 gives 30 plus the expander.
-                    double endent = column is TreeListViewTreeColumn ? Level * 10 : 0;
-                    var desiredWidth = DesiredWithGetter(column);
+                    double indent = column is TreeListViewTreeColumn ? Level * 10 : 0;
+                    var desiredWidth = DesiredWidthGetter(column);
 
                     if (column is TreeListViewTreeColumn)
                     {
                         // A TreeListViewTreeColumn requires Expander to be set. Otherwise this
                         // line throws.
                         Expander.Measure(new Size(desiredWidth, constraintHeight));
-                        endent += Expander.DesiredSize.Width;
+                        indent += Expander.DesiredSize.Width;
                     }
 
                     if (state == GridViewColumnState.Balanced || state == GridViewColumnState.BalancedNext)
                     {
                         // The desired width list and the LayoutUpdated hook are set up at most
                         // once per measure pass, on the first balanced column.
-                        if (!isOnCurrentPageValid)
+                        if (!desiredWidthListEnsured)
                         {
                             EnsureDesiredWidthListInvoker(this);
                             desiredWidthList = DesiredWidthListGetter(this);
                             LayoutUpdated += OnLayoutUpdated;
-                            isOnCurrentPageValid = true;
+                            desiredWidthListEnsured = true;
                         }
 
                         // The indent is taken out of the width the cell may use, floored at 0 so a
                         // deep level never gives a negative size.
-                        internalChildren[index].Measure(new Size(Math.Max(0.0, widthConstraint - endent), constraintHeight));
+                        internalChildren[index].Measure(new Size(Math.Max(0.0, widthConstraint - indent), constraintHeight));
                         // The column is made wide enough for the cell plus its indent, which
                         // arrange takes off again.
                         if (IsOnCurrentPageGetter(this))
                         {
-                            EnsureWidthInvoker(column, internalChildren[index].DesiredSize.Width + endent);
+                            EnsureWidthInvoker(column, internalChildren[index].DesiredSize.Width + indent);
                         }
                         // Read again, since EnsureWidth may have widened it.
-                        desiredWidth = DesiredWithGetter(column);
+                        desiredWidth = DesiredWidthGetter(column);
                         desiredWidthList[index] = desiredWidth;
                         totalDesiredWidth += desiredWidth;
                     }
@@ -201,13 +201,13 @@ namespace Prirorio.Controls
                         // A filling column gets no more than its desired width, even when more
                         // space remains.
                         widthConstraint = Math.Min(widthConstraint, desiredWidth);
-                        internalChildren[index].Measure(new Size(Math.Max(0.0, widthConstraint - endent), constraintHeight));
+                        internalChildren[index].Measure(new Size(Math.Max(0.0, widthConstraint - indent), constraintHeight));
                         totalDesiredWidth += desiredWidth;
                     }
                     else
                     {
                         widthConstraint = Math.Min(widthConstraint, column.Width);
-                        internalChildren[index].Measure(new Size(Math.Max(0.0, widthConstraint - endent), constraintHeight));
+                        internalChildren[index].Measure(new Size(Math.Max(0.0, widthConstraint - indent), constraintHeight));
                         totalDesiredWidth += column.Width;
                     }
 
@@ -239,7 +239,7 @@ namespace Prirorio.Controls
             }
 
             var internalChildren = InternalChildrenGetter(this);
-            var endent = 0.0;
+            var left = 0.0;
             var availableSize = arrangeSize.Width;
 
             foreach (var column in columns)
@@ -249,7 +249,7 @@ namespace Prirorio.Controls
                 if (null != child)
                 {
                     var state = (GridViewColumnState)StateGetter(column);
-                    var desiredWidth = DesiredWithGetter(column);
+                    var desiredWidth = DesiredWidthGetter(column);
                     // A fixed column uses its set Width and other columns use their desired width,
                     // both capped by what is left. For example, in 300 of space, columns of 200
                     // and 150 get 200 and 100.
@@ -261,15 +261,15 @@ namespace Prirorio.Controls
                         indent += Expander.DesiredSize.Width;
                         // The cell moves right by the indent and shrinks by the same amount,
                         // floored at 0.
-                        child.Arrange(new Rect(endent + indent, 0, Math.Max(width - indent, 0), arrangeSize.Height));
+                        child.Arrange(new Rect(left + indent, 0, Math.Max(width - indent, 0), arrangeSize.Height));
                     }
                     else
                     {
-                        child.Arrange(new Rect(endent, 0, width, arrangeSize.Height));
+                        child.Arrange(new Rect(left, 0, width, arrangeSize.Height));
                     }
 
                     availableSize -= width;
-                    endent += width;
+                    left += width;
                 }
             }
 
