@@ -135,18 +135,18 @@ namespace Prirorio.Network
 				List<DeviceParametersInfo> deviceParameters = new List<DeviceParametersInfo>();
 				foreach (var deviceParametersDefinitionWithValues in ((NetNotificationSettingUpdated)message).Definitions)
 				{
-					DeviceParameters s = _serializationContext.CreateCaptureDeviceParameters(deviceParametersDefinitionWithValues.DeviceId.Type, deviceParametersDefinitionWithValues.Definition);
+					DeviceParameters parameters = _serializationContext.CreateCaptureDeviceParameters(deviceParametersDefinitionWithValues.DeviceId.Type, deviceParametersDefinitionWithValues.Definition);
 					// Devices whose type yields no parameter set are skipped rather than failing
 					// the whole notification.
-					if (s != null)
+					if (parameters != null)
 					{
-						deviceParameters.Add(new DeviceParametersInfo(deviceParametersDefinitionWithValues.DeviceId, s));
+						deviceParameters.Add(new DeviceParametersInfo(deviceParametersDefinitionWithValues.DeviceId, parameters));
 						foreach (var deviceParametersDefinitionWithValuesDefaultValue in deviceParametersDefinitionWithValues.DefaultValues)
 						{
 							// Defaults are written into the object after it has been added to the
 							// list. This works because the list holds a reference to the same
 							// object.
-							s[deviceParametersDefinitionWithValuesDefaultValue.Key] = deviceParametersDefinitionWithValuesDefaultValue.Value;
+							parameters[deviceParametersDefinitionWithValuesDefaultValue.Key] = deviceParametersDefinitionWithValuesDefaultValue.Value;
 						}
 					}
 				}
@@ -203,7 +203,7 @@ namespace Prirorio.Network
 
 				// Returns an already-completed task; no network round trip is made to obtain a
 				// session.
-				return Task.FromResult((ICommunicationSession)_communicationSession);
+				return Task.FromResult(_communicationSession);
 			}
 		}
 
@@ -394,15 +394,15 @@ namespace Prirorio.Network
 				// and one command is sent per type, one after another.
 				var groupsByType = groups.GroupBy(x => new { Type = x.Device.GetType() });
 				List<DeviceParametersInfo> infos = new List<DeviceParametersInfo>();
-				foreach (var deviceParameterses in groupsByType)
+				foreach (var deviceGroup in groupsByType)
 				{
 					var response = await _connection.SendCommand(
 						new NetPacketDeviceParametersSet()
 						{
-							DeviceType = _serializationContext.GetNetDeviceType(deviceParameterses.Key.Type),
-							DeviceCount = deviceParameterses.Count(),
+							DeviceType = _serializationContext.GetNetDeviceType(deviceGroup.Key.Type),
+							DeviceCount = deviceGroup.Count(),
 							DefinitionResolver = new NetParametersDefinitionResolver(definitionResolver),
-							DeviceSettings = deviceParameterses.Select(x => new DeviceSettings()
+							DeviceSettings = deviceGroup.Select(x => new DeviceSettings()
 							{
 								Id = x.Device.Id.Id,
 								Count = x.Parameters.Length,
@@ -515,18 +515,18 @@ namespace Prirorio.Network
 			{
 				var result = new List<DeviceParametersInfo>();
 				// Device type as understood by the network layer.
-				var sedId = _serializationContext.GetNetDeviceType(deviceType);
-				var response = await _connection.SendCommand(new NetPacketDeviceParametersGetList { DeviceType = sedId });
+				var netDeviceType = _serializationContext.GetNetDeviceType(deviceType);
+				var response = await _connection.SendCommand(new NetPacketDeviceParametersGetList { DeviceType = netDeviceType });
 				var deviceParameterResponses = (DeviceParametersDefinitionWithValues[])(response.Responses[0]);
-				foreach (var deviceResponseGroupByType in deviceParameterResponses)
+				foreach (var deviceResponse in deviceParameterResponses)
 				{
 					var settings = _serializationContext.CreateCaptureDeviceParameters(deviceType, 
-						deviceResponseGroupByType.Definition) as DeviceParameters;
+						deviceResponse.Definition);
 					// Unlike the async settings notification, which skips unknown devices, here a
 					// device that yields no parameter set fails the whole load.
 					if (settings == null) throw new ArgumentOutOfRangeException("deviceType", deviceType, null);
-					result.Add(new DeviceParametersInfo(deviceResponseGroupByType.DeviceId, settings));
-					foreach (var parameter in deviceResponseGroupByType.DefaultValues)
+					result.Add(new DeviceParametersInfo(deviceResponse.DeviceId, settings));
+					foreach (var parameter in deviceResponse.DefaultValues)
 					{
 						settings[parameter.Key] = parameter.Value;
 					}
@@ -1189,7 +1189,7 @@ namespace Prirorio.Network
 				var recordingMap = new Dictionary<Tuple<MediaLocation, Guid>, Recording>();
 				// Durations at or above this bound would overflow TimeSpan.FromMilliseconds, so
 				// those scenes get a zero duration instead.
-				var minDurationMs = TimeSpan.MaxValue.TotalMilliseconds;
+				var maxDurationMs = TimeSpan.MaxValue.TotalMilliseconds;
 				foreach (var item in mediaListResponse[0].Items)
 				{
 					List<Scene> scenes;
@@ -1216,7 +1216,7 @@ namespace Prirorio.Network
 						// 5,000,000 gives 5000 ms, or 5 s.
 						var durationMs = scene.Duration / 1000;
 
-						var s = new Scene(scene.Id, recording, scene.Name, scene.Time.ToLocalTime(), durationMs >= minDurationMs ? TimeSpan.Zero : TimeSpan.FromMilliseconds(durationMs))
+						var s = new Scene(scene.Id, recording, scene.Name, scene.Time.ToLocalTime(), durationMs >= maxDurationMs ? TimeSpan.Zero : TimeSpan.FromMilliseconds(durationMs))
 						{
 							Note = scene.Notes,
 							Status = new SceneStatus(scene.MediaFlags, scene.MinFrames, scene.MaxFrames, _configuration),
