@@ -106,7 +106,7 @@ namespace Prirorio.Network
 		/// </summary>
 		void TrackMachineConnections()
 		{
-			var layerConnectionInfos = new List<MachineConnectionInfo>();
+			var missingEndpoints = new List<MachineConnectionInfo>();
 			Logger.Info("Connection tracking thread started");
 
 			while (_isRunning)
@@ -119,23 +119,23 @@ namespace Prirorio.Network
 						Monitor.Wait(_sync, TimeSpan.FromSeconds(1));
 					if (!_isRunning) break;
 
-					layerConnectionInfos.Clear();
+					missingEndpoints.Clear();
 					foreach (var endpoint in _allEndpoints)
 					{
 						if (_activeConnections.Any(x => Equals(x.EndPoint, endpoint.EndPoint)))
 							continue;
-						layerConnectionInfos.Add(endpoint);
+						missingEndpoints.Add(endpoint);
 					}
 				}
 
-				foreach (var layerConnectionInfo in layerConnectionInfos)
+				foreach (var missingEndpoint in missingEndpoints)
 				{
 					// A failed connect drops the socket and the endpoint is retried on a later
 					// pass.
 					var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
 					try
 					{
-						clientSocket.Connect(layerConnectionInfo.EndPoint);
+						clientSocket.Connect(missingEndpoint.EndPoint);
 					}
 					catch (Exception)
 					{
@@ -143,7 +143,7 @@ namespace Prirorio.Network
 						continue;
 					}
 
-					RegisterConnection(clientSocket, layerConnectionInfo.Machine.Id);
+					RegisterConnection(clientSocket, missingEndpoint.Machine.Id);
 				}
 			}
 			Logger.Info("Connection tracking thread stopped");
@@ -434,7 +434,7 @@ namespace Prirorio.Network
 				_allEndpoints.Clear();
 				// The manager is always the first endpoint: data port 5555 and recovery port 5559
 				// on the cluster address, machine id zero.
-				_allEndpoints.Add(new MachineConnectionInfo(new IPEndPoint(_clusterInfo.Endpoint.Address, 5555), new IPEndPoint(_clusterInfo.Endpoint.Address, 5559), new Machine(0, "Manager")));
+				_allEndpoints.Add(new MachineConnectionInfo(new IPEndPoint(_clusterInfo.Endpoint.Address, 5555), new IPEndPoint(_clusterInfo.Endpoint.Address, 5559), new Machine(MachineId.Zero, "Manager")));
 			}
 
 			try
