@@ -21,7 +21,7 @@ namespace Prirorio.Network
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        private readonly Socket _controlSocket;
+        private readonly Socket _socket;
 
         private byte[] _readBuffer = new byte[4 * 1024 * 1024];
 
@@ -62,12 +62,12 @@ namespace Prirorio.Network
         public event EventHandler<AsyncMessage<object>> AsyncMessage;
         public event EventHandler<DataFrameReceivedEventArgs> FrameReceived;
 
-        public DataConnection(Socket controlSocket, MachineId machineId, MemoryManager memoryManager, INetSerializationContext serializationContext)
+        public DataConnection(Socket socket, MachineId machineId, MemoryManager memoryManager, INetSerializationContext serializationContext)
         {
-            _controlSocket = controlSocket;
+            _socket = socket;
             _memoryManager = memoryManager;
             _serializationContext = serializationContext;
-            EndPoint = (IPEndPoint)_controlSocket.RemoteEndPoint;
+            EndPoint = (IPEndPoint)_socket.RemoteEndPoint;
             MachineId = machineId;
         }
 
@@ -92,7 +92,7 @@ namespace Prirorio.Network
             EnsureBufferSize(ref _readBuffer, bytesToRead);
             while (bytesToRead > 0)
             {
-                var length = _controlSocket.Receive(_readBuffer, totalRead, bytesToRead, SocketFlags.None);
+                var length = _socket.Receive(_readBuffer, totalRead, bytesToRead, SocketFlags.None);
                 if (length == 0)
                 {
                     // connection has been closed
@@ -264,7 +264,6 @@ namespace Prirorio.Network
 
             if (header.StreamType == StreamType.Video)
             {
-                var ms = _dataFrameSw.ElapsedMilliseconds;
                 _dataFrameSw.Restart();
             }
 
@@ -285,7 +284,7 @@ namespace Prirorio.Network
                 return;
             
             _isClosed = true;
-            _controlSocket.Close();
+            _socket.Close();
         }
 
         /// <summary>
