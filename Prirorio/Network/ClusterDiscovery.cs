@@ -215,8 +215,7 @@ namespace Prirorio.Network
         {
             fixed (byte* pBuffer = buffer)
             {
-                var res = Marshal.PtrToStructure<T>((IntPtr)pBuffer);
-                return res;
+                return Marshal.PtrToStructure<T>((IntPtr)pBuffer);
             }
         }
 

@@ -180,7 +180,7 @@ namespace Prirorio.Network
         {
             // The metadata takes its fields from deviceInfo; the data pointer and size are not
             // read.
-            return deviceInfo.CopyTo(new UnknownDeviceRecordingMetadata((DeviceMetadata)new UnknownDeviceMetadata(0, id)
+            return deviceInfo.CopyTo(new UnknownDeviceRecordingMetadata(new UnknownDeviceMetadata(0, id)
             {
                 Name = deviceInfo.Name,
                 Position = devicePosition,
