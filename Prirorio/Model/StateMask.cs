@@ -28,16 +28,16 @@ namespace Prirorio.Model
 		public override string ToString()
 		{
 			var sb = new StringBuilder();
-			var b = false;
+			var needsSeparator = false;
 			sb.Append('(');
 			for (var i = 1; i <= 64; i++)
 			{
 				if (IsActive(i))
 				{
-					if (b)
+					if (needsSeparator)
 						sb.Append(", ");
 					sb.Append(i);
-					b = true;
+					needsSeparator = true;
 				}
 			}
 			sb.Append(')');
